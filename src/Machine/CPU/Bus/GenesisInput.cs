@@ -2,7 +2,6 @@ using Phoenix.Machine;
 using Phoenix.Machine.CPU;
 using Phoenix.Machine.CPU.Bus;
 using Phoenix.Machine.Genesis;
-using Phoenix.Machine.CPU._68k;
 using Phoenix.Machine.Utils;
 
 namespace Phoenix.Machine.CPU.Bus

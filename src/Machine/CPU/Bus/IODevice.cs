@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Phoenix.Machine.Utils;
-using Phoenix.Machine.CPU._68k;
 
 namespace Phoenix.Machine.CPU.Bus
 {

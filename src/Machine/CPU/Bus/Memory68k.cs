@@ -932,7 +932,7 @@ namespace Phoenix.Machine.CPU.Bus
 
                 default:
 #if DEBUG
-                    _logger.Info(String.Format("{0} : 68k  Unhandled Memory Read -- {1}", System.DateTime.Now.TimeOfDay, address.ToString("X")));
+                    _logger.Log(LOG_LEVEL.INFO, String.Format("{0} : 68k  Unhandled Memory Read -- {1}", System.DateTime.Now.TimeOfDay, address.ToString("X")));
 #endif
                     return R_BUS_B;
             }
@@ -987,7 +987,7 @@ namespace Phoenix.Machine.CPU.Bus
 
                 default:
 #if DEBUG
-                    _logger.Info(String.Format("{0} : 68k  Unhandled Memory Read -- {1}", System.DateTime.Now.TimeOfDay, address.ToString("X")));
+                    _logger.Log(LOG_LEVEL.INFO, String.Format("{0} : 68k  Unhandled Memory Read -- {1}", System.DateTime.Now.TimeOfDay, address.ToString("X")));
 #endif
                     return R_BUS_W;
             }
@@ -1043,7 +1043,7 @@ namespace Phoenix.Machine.CPU.Bus
 
                 default:
 #if DEBUG
-                    _logger.Info(String.Format("{0} : 68k  Unhandled Memory WRITE -- {1}", System.DateTime.Now.TimeOfDay, address.ToString("X")));
+                    _logger.Log(LOG_LEVEL.INFO, String.Format("{0} : 68k  Unhandled Memory WRITE -- {1}", System.DateTime.Now.TimeOfDay, address.ToString("X")));
 #endif
                     return W_DUMMY;
             }
@@ -1081,7 +1081,7 @@ namespace Phoenix.Machine.CPU.Bus
 
                 default:
 #if DEBUG
-                    _logger.Info(String.Format("{0} : 68k  Unhandled Memory WRITE -- {1}", System.DateTime.Now.TimeOfDay, address.ToString("X")));
+                    _logger.Log(LOG_LEVEL.INFO, String.Format("{0} : 68k  Unhandled Memory WRITE -- {1}", System.DateTime.Now.TimeOfDay, address.ToString("X")));
 #endif
                     return W_DUMMY;
             }

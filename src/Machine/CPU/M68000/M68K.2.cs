@@ -10,9 +10,7 @@
  */
 using Phoenix;
 using Phoenix.Output;
-using Phoenix.Machine.App;
 using Phoenix.Machine.CPU.Bus;
-using Phoenix.Machine.Delegates;
 
 namespace Phoenix.Machine.CPU.M68000
 {

@@ -1,6 +1,4 @@
 using Phoenix.Machine.CPU.Bus;
-using Phoenix.Graphics;
-using Phoenix.Utils;
 using Phoenix.Output;
 
 namespace Phoenix.Machine.CPU.M68000

@@ -866,23 +866,23 @@ namespace Phoenix.Machine.CPU.M68000
 					// 0000 XXXX XX00 1XXX
 					if ((OPC & 0x38) == 0x0008) // movep.l (Dx,An) Dy & movep.w (Dx,An) Dy
 					{
-						return new Opcode(this.MOVEP);
+						return new Opcode(MOVEP);
 					}
 					// ori/andi/eori to ccr/sr instructions
 					switch (OPC) // ori/andi/eori to ccr&sr
 					{
 						case 0x023C:
-							return new Opcode(this.ANDICCR);
+							return new Opcode(ANDICCR);
 						case 0x0A3C:
-							return new Opcode(this.EORICCR);
+							return new Opcode(EORICCR);
 						case 0x003C:
-							return new Opcode(this.ORICCR);
+							return new Opcode(ORICCR);
 						case 0x027C:
-							return new Opcode(this.ANDISR);
+							return new Opcode(ANDISR);
 						case 0x0A7C:
-							return new Opcode(this.EORISR);
+							return new Opcode(EORISR);
 						case 0x007C:
-							return new Opcode(this.ORISR);
+							return new Opcode(ORISR);
 
 							// others
 						default:
@@ -894,25 +894,25 @@ namespace Phoenix.Machine.CPU.M68000
 							switch (sz)
 							{
 								case 0x0:
-									return new Opcode(this.ORI);
+									return new Opcode(ORI);
 								case 0x2:
-									return new Opcode(this.ANDI);
+									return new Opcode(ANDI);
 								case 0x4:
-									return new Opcode(this.SUBI);
+									return new Opcode(SUBI);
 								case 0x6:
-									return new Opcode(this.ADDI);
+									return new Opcode(ADDI);
 								case 0xA:
-									return new Opcode(this.EORI);
+									return new Opcode(EORI);
 								case 0xC:
 									sz = (OPC >> 0x6) & 0x3;
 									switch (sz)
 									{
 										case 0x0:
-											return new Opcode(this.CMPI_B);
+											return new Opcode(CMPI_B);
 										case 0x1:
-											return new Opcode(this.CMPI_W);
+											return new Opcode(CMPI_W);
 										case 0x2:
-											return new Opcode(this.CMPI_L);
+											return new Opcode(CMPI_L);
 										default:
 											return new Opcode(ILLEGAL);
 									}
@@ -922,13 +922,13 @@ namespace Phoenix.Machine.CPU.M68000
 									switch (sz)
 									{
 										case 0x0:
-											return new Opcode(this.BTST);
+											return new Opcode(BTST);
 										case 0x1:
-											return new Opcode(this.BCHG);
+											return new Opcode(BCHG);
 										case 0x2:
-											return new Opcode(this.BCLR);
+											return new Opcode(BCLR);
 										case 0x3:
-											return new Opcode(this.BSET);
+											return new Opcode(BSET);
 									}
 									break;
 							}
@@ -937,28 +937,28 @@ namespace Phoenix.Machine.CPU.M68000
 					break;
 				case 0x1:
 					// Movebyte
-					return new Opcode(this.MOVE_B);
+					return new Opcode(MOVE_B);
 				// Bits 8-6 are the destination mode, and 001 means an address register, which goes
 				// to MOVEA. Example: 0x2040 gives (0x2040 >> 6) & 7 = 1, so MOVEA_L.
 				case 0x2:
 					// Movelong
 					if (((OPC >> 0x6) & 0x7) != 0x1) // movea.l (shared opcode block)
 					{
-						return new Opcode(this.MOVE_L);
+						return new Opcode(MOVE_L);
 					}
 					else
 					{
-						return new Opcode(this.MOVEA_L);
+						return new Opcode(MOVEA_L);
 					}
 				case 0x3:
 					// Moveword - 
 					if (((OPC >> 0x6) & 0x7) != 0x1) // movea.w (shared opcode block)
 					{
-						return new Opcode(this.MOVE_W);
+						return new Opcode(MOVE_W);
 					}
 					else
 					{
-						return new Opcode(this.MOVEA_W);
+						return new Opcode(MOVEA_W);
 					}
 				// Checks run in this order: exact opcodes, then the opcode with bits 2-0 cleared,
 				// then with bits 5-0 cleared, then with the low byte cleared. The order resolves
@@ -970,21 +970,21 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						// NOP
 						case 0x4E71:
-							return new Opcode(this.NOP);
+							return new Opcode(NOP);
 						case 0x4E77: // RTR
-							return new Opcode(this.RTR);
+							return new Opcode(RTR);
 						case 0x4E75: // RTS
-							return new Opcode(this.RTS);
+							return new Opcode(RTS);
 						case 0x4E70: // RESET
-							return new Opcode(this.RESET);
+							return new Opcode(RESET);
 						case 0x4AFC: // ILLEGAL
-							return new Opcode(this.ILLEGAL);
+							return new Opcode(ILLEGAL);
 						case 0x4E76: // TRAPV
-							return new Opcode(this.TRAPV);
+							return new Opcode(TRAPV);
 						case 0x4E72: // STOP
-							return new Opcode(this.STOP);
+							return new Opcode(STOP);
 						case 0x4E73: // RTE
-							return new Opcode(this.RTE);
+							return new Opcode(RTE);
 						default:
 							// Rest of 0100 block
 							sz = OPC & 0xFFF8;
@@ -992,44 +992,44 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								// 0100 1000 0100 0XXX	SWAPreg
 								case 0x4840: // swap.l
-									return new Opcode(this.SWAP);
+									return new Opcode(SWAP);
 								case 0x4E50: // link
-									return new Opcode(this.LINK);
+									return new Opcode(LINK);
 								case 0x4E58: // unlk
-									return new Opcode(this.UNLK);
+									return new Opcode(UNLK);
 								case 0x4848: // bkpt
-									return new Opcode(this.BKPT);
+									return new Opcode(BKPT);
 								default:
 									sz = OPC & 0xFFC0;
 									switch (sz)
 									{
 										// 0100 100X XX00 0XXX	NBCDreg
 										case 0x4800: // nbcd
-											return new Opcode(this.NBCD); // only NBCD Dn
+											return new Opcode(NBCD); // only NBCD Dn
 										// 0100 100X XX00 1XXX	PEA
 										case 0x4840: // pea.w or pea.l
-											return new Opcode(this.PEA);
+											return new Opcode(PEA);
 										// 0100 1110 11XX XXXX	JMP
 										case 0x4EC0: // jmp
-											return new Opcode(this.JMP);
+											return new Opcode(JMP);
 										// 0100 1110 10XX XXXX	JSR
 										case 0x4E80: // jsr
-											return new Opcode(this.JSR);
+											return new Opcode(JSR);
 										// 0100 0010 11XX XXXX	MOVEFCCR
 										case 0x42C0: // move from ccr
-											return new Opcode(this.MOVEFCCR);
+											return new Opcode(MOVEFCCR);
 										// 0100 0100 11XX XXXX	MOVETCCR
 										case 0x44C0: // move to ccr
-											return new Opcode(this.MOVETCCR);
+											return new Opcode(MOVETCCR);
 										// 0100 1010 11XX XXXX	TAS
 										case 0x4AC0: // tas
-											return new Opcode(this.TAS);
+											return new Opcode(TAS);
 										// 0100 0000 11XX XXXX	MOVEFSR
 										case 0x40C0: // move from sr
-											return new Opcode(this.MOVEFSR);
+											return new Opcode(MOVEFSR);
 										// 0100 0110 11XX XXXX	MOVETSR
 										case 0x46C0: // move to sr
-											return new Opcode(this.MOVETSR);
+											return new Opcode(MOVETSR);
 										// 0100 1110 0100 XXXX	TRAP
 										// 0100 1110 0110 XXXX	MOVEUSP
 										case 0x4E40: // trap or moveusp
@@ -1056,23 +1056,23 @@ namespace Phoenix.Machine.CPU.M68000
 											switch (sz)
 											{
 												case 0x4200: // clr
-													return new Opcode(this.CLR);
+													return new Opcode(CLR);
 												case 0x4400: // neg.b
-													return new Opcode(this.NEG);
+													return new Opcode(NEG);
 												case 0x4000: // negx.b
-													return new Opcode(this.NEGX);
+													return new Opcode(NEGX);
 												case 0x4600: // not.b
-													return new Opcode(this.NOT);
+													return new Opcode(NOT);
 												case 0x4A00: // tst
 													sz = (OPC >> 0x6) & 0x3;
 													switch (sz)
 													{
 														case 0x0:
-															return new Opcode(this.TST_B);
+															return new Opcode(TST_B);
 														case 0x1:
-															return new Opcode(this.TST_W);
+															return new Opcode(TST_W);
 														case 0x2:
-															return new Opcode(this.TST_L);
+															return new Opcode(TST_L);
 														default:
 															return new Opcode(ILLEGAL);
 													}
@@ -1085,26 +1085,26 @@ namespace Phoenix.Machine.CPU.M68000
 													// 0100 AAA1 11XX XXXX	LEA
 													if ((OPC & 0x1C0) == 0x1C0 && (OPC & 0x38) != 0)
 													{
-														return new Opcode(this.LEA);
+														return new Opcode(LEA);
 													}
 													// 0100 1XXX X001 XXXX	MOVEMorm
 													else if ((OPC & 0x380) == 0x080 && (OPC & 0x38) != 0)
 													{
-														return new Opcode(this.MOVEM);
+														return new Opcode(MOVEM);
 													}
 													// 0100 YYYX XX00 XXXX	CHK
 													else if (((OPC & 0x1C0) == 0x100) || ((OPC & 0x1C0) == 0x180))
 													{
-														return new Opcode(this.CHK);
+														return new Opcode(CHK);
 													}
 													// 0100 100X X000 0XXX	EXT
 													else if ((OPC & 0xE00) == 0x800 && (OPC & 0x38) == 0)
 													{
-														return new Opcode(this.EXT);
+														return new Opcode(EXT);
 													}
 													else
 													{
-														return new Opcode(this.ILLEGAL);
+														return new Opcode(ILLEGAL);
 													}
 											}
 									}
@@ -1132,26 +1132,26 @@ namespace Phoenix.Machine.CPU.M68000
 									switch (sz)
 									{
 										case 0x0:
-											return new Opcode(this.ADDQ_D_B);
+											return new Opcode(ADDQ_D_B);
 										case 0x1:
-											return new Opcode(this.ADDQ_D_W);
+											return new Opcode(ADDQ_D_W);
 										case 0x2:
-											return new Opcode(this.ADDQ_D_L);
+											return new Opcode(ADDQ_D_L);
 										default:
 											return new Opcode(ILLEGAL);
 									}
 								case 0x1: // addqb/w/l An ea
-									return new Opcode(this.ADDQ_A);
+									return new Opcode(ADDQ_A);
 								default:
 									sz = OPC >> 0x6 & 0x3;
 									switch (sz)
 									{
 										case 0x0: // addqb/w/l ea Dn								
-											return new Opcode(this.ADDQ_M_B);
+											return new Opcode(ADDQ_M_B);
 										case 0x1:
-											return new Opcode(this.ADDQ_M_W);
+											return new Opcode(ADDQ_M_W);
 										case 0x2:
-											return new Opcode(this.ADDQ_M_L);
+											return new Opcode(ADDQ_M_L);
 										default:
 											return new Opcode(ILLEGAL);
 									}
@@ -1159,7 +1159,7 @@ namespace Phoenix.Machine.CPU.M68000
 						}
 						else // subqb/w/l Dn ea								
 						{
-							return new Opcode(this.SUBQ);
+							return new Opcode(SUBQ);
 						}
 					}
 					else
@@ -1168,7 +1168,7 @@ namespace Phoenix.Machine.CPU.M68000
 						// own handlers, and all other conditions share DBCC.
 						if ((OPC & 0x38) != 0x8)
 						{
-							return new Opcode(this.SCC);
+							return new Opcode(SCC);
 						}
 						else
 						{
@@ -1176,11 +1176,11 @@ namespace Phoenix.Machine.CPU.M68000
 							switch (sz)
 							{
 								case 0x0:
-									return new Opcode(this.DBT);
+									return new Opcode(DBT);
 								case 0x1:
-									return new Opcode(this.DBF);
+									return new Opcode(DBF);
 								default:
-									return new Opcode(this.DBCC);
+									return new Opcode(DBCC);
 							}
 						}			
 					}
@@ -1193,14 +1193,14 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0x0:
 							if ((OPC & 0xFF) == 0x0) // bra.w
-								return new Opcode(this.BRA_I);
+								return new Opcode(BRA_I);
 							else
-								return new Opcode(this.BRA); // bra.b
+								return new Opcode(BRA); // bra.b
 						case 0x100:
 							if ((OPC & 0xFF) == 0x0) // bsr.w
-								return new Opcode(this.BSR_I);
+								return new Opcode(BSR_I);
 							else
-								return new Opcode(this.BSR); // bsr.b
+								return new Opcode(BSR); // bsr.b
 						default:
 							if ((OPC & 0xFF) == 0x0) // Bcc.w
 							{
@@ -1208,33 +1208,33 @@ namespace Phoenix.Machine.CPU.M68000
 								switch (ecode)
 								{
 									case 0x2:
-										return new Opcode(this.BHI_I);
+										return new Opcode(BHI_I);
 									case 0x3:
-										return new Opcode(this.BLS_I);
+										return new Opcode(BLS_I);
 									case 0x4:
-										return new Opcode(this.BCC_I);
+										return new Opcode(BCC_I);
 									case 0x5:
-										return new Opcode(this.BCS_I);
+										return new Opcode(BCS_I);
 									case 0x6:
-										return new Opcode(this.BNE_I);
+										return new Opcode(BNE_I);
 									case 0x7:
-										return new Opcode(this.BEQ_I);
+										return new Opcode(BEQ_I);
 									case 0x8:
-										return new Opcode(this.BVC_I);
+										return new Opcode(BVC_I);
 									case 0x9:
-										return new Opcode(this.BVS_I);
+										return new Opcode(BVS_I);
 									case 0xA:
-										return new Opcode(this.BPL_I);
+										return new Opcode(BPL_I);
 									case 0xB:
-										return new Opcode(this.BMI_I);
+										return new Opcode(BMI_I);
 									case 0xC:
-										return new Opcode(this.BGE_I);
+										return new Opcode(BGE_I);
 									case 0xD:
-										return new Opcode(this.BLT_I);
+										return new Opcode(BLT_I);
 									case 0xE:
-										return new Opcode(this.BGT_I);
+										return new Opcode(BGT_I);
 									case 0xF:
-										return new Opcode(this.BLE_I);
+										return new Opcode(BLE_I);
 								}
 							} else // Bcc.b
 							{
@@ -1242,33 +1242,33 @@ namespace Phoenix.Machine.CPU.M68000
 								switch (ecode)
 								{
 									case 0x2:
-										return new Opcode(this.BHI);
+										return new Opcode(BHI);
 									case 0x3:
-										return new Opcode(this.BLS);
+										return new Opcode(BLS);
 									case 0x4:
-										return new Opcode(this.BCC);
+										return new Opcode(BCC);
 									case 0x5:
-										return new Opcode(this.BCS);
+										return new Opcode(BCS);
 									case 0x6:
-										return new Opcode(this.BNE);
+										return new Opcode(BNE);
 									case 0x7:
-										return new Opcode(this.BEQ);
+										return new Opcode(BEQ);
 									case 0x8:
-										return new Opcode(this.BVC);
+										return new Opcode(BVC);
 									case 0x9:
-										return new Opcode(this.BVS);
+										return new Opcode(BVS);
 									case 0xA:
-										return new Opcode(this.BPL);
+										return new Opcode(BPL);
 									case 0xB:
-										return new Opcode(this.BMI);
+										return new Opcode(BMI);
 									case 0xC:
-										return new Opcode(this.BGE);
+										return new Opcode(BGE);
 									case 0xD:
-										return new Opcode(this.BLT);
+										return new Opcode(BLT);
 									case 0xE:
-										return new Opcode(this.BGT);
+										return new Opcode(BGT);
 									case 0xF:
-										return new Opcode(this.BLE);
+										return new Opcode(BLE);
 								}
 							}
 							logger.Log(LOG_LEVEL.EXCEPTION, "Error building opcode table");
@@ -1276,7 +1276,7 @@ namespace Phoenix.Machine.CPU.M68000
 					}
 				//0111
 				case 0x7:
-					return new Opcode(this.MOVEQ);
+					return new Opcode(MOVEQ);
 				// 1000
 				case 0x8:
 					// 1000 DDD0 11XX XXXX : DIVU, 1000 DDD1 11XX XXXX : DIVS
@@ -1287,11 +1287,11 @@ namespace Phoenix.Machine.CPU.M68000
 					sz = OPC & 0x1C0;
 					if (sz == 0x0C0)
 					{
-						return new Opcode(this.DIVU);
+						return new Opcode(DIVU);
 					}
 					else if (sz == 0x1C0)
 					{
-						return new Opcode(this.DIVS);
+						return new Opcode(DIVS);
 					}
 					// 1000 CCC1 0000 0XXX to 1000 CCC1 0000 1XXX : SBCD
 					if (reg0 == 0x1 || (reg0 == 0x0 && (OPC & 0x100) == 0x100))
@@ -1299,7 +1299,7 @@ namespace Phoenix.Machine.CPU.M68000
 						return new Opcode(SBCD); // sbcd.b
 					}
 					// default
-					return new Opcode(this.OR);
+					return new Opcode(OR);
 	
 				// 1001 USSX XXXX XXXX
 				case 0x9:
@@ -1308,7 +1308,7 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						// SUBX needs bit 8 set, a size other than 11 and bits 5-4 clear. Bits 8-6
 						// equal to 011 or 111 are SUBA, and the rest is SUB.
-						return new Opcode(this.SUBX);
+						return new Opcode(SUBX);
 					}
 					else if ((OPC & 0x1C0) == 0xC0 || (OPC & 0x1C0) == 0x1C0) // suba
 					{
@@ -1316,10 +1316,10 @@ namespace Phoenix.Machine.CPU.M68000
 					}
 					else
 					{
-						return new Opcode(this.SUB);
+						return new Opcode(SUB);
 					}
 				case 0xA: // unused!
-					return new Opcode(this.ILLEGAL);
+					return new Opcode(ILLEGAL);
 
 				// 1011 XXXX XXXX XXXX
 				case 0xB:
@@ -1331,29 +1331,29 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						if (reg0 == 0x0) // cmp.b
 						{
-							return new Opcode(this.CMP_B);
+							return new Opcode(CMP_B);
 						}
 						else if (reg0 == 0x1) // cmp.w
 						{
-							return new Opcode(this.CMP_W);
+							return new Opcode(CMP_W);
 						}
 						else if (reg0 == 0x2) // cmp.l
 						{
-							return new Opcode(this.CMP_L);
+							return new Opcode(CMP_L);
 						}
 						return new Opcode(ILLEGAL);
 					}
 					else if (reg0 == 0x3 || reg0 == 0x7) // cmpa
 					{
-						return new Opcode(this.CMPA);
+						return new Opcode(CMPA);
 					}
 					else if (reg2 == 0x1) // cmpm
 					{
-						return new Opcode(this.CMPM);
+						return new Opcode(CMPM);
 					}
 					else
 					{
-						return new Opcode(this.EOR);
+						return new Opcode(EOR);
 					}
 				// Checks run in this order: ABCD when bits 8-4 are 10000, MULS for bits 8-6 = 111,
 				// MULU for 011, EXG when bit 8 is set and the mode is 000 or 001, and otherwise
@@ -1363,7 +1363,7 @@ namespace Phoenix.Machine.CPU.M68000
 					// 1100 CCC1 0000 XXXX
 					if ((OPC & 0x1F0) == 0x100)
 					{
-						return new Opcode(this.ABCD); //abcd.b
+						return new Opcode(ABCD); //abcd.b
 					}
 					// 1100 DDDS SXXX XXXX
 					else if ((OPC & 0x1C0) == 0x1C0) // muls
@@ -1372,7 +1372,7 @@ namespace Phoenix.Machine.CPU.M68000
 					}
 					else if ((OPC & 0x1C0) == 0x0C0) // mulu
 					{
-						return new Opcode(this.MULU);
+						return new Opcode(MULU);
 					}
 					// 1100 DDD1 XX00 0XXX 
 					// 1100 DDD1 XX00 1XXX 
@@ -1384,7 +1384,7 @@ namespace Phoenix.Machine.CPU.M68000
 						}
 					}
 					// Default
-					return new Opcode(this.AND);
+					return new Opcode(AND);
 				//1101
 				case 0xD:
 					// 1101 XXXS SSXX XXXX 
@@ -1393,17 +1393,17 @@ namespace Phoenix.Machine.CPU.M68000
 						// The field tests match the 1001 block: ADDX first, then ADDA split by
 						// bits 8-6 (011 word, 111 long). The remaining values 0-2 and 4-6 of bits
 						// 8-6 pick ADD_MR_* and ADD_RM_* by size.
-						return new Opcode(this.ADDX);
+						return new Opcode(ADDX);
 					}
 					else if ((OPC & 0x1C0) == 0xC0 || (OPC & 0x1C0) == 0x1C0) // adda
 					{
 						if ((OPC & 0x1C0) == 0xC0)
 						{
-							return new Opcode(this.ADDA_W);
+							return new Opcode(ADDA_W);
 						}
 						else
 						{
-							return new Opcode(this.ADDA_L);
+							return new Opcode(ADDA_L);
 						}
 					}
 					else
@@ -1412,19 +1412,19 @@ namespace Phoenix.Machine.CPU.M68000
 						switch(sz)
 						{
 							case 0x0:
-								return new Opcode(this.ADD_MR_B);
+								return new Opcode(ADD_MR_B);
 							case 0x40:
-								return new Opcode(this.ADD_MR_W);
+								return new Opcode(ADD_MR_W);
 							case 0x80:
-								return new Opcode(this.ADD_MR_L);
+								return new Opcode(ADD_MR_L);
 							case 0x100:
-								return new Opcode(this.ADD_RM_B);
+								return new Opcode(ADD_RM_B);
 							case 0x140:
-								return new Opcode(this.ADD_RM_W); 
+								return new Opcode(ADD_RM_W); 
 							case 0x180:
-								return new Opcode(this.ADD_RM_L); 
+								return new Opcode(ADD_RM_L); 
 							default:
-								return new Opcode(this.ILLEGAL);
+								return new Opcode(ILLEGAL);
 						}
 					}
 	
@@ -1443,41 +1443,41 @@ namespace Phoenix.Machine.CPU.M68000
 							case 0b00: // 16bit ASR/ASL
 								if (reg2 == 0x0) // ASR <ea>
 								{
-									return new Opcode(this.ASRM);
+									return new Opcode(ASRM);
 								}
 								else // ASL <ea>
 								{
-									return new Opcode(this.ASLM);
+									return new Opcode(ASLM);
 								}
 							case 0b01: // 16bit LSR/LSL
 								if (reg2 == 0x0) // LSR <ea>
 								{
-									return new Opcode(this.LSRM);
+									return new Opcode(LSRM);
 								}
 								else // LSL <ea>
 								{
-									return new Opcode(this.LSLM);
+									return new Opcode(LSLM);
 								}
 							case 0b11: // ROR/ROL
 								if (reg2 == 0b0) // ROR <ea>
 								{
-									return new Opcode(this.RORM);
+									return new Opcode(RORM);
 								}
 								else // ROL <ea>
 								{
-									return new Opcode(this.ROLM);
+									return new Opcode(ROLM);
 								}
 							case 0b10: // ROXR/ROXL
 								if (reg2 == 0b0) // ROXR <ea>
 								{
-									return new Opcode(this.ROXRM);
+									return new Opcode(ROXRM);
 								}
 								else // ROXL <ea>
 								{
-									return new Opcode(this.ROXLM);
+									return new Opcode(ROXLM);
 								}
 							default:
-								return new Opcode(this.ILLEGAL);
+								return new Opcode(ILLEGAL);
 						}
 					}
 					// register shift/rotate
@@ -1489,47 +1489,47 @@ namespace Phoenix.Machine.CPU.M68000
 						case 0b00:
 							if (reg2 == 0x0) // ASR x,Dn	 ASR #d,Dn 
 							{
-								return new Opcode(this.ASR);
+								return new Opcode(ASR);
 							}
 							else // ASL Dx,Dy	 ASL #d,Dy
 							{
-								return new Opcode(this.ASL);
+								return new Opcode(ASL);
 							}
 						case 0b01:
 							if (reg2 == 0b0) // LSR Dx,Dy	 LSR #d,Dy
 							{
-								return new Opcode(this.LSR);
+								return new Opcode(LSR);
 							}
 							else // LSL Dx,Dy	 LSL #d,Dy
 							{
-								return new Opcode(this.LSL);
+								return new Opcode(LSL);
 							}
 						case 0b11:
 							if (reg2 == 0b0) // ROR Dx,Dy	 ROR #d,Dy
 							{
-								return new Opcode(this.ROR);
+								return new Opcode(ROR);
 							}
 							else // ROL Dx,Dy	 ROL #d,Dy
 							{
-								return new Opcode(this.ROL);
+								return new Opcode(ROL);
 							}
 						case 0b10:
 							if (reg2 == 0b0) // ROXR Dx,Dy	 ROXR #d,Dy
 							{
-								return new Opcode(this.ROXR);
+								return new Opcode(ROXR);
 							}
 							else // ROXL Dx,Dy	 ROXL #d,Dy
 							{
-								return new Opcode(this.ROXL);
+								return new Opcode(ROXL);
 							}
 					}
 					break; 
 				case 0xF:
 					// Illegal / not implemented
-					return new Opcode(this.ILLEGAL);
+					return new Opcode(ILLEGAL);
 			}
 			// Every path that breaks out of the switch ends here as ILLEGAL.
-			return new Opcode(this.ILLEGAL);
+			return new Opcode(ILLEGAL);
 		}
 		// SR and flags
 		protected int buildSR()
