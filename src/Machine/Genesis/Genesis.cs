@@ -236,6 +236,7 @@ namespace Phoenix.Machine.Genesis
         public bool DecodeRom
         {
             get { return _decodeRom; }
+            set { _decodeRom = value; }
         }
 
         public M68K _68k { get; private set; }
@@ -505,7 +506,7 @@ namespace Phoenix.Machine.Genesis
                 _z80.reset();
                 _sound.resetFM();
                 _vdp.reset();
-                _mem.reset();
+                _mem.softReset();
                 _padA.Reset();
                 _padB.Reset();
                 _sampleDeviation = 0;

@@ -687,7 +687,7 @@ namespace Phoenix.Machine.Utils
 
             try
             {
-                GZipStream sweetSavegame = new GZipStream (new FileStream (filename, FileMode.Open), CompressionMode.Decompress);
+                FileStream sweetSavegame = new FileStream (filename, FileMode.Open);
                 int header_size = GenesisSaveState.STATE_HEADER_SIZE;
                 sbyte[] header = new sbyte[header_size];
                 int data;
