@@ -2067,7 +2067,7 @@ namespace Phoenix.Machine.Video
 
 				return;
 			}
-			for (hcell = startCell; hcell < endCell; hcell++)
+			for (hcell = startCell; hcell <= endCell; hcell++)
 			{
 				// name table data location
 				tmpIdx = (line_base + (hcell << 1)) & 0xfffe;
