@@ -581,14 +581,7 @@ namespace Phoenix.Machine.Utils
                 byte[] temp = File.ReadAllBytes(path);
                 if(temp != null && temp.Length != 0)
                 {
-                    for (int i = 0; i < temp.Length; i++)
-                    {
-                        if ((sbyte)temp[i] == -1)
-                        {
-                            break;
-                        }
-                        rlen++;
-                    }
+                    rlen = temp.Length;
                     
                     if (rlen > 0)
                     {
