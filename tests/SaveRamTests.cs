@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace Phoenix.Tests
+{
+    public class SaveRamTests
+    {
+        // Lets update run in a loop on another thread, as a front end does, while powerOff is
+        // called from this one, once the cartridge has run its first frame.
+        static void PowerOffWhileRunning(Machine m)
+        {
+            int frames = 0;
+            bool stop = false;
+            var loop = new Thread(() => { while (!Volatile.Read(ref stop)) { m.Genesis.update(false, true); Interlocked.Increment(ref frames); } });
+            loop.Start();
+            while (Volatile.Read(ref frames) < 2) Thread.Sleep(1);
+            Assert.True(System.Threading.Tasks.Task.Run(m.Genesis.powerOff).Wait(10000), "powerOff did not return");
+            Volatile.Write(ref stop, true);
+            loop.Join();
+        }
+
+        [Fact]
+        public void BatteryRamIsKeptAfterItsDelayOnSavingAStateAndOnPowerOff()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "phoenix-" + Guid.NewGuid().ToString("N"));
+            // Each boot of sram.s adds one to the byte at 0x200001 and writes (offset >> 3) & 0xFF
+            // at offsets 2 to 0x7FF: every byte value in each of the 8 positions of the file's
+            // scrambling, so all of it comes back only if no byte value ends the load.
+            var m = Machine.Load("sram", dir);
+            m.Frames(70);   // the file is written SRAM_SAVE_DELAY frames after the game writes it
+            m = Machine.Load("sram", dir);
+            for (int i = 2; i < 0x800; i++)
+                Assert.True(((i >> 3) & 0xFF) == m.Genesis.getByteAt(0x200000 + i), "battery RAM offset " + i);
+            m.Frames(1);
+            Assert.Equal(2, m.Genesis.getByteAt(0x200001));
+            Assert.True(m.Genesis.saveState(Path.Combine(dir, "state.jst")));
+            m = Machine.Load("sram", dir);
+            m.Frames(1);
+            Assert.Equal(3, m.Genesis.getByteAt(0x200001));
+            PowerOffWhileRunning(m);
+            m = Machine.Load("sram", dir);
+            m.Frames(1);
+            Assert.Equal(4, m.Genesis.getByteAt(0x200001));
+            Assert.Single(Directory.GetFiles(dir, "*.brm", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void EepromAnswersAndKeepsTheByteTheCartridgeWrote()
+        {
+            // eeprom.s reads word address 0 into 0xFF0000, writes it back plus one, and leaves the
+            // OR of the acknowledge levels at 0xFF0001 and 1 at 0xFF0002 when done.
+            var m = Machine.Load("eeprom");
+            m.Frames(70);
+            Assert.Equal(1, m.Genesis.getByteAt(0xFF0002));
+            Assert.Equal(0, m.Genesis.getByteAt(0xFF0001));
+            m = Machine.Load("eeprom", m.WorkDir);
+            m.Frames(1);
+            Assert.Equal(1, m.Genesis.getByteAt(0xFF0000));
+        }
+    }
+}
