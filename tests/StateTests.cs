@@ -29,7 +29,7 @@ namespace Phoenix.Tests
         [InlineData("E", "00:00:03")]
         public void StateSavedInSlotShowsItsInfoAndLoadsBack(string region, string played)
         {
-            var m = Img.Run(Img.Patch(Machine.Cart("regcount"), 0x1F0, region));
+            var m = Img.Run(Img.Patch(Machine.Cart("counter"), 0x1F0, region));
             var g = m.Genesis;
             m.Frames(150);
             string path = g._rom.getSaveStatePath(3);
