@@ -39,5 +39,15 @@ namespace Phoenix.Tests
             m.Frames(1);
             Assert.NotEqual(before, sound.getBuffer());
         }
+
+        [Fact]
+        public void ConfiguratorSoundOffGivesTheHandlerNoSamples()
+        {
+            var m = new Machine();
+            m.Conf.sound = false;
+            Assert.True(m.Genesis.loadGame(Machine.Cart("psg")));
+            m.Frames(2);
+            Assert.DoesNotContain(m.Genesis._sound.getBuffer(), b => b != 0);
+        }
     }
 }

@@ -35,6 +35,7 @@ namespace Phoenix.Tests
     {
         public readonly TestLogger Logger = new TestLogger();
         public readonly TestVideo Video = new TestVideo();
+        public readonly Configurator Conf = new Configurator();
         public readonly Genesis Genesis;
         public readonly string WorkDir;
 
@@ -42,9 +43,8 @@ namespace Phoenix.Tests
         {
             WorkDir = workDir ?? Path.Combine(Path.GetTempPath(), "phoenix-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(WorkDir);
-            var conf = new Configurator();
-            conf.SetPlayerKeys(new[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12 }, new[] { 21, 22, 23, 24, 25, 26, 27, 28, 29, 30, 31, 32 });
-            Genesis = new Genesis(conf, Logger, new OpenALSoundOutputHandler(), Video);
+            Conf.SetPlayerKeys(new[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12 }, new[] { 21, 22, 23, 24, 25, 26, 27, 28, 29, 30, 31, 32 });
+            Genesis = new Genesis(Conf, Logger, new OpenALSoundOutputHandler(), Video);
             Genesis.setWorkingDir(WorkDir);
         }
 

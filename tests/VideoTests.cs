@@ -82,5 +82,29 @@ namespace Phoenix.Tests
             m.Frames(1);
             Assert.Equal(Rgba(Seventh), Pixel(m, 116, 20));
         }
+
+        [Fact]
+        public void LayerSwitchesHideOnlyTheirLayer()
+        {
+            var m = Machine.Load("video");
+            m.Frames(5);
+            int[] all = (int[])m.Video.DATA.Clone();
+            var g = m.Genesis;
+            void Check(System.Action<bool> flip, int x, int y, int hidden, int x2, int y2)
+            {
+                flip(false);
+                m.Frames(2);
+                Assert.Equal(Rgba(hidden), Pixel(m, x, y));
+                Assert.Equal(all[(y2 + 8) * 320 + x2], Pixel(m, x2, y2));
+                flip(true);
+            }
+            Check(on => g.render_scrollb = on, 68, 20, Grey, 52, 20);     // plane B gone, plane A stays
+            Check(on => g.render_scrolla = on, 52, 20, Green, 28, 4);     // plane B shows through, window stays
+            Check(on => g.render_sprites = on, 100, 68, Red, 68, 20);     // plane A under the sprite, plane B stays
+            Check(on => g.render_win = on, 28, 4, Grey, 100, 68);         // window band empty, sprite stays
+            Check(on => g.render_win = on, 28, 36, Grey, 36, 36);         // window column too, plane A beside it stays
+            m.Frames(2);
+            Assert.Equal(all, m.Video.DATA);
+        }
     }
 }

@@ -270,10 +270,10 @@ namespace Phoenix.Machine.Genesis
 
         public bool IsAutoFix { get { return autofix; } }
 
-        public bool render_scrolla { set { _renderScrollA = value; } }
-        public bool render_scrollb { set { _renderScrollB = value; } }
+        public bool render_scrolla { get { return _renderScrollA; } set { _renderScrollA = value; } }
+        public bool render_scrollb { get { return _renderScrollB; } set { _renderScrollB = value; } }
         public bool render_win { get; set; }
-        public bool render_sprites { set { _renderSprites = value; } }
+        public bool render_sprites { get { return _renderSprites; } set { _renderSprites = value; } }
 
         /// <summary>
         /// Reset all components
@@ -588,6 +588,7 @@ namespace Phoenix.Machine.Genesis
         #region Sound Section
         public void initSound()
         {
+            _sound_enabled = _configurator.sound;
             // init PSG with genesis sample rate
             this._sound.init(SoundSystem.SAMPLE_RATE[_sample_rate_id], _genesisMachine.SCANLINES, this.NTSC_MODE);
 

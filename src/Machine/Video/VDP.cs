@@ -2230,18 +2230,18 @@ namespace Phoenix.Machine.Video
 				bool wtd = false;
 
 				// Draw scrolling plane B
-				renderScrollLayer(line, SCROLL_B, false);
+				if (console.render_scrollb) renderScrollLayer(line, SCROLL_B, false);
 				bool cprio0 = wrongPriority;
 				wrongPriority = false;
 				if (winLineDrawn)
 				{
 					// Draw window plane
-					renderWindow(line, 0, screenHCells, false);
+					if (console.render_win) renderWindow(line, 0, screenHCells, false);
 				}
 				else
 				{
 					// Draw scrolling plane A
-					renderScrollLayer(line, SCROLL_A, false);
+					if (console.render_scrolla) renderScrollLayer(line, SCROLL_A, false);
 				}
 				wtd = wrongPriority;
 				wrongPriority = false;
@@ -2250,14 +2250,14 @@ namespace Phoenix.Machine.Video
 				if (cprio2)
 				{
 					// Draw sprites
-					renderSprites(line, false);
+					if (console.render_sprites) renderSprites(line, false);
 					cprio2 = wrongPriority;
 					wrongPriority = false;
 				}
 				if (cprio0)
 				{
 					// Draw scrolling plane B
-					renderScrollLayer(line, SCROLL_B, true);
+					if (console.render_scrollb) renderScrollLayer(line, SCROLL_B, true);
 				}
 
 				if (winLineDrawn)
@@ -2265,7 +2265,7 @@ namespace Phoenix.Machine.Video
 					if (wtd)
 					{
 						// Draw window plane
-						renderWindow(line, 0, screenHCells, true);
+						if (console.render_win) renderWindow(line, 0, screenHCells, true);
 					}
 				}
 				else
@@ -2273,14 +2273,14 @@ namespace Phoenix.Machine.Video
 					if (wtd)
 					{
 						// Draw scrolling plane A
-						renderScrollLayer(line, SCROLL_A, true);
+						if (console.render_scrolla) renderScrollLayer(line, SCROLL_A, true);
 					}
 				}
 
 				if (cprio2)
 				{
 					// Draw sprites
-					renderSprites(line, true);
+					if (console.render_sprites) renderSprites(line, true);
 				}
 			}
 		}
