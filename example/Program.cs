@@ -1,7 +1,8 @@
 /*
  * The front end's part, and no more: builds a Genesis with pad key codes, a logger that prints,
  * OpenAL sound and a video handler that keeps the frame, loads a cartridge, runs the frames asked
- * at 60 a second with the named buttons held on pad 1, and writes the last frame as a PPM image.
+ * at 60 a second with the named buttons held on pad 1, powers off (storing battery RAM in the
+ * folder named after the ROM, beside it) and writes the last frame as a PPM image.
  * Usage: Example ROM FRAMES OUT.ppm [BUTTON,...]   (button names as in IODevice.BUTTON)
  */
 using System;
@@ -50,20 +51,34 @@ static class Program
         conf.SetPlayerKeys(new[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12 }, new[] { 21, 22, 23, 24, 25, 26, 27, 28, 29, 30, 31, 32 });
         var video = new FrameHandler();
         var genesis = new Genesis(conf, new ConsoleLogger(), new OpenALSoundOutputHandler(), video);
-        genesis.setWorkingDir(Path.GetDirectoryName(Path.GetFullPath(args[0])));
+        // the core names every cartridge's files alike, so each gets a folder of its own beside it
+        genesis.setWorkingDir(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[0])), Path.GetFileNameWithoutExtension(args[0])));
         if (!genesis.loadGame(File.ReadAllBytes(args[0])))
             return 1;
 
-        var clock = Stopwatch.StartNew();
-        int frames = int.Parse(args[1]);
-        for (int frame = 0; frame < frames; frame++)
+        // The frame loop runs on its own thread, as in a front end, so that powerOff (which waits
+        // for it to stop the machine, then stores battery RAM) can be called from this one.
+        int frames = int.Parse(args[1]), done = 0;
+        bool running = true;
+        var loop = new Thread(() =>
         {
-            genesis._input.UpdateGamePads(pad1, new byte[IODevice.NUM_KEYS]);
-            genesis.update(false, false);
-            int ahead = (frame + 1) * 1000 / 60 - (int)clock.ElapsedMilliseconds;
-            if (ahead > 0)
-                Thread.Sleep(ahead);
-        }
+            var clock = Stopwatch.StartNew();
+            while (Volatile.Read(ref running))
+            {
+                genesis._input.UpdateGamePads(pad1, new byte[IODevice.NUM_KEYS]);
+                bool extra = done >= frames;   // past the frames asked: the picture and sound stay
+                genesis.update(extra, extra);
+                int ahead = Interlocked.Increment(ref done) * 1000 / 60 - (int)clock.ElapsedMilliseconds;
+                if (ahead > 0)
+                    Thread.Sleep(ahead);
+            }
+        });
+        loop.Start();
+        while (Volatile.Read(ref done) < frames)
+            Thread.Sleep(10);
+        genesis.powerOff();
+        Volatile.Write(ref running, false);
+        loop.Join();
 
         using (var file = new BinaryWriter(File.Create(args[2])))
         {

@@ -52,5 +52,18 @@ namespace Phoenix.Tests
             Assert.NotEqual(0, bad.exit);
             Assert.Contains("not a valid Genesis/MegaDrive Rom", bad.err);
         }
+
+        [Fact]
+        public void ExampleStoresBatteryRamOnPowerOffInAFolderForEachCartridge()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            foreach (string cart in new[] { "sram", "eeprom" })
+            {
+                string rom = Path.Combine(dir, cart + ".bin");
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "carts", cart + ".bin"), rom);
+                Assert.Equal(0, Run(dir, rom, "10", Path.Combine(dir, cart + ".ppm")).exit);
+            }
+            Assert.Equal(2, Directory.GetFiles(dir, "*.brm", SearchOption.AllDirectories).Length);
+        }
     }
 }

@@ -59,5 +59,30 @@ namespace Phoenix.Tests
             m.Frames(1);
             Assert.Equal(1, m.Genesis.getByteAt(0xFF0000));
         }
+
+        [Fact]
+        public void SramSwitchAtA130F1MapsBatteryRamOverTheRom()
+        {
+            // bank.s padded to 4 MB with 0x99, its header given battery RAM at 0x200001-0x203FFF
+            byte[] rom = new byte[0x400000];
+            Array.Fill(rom, (byte)0x99);
+            Machine.Cart("bank").CopyTo(rom, 0);
+            new byte[] { (byte)'R', (byte)'A', 0xF8, 0x20, 0, 0x20, 0, 0x01, 0, 0x20, 0x3F, 0xFF }.CopyTo(rom, 0x1B0);
+            var m = new Machine();
+            Assert.True(m.Genesis.loadGame(rom));
+            m.Frames(1);
+            Assert.Equal(1, m.Genesis.getByteAt(0xFF0006));   // the switch reads back
+            Assert.Equal(1, m.Genesis.getByteAt(0xFF0004));   // battery RAM, not the ROM's 0x99
+        }
+
+        [Fact]
+        public void BatteryRamSwitchedInWithoutAHeaderIsKeptAcrossBoots()
+        {
+            var m = Machine.Load("bank");
+            m.Frames(70);
+            m = Machine.Load("bank", m.WorkDir);
+            m.Frames(1);
+            Assert.Equal(2, m.Genesis.getByteAt(0xFF0004));
+        }
     }
 }

@@ -589,6 +589,7 @@ namespace Phoenix.Machine.Utils
                         System.Buffer.BlockCopy(temp, 0, buffer, 0, rlen);
                         scrambleState(buffer);
                         console.Mem68K.writeSRAMData(buffer);
+                        sramlen = rlen;
                     }
                 }
             }

@@ -208,11 +208,11 @@ namespace Phoenix.Machine.CPU.Bus
             {
                 return (byte)(read_z80_busack());
             }
-            else if (address == 0xA11F01)
+            else if (address == 0xA130F1)
             {
                 return (byte)(ramMode & 1);
             }
-            else if (address >= 0xA11F03 && address <= 0xA11F0F)
+            else if (address >= 0xA130F3 && address <= 0xA130FF)
             {
                 return (byte)pagingRegisters[(address & 0x0F) >> 1];
             }
@@ -482,23 +482,23 @@ namespace Phoenix.Machine.CPU.Bus
                     write_reset_req(value & 0x01);
                     break;
 
-                case 0xA11F01: //---ROM/RAM bank switch---
+                case 0xA130F1: //---ROM/RAM bank switch---
                     ramMode = value & 0x01;
                     break;
 
-                case 0xA11F03:
-                case 0xA11F04:
-                case 0xA11F05:
-                case 0xA11F06:
-                case 0xA11F07:
-                case 0xA11F08:
-                case 0xA11F09:
-                case 0xA11F0A:
-                case 0xA11F0B:
-                case 0xA11F0C:
-                case 0xA11F0D:
-                case 0xA11F0E:
-                case 0xA11F0F:
+                case 0xA130F3:
+                case 0xA130F4:
+                case 0xA130F5:
+                case 0xA130F6:
+                case 0xA130F7:
+                case 0xA130F8:
+                case 0xA130F9:
+                case 0xA130FA:
+                case 0xA130FB:
+                case 0xA130FC:
+                case 0xA130FD:
+                case 0xA130FE:
+                case 0xA130FF:
                     pagingRegisters[(address & 0x0F) >> 1] = value & 0x3f;
                     break;
 
