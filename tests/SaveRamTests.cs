@@ -84,5 +84,34 @@ namespace Phoenix.Tests
             m.Frames(1);
             Assert.Equal(2, m.Genesis.getByteAt(0xFF0004));
         }
+
+        [Fact]
+        public void BatteryRamFirstWrittenWithoutAHeaderGrowsForLaterWritesPastItsEnd()
+        {
+            var m = Machine.Load("grow");
+            m.Frames(1);
+            Assert.Equal(0x11, m.Genesis.getByteAt(0x200001));
+            Assert.Equal(0x2233, m.Genesis.getValueAt(0x200040));
+            Assert.Equal(0x44, m.Genesis.getByteAt(0x200081));
+        }
+
+        [Fact]
+        public void X24C02ShiftsOutTheFirstByteReadMostSignificantBitFirst()
+        {
+            var chip = new Phoenix.Machine.Utils.X24C0x(Phoenix.Machine.Utils.X24C0x.TYPE.TYPE_X24C02);
+            chip.Ram = new sbyte[] { unchecked((sbyte)0xA5) };
+            chip.write(2, 1);
+            chip.write(2, 0);                       // START: SDA falls while SCL is high
+            int read = 0;
+            for (int bit = 0; bit < 17; bit++)      // device address 0xA1 (read), its acknowledge, 8 data bits
+            {
+                int sda = bit < 8 ? (0xA1 >> (7 - bit)) & 1 : 1;
+                chip.write(0, sda);
+                chip.write(2, sda);                 // the master reads while SCL is high
+                if (bit > 8)
+                    read = (read << 1) | chip.read();
+            }
+            Assert.Equal(0xA5, read);
+        }
     }
 }

@@ -680,7 +680,7 @@ namespace Phoenix.Machine.Genesis
 
             // synchronize timer with PSG / YM2612
             if (_sound_enabled)
-                _sound.synchronizeTimer(_scanline);
+                _sound.synchronizeTimer(_vdp.Scanline);
 
             // End of active display
 
@@ -1094,7 +1094,13 @@ namespace Phoenix.Machine.Genesis
                 output = this._68k.readLongAt(address);
 
             if (!isDecimal)
-                output = Convert.ToInt32(output.ToString("X"), 10);
+            {
+                // each hex digit is read as one decimal digit
+                int digits = output;
+                output = 0;
+                for (int shift = 28; shift >= 0; shift -= 4)
+                    output = output * 10 + ((digits >> shift) & 0xF);
+            }
 
             return output;
         }

@@ -681,7 +681,7 @@ namespace Phoenix.Machine.Utils
 
             try
             {
-                FileStream sweetSavegame = new FileStream (filename, FileMode.Open);
+                using FileStream sweetSavegame = new FileStream (filename, FileMode.Open);
                 int header_size = GenesisSaveState.STATE_HEADER_SIZE;
                 sbyte[] header = new sbyte[header_size];
                 int data;

@@ -285,7 +285,7 @@ namespace Phoenix.Machine.Utils
 						{   //Master requested and processed an ACK
 							if (cycle < 8)
 							{
-								SDA_OUT = (data >> (6 - cycle)) & SDA_MASK;
+								SDA_OUT = (data >> (7 - cycle)) & SDA_MASK;
 							}
 							else
 							{

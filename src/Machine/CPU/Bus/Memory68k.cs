@@ -381,6 +381,7 @@ namespace Phoenix.Machine.CPU.Bus
 
                     var old_bram = (sbyte[])bram.Clone();
                     initBRAM(newBRAM_size, 0x200000, newBRAM_end);
+                    volatileSaveRam = true;
                     writeSRAMData(old_bram);
                     console._rom.resizeSRAM(newBRAM_size, newBRAM_end);
                 }
@@ -423,10 +424,10 @@ namespace Phoenix.Machine.CPU.Bus
                     {
                         int newBRAM_end = address | 0x0f;
                         int newBRAM_size = (newBRAM_end - (int)0x200000) + 1;
-                        volatileSaveRam = true;
 
                         initBRAM(newBRAM_size, 0x200000, newBRAM_end);
                         console._rom.reinitSRAM(newBRAM_size, 0x200000, newBRAM_end);
+                        volatileSaveRam = true;
                         writeBRAM_8(address, value);
                     }
                 }
@@ -575,6 +576,7 @@ namespace Phoenix.Machine.CPU.Bus
 
                     var old_bram = (sbyte[])bram.Clone();
                     initBRAM(newBRAM_size, 0x200000, newBRAM_end);
+                    volatileSaveRam = true;
                     writeSRAMData(old_bram);
                     console._rom.resizeSRAM(newBRAM_size, newBRAM_end);
                 }
@@ -617,10 +619,10 @@ namespace Phoenix.Machine.CPU.Bus
                     {
                         int newBRAM_end = address | 0x0f;
                         int newBRAM_size = (newBRAM_end - (int)0x200000) + 1;
-                        volatileSaveRam = true;
 
                         initBRAM(newBRAM_size, 0x200000, newBRAM_end);
                         console._rom.reinitSRAM(newBRAM_size, 0x200000, newBRAM_end);
+                        volatileSaveRam = true;
                         writeBRAM_16(address, value);
                     }
                 }
@@ -858,7 +860,7 @@ namespace Phoenix.Machine.CPU.Bus
         public int fetchOpByte(int PC)
         {
             PC &= 0xFFFFFF;
-            if ((PC & 0xc00000) == 0)
+            if ((PC & 0xc00000) == 0 && !pagingEnabled)
                 return rom[PC] & 0xFF;
 
             return READ_MAP_BYTE[((PC >> 16) & 0xFF)].Invoke(PC);
@@ -867,7 +869,7 @@ namespace Phoenix.Machine.CPU.Bus
         public int fetchOpWord(int PC)
         {
             PC &= 0xFFFFFF;
-            if ((PC & 0xc00000) == 0) // Ignore CPU READ 4 LRG ROM
+            if ((PC & 0xc00000) == 0 && !pagingEnabled) // Ignore CPU READ 4 LRG ROM
                 return (rom[PC] & 0xFF) << 8 | (rom[PC + 1]) & 0xFF;
 
             return READ_MAP_WORD[((PC >> 16) & 0xFF)].Invoke(PC);
@@ -876,7 +878,7 @@ namespace Phoenix.Machine.CPU.Bus
         public int fetchOpLong(int PC)
         {
             PC &= 0xFFFFFF;
-            if ((PC & 0xc00000) == 0) // Ignore CPU READ 4 LRG ROM
+            if ((PC & 0xc00000) == 0 && !pagingEnabled) // Ignore CPU READ 4 LRG ROM
                 return (rom[PC] & 0xFF) << 24 | (rom[PC + 1] & 0xFF) << 16 | (rom[PC + 2] & 0xFF) << 8 | (rom[PC + 3]) & 0xFF;
 
             return readLong(PC);
@@ -1181,7 +1183,7 @@ namespace Phoenix.Machine.CPU.Bus
                 return;
 
             if (bram == null || (buffer.Length > bram.Length))
-                initBRAM(buffer.Length, BRAM_start, (BRAM_start + buffer.Length));
+                initBRAM(buffer.Length, BRAM_start, (BRAM_start + buffer.Length - 1));
 
             if (isEeprom)
                 eeprom.Ram = buffer;
@@ -1376,7 +1378,7 @@ namespace Phoenix.Machine.CPU.Bus
 					{
 						case 0x04:
 						case 0x06:
-							return ((0xFC | (int)(console._vdp.read_8(address & 0x1F) >> 8))) & 0xFF;
+							return ((0xFC | (int)(console._vdp.read_8(address & 0x1F)))) & 0xFF;
 						case 0x10:
 						case 0x11:
 						case 0x12:
