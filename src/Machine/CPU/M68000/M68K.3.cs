@@ -831,7 +831,7 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.fN = bkp >>> V_INT_REQUEST_LEVEL_7 & 1;
                             cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_INT_REQUEST_LEVEL_7 & 1;
 
-                            cpu.fC = cpu.fX = (((src & dst) & 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
 
                             cpu.D[rx] = bkp;
                             cpu.clock_cycles += 8;
@@ -886,7 +886,7 @@ namespace Phoenix.Machine.CPU.M68000
                             bkp = src + dst + cpu.fX;
                             cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_INT_REQUEST_LEVEL_7 & 1;
                             cpu.fN = bkp >>> V_INT_REQUEST_LEVEL_7 & 1;
-                            cpu.fC = cpu.fX = (((src & dst) & 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
 
                             cpu.WriteLongFunc(cpu.A[rx], bkp);
                             cpu.clock_cycles += 30;

@@ -343,7 +343,7 @@ namespace Phoenix.Machine.CPU.M68000
 							break;
 						case 2: //32 Bit
 							result = dst - src - cpu.fX;
-							cpu.fC = cpu.fX = ( ( src & result & 1 ) + ( src >>> 1 ) + ( result >>> 1 ) ) >>> 31 & 1;
+							cpu.fC = cpu.fX = ( ( ( ( src & 1 ) + ( result & 1 ) + cpu.fX ) >>> 1 ) + ( src >>> 1 ) + ( result >>> 1 ) ) >>> 31 & 1;
 							cpu.fV = ( ( ( src ^ dst ) & ( result ^ dst ) ) >>> 31 ) & 1;
 							cpu.fN = ( result >>> 31 ) & 1;
 							cpu.D[ x ] = result;
@@ -396,7 +396,7 @@ namespace Phoenix.Machine.CPU.M68000
 							cpu.A[ x ] -= 4;
 							dst = cpu.ReadLongFunc( cpu.A[ x ] );
 							result = dst - src - cpu.fX;
-							cpu.fC = cpu.fX = ( ( src & result & 1 ) + ( src >>> 1 ) + ( result >>> 1 ) ) >>> 31 & 1;
+							cpu.fC = cpu.fX = ( ( ( ( src & 1 ) + ( result & 1 ) + cpu.fX ) >>> 1 ) + ( src >>> 1 ) + ( result >>> 1 ) ) >>> 31 & 1;
 							cpu.fV = ( ( ( src ^ dst ) & ( result ^ dst ) ) >>> 31 ) & 1;
 							cpu.fN = ( result >>> 31 ) & 1;
 							cpu.WriteLongFunc( cpu.A[ x ], result );
@@ -845,7 +845,7 @@ namespace Phoenix.Machine.CPU.M68000
 					dst = cpu.getEA_OP_32();
 					result = -dst - cpu.fX;
 					cpu.fN = ( result >>> 31 ) & 1;
-					cpu.fC = cpu.fX = ( ( dst & result & 1 ) + ( dst >>> 1 ) + ( result >>> 1 ) ) >> 31 & 1;
+					cpu.fC = cpu.fX = ( ( ( ( dst & 1 ) + ( result & 1 ) + cpu.fX ) >>> 1 ) + ( dst >>> 1 ) + ( result >>> 1 ) ) >> 31 & 1;
 					cpu.fV = ( result & dst ) >>> 31 & 1;
 					cpu.writeEA_32( mod, reg, result );
 					break;
