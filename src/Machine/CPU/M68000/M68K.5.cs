@@ -400,7 +400,7 @@ namespace Phoenix.Machine.CPU.M68000
 
                             // set overflow flag if changes were made in msb
                             cpu.fV = 0;
-                            mask = (int)((uint)0x80000000 >>> count + 24) & 0xff;
+                            mask = int.MinValue >> count + 24 & 0xff;
                             d &= mask;
 
                             // if "AND" result is non-zero and involves all the bits
@@ -412,7 +412,7 @@ namespace Phoenix.Machine.CPU.M68000
                         else
                         {
                             // if size is 8/16/32 everything will be shifted out
-                            if (count == 256) cpu.fC = d & 1;
+                            if (count == 8) cpu.fC = d & 1;
                             else cpu.fC = 0;
 
                             cpu.fX = cpu.fC;
@@ -461,7 +461,7 @@ namespace Phoenix.Machine.CPU.M68000
 
                             // set overflow flag if changes were made in msb
                             cpu.fV = 0;
-                            mask = (int)((uint)0x80000000 >>> count + 16) & 0xffff;
+                            mask = int.MinValue >> count + 16 & 0xffff;
                             d &= mask;
 
                             // if "AND" result is non-zero and involves all the bits
@@ -473,7 +473,7 @@ namespace Phoenix.Machine.CPU.M68000
                         else
                         {
                             // if size is 8/16/32 everything will be shifted out
-                            if (count == 65536) cpu.fC = d & 1;
+                            if (count == 16) cpu.fC = d & 1;
                             else cpu.fC = 0;
 
                             cpu.fX = cpu.fC;
@@ -520,7 +520,7 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.fV = 0;
 
                             // set overflow flag if changes were made in msb
-                            mask = (int)((uint)0x80000000 >>> count);
+                            mask = int.MinValue >> count;
                             d &= mask;
 
                             // if "AND" result is non-zero and involves all the bits
@@ -532,7 +532,7 @@ namespace Phoenix.Machine.CPU.M68000
                         else
                         {
                             // if size is 8/16/32 everything will be shifted out
-                            if (count == 0) cpu.fC = d & 1;
+                            if (count == 32) cpu.fC = d & 1;
                             else cpu.fC = 0;
 
                             cpu.fX = cpu.fC;
@@ -1223,10 +1223,10 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.clock_cycles += count << 1;
                         count &= 7;
-                        // C is bit count-1 of the original, the last bit to rotate round: data =
-                        // 0x01 with count 1 gives C = 1, r = 0x01 | 0x01<<7 = 0x81 before masking,
-                        // then 0x80 after the merge...
-                        cpu.fC = data >>> count - 1 & 1;
+                        // C is bit count-1 of the original (bit 7 for a multiple of 8), the last
+                        // bit to rotate round: data = 0x01 with count 1 gives C = 1, r = 0x01 |
+                        // 0x01<<7 = 0x81 before masking, then 0x80 after the merge...
+                        cpu.fC = data >>> (count - 1 & 7) & 1;
                         // Bits pushed above bit 7 by the left shift are cut off by the masks on
                         // fnZ and on the Dn merge.
                         r = data >>> count | data << 8 - count;
@@ -1251,7 +1251,7 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.clock_cycles += count << 1;
                         count &= 15;
-                        cpu.fC = data >>> count - 1 & 1;
+                        cpu.fC = data >>> (count - 1 & 15) & 1;
                         // Example: data = 0x0001 with count 4 gives C = bit 3 = 0 and r = 0x0000 |
                         // 0x0001<<12 = 0x1000.
                         r = data >>> count | data << 16 - count;
