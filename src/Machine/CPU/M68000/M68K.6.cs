@@ -96,10 +96,12 @@ namespace Phoenix.Machine.CPU.M68000 {
                         count = count % 33;
                         if (count != 0) {
                             // C# masks int shift counts to 5 bits, so with count 1 the general
-                            // form would shift right by 32, act as a shift by 0 and OR in the
-                            // whole value; the separate form avoids that.
+                            // form would shift right by 32 (with count 32, left by 32), act as a
+                            // shift by 0 and OR in the whole value; the separate forms avoid that.
                             if (count == 1)
                                 result = (temp << 1) | (cpu.fX & 1);
+                            else if (count == 32)
+                                result = (temp >>> 1) | ((cpu.fX & 1) << 31);
                             else
                                 result = (temp << count)
                                         | (temp >>> (33 - count))
@@ -192,10 +194,12 @@ namespace Phoenix.Machine.CPU.M68000 {
                         cpu.clock_cycles += (count << 1);
                         count = count % 33;
                         if (count != 0) {
-                            // Count 1 is handled apart for the same shift-masking reason as in
-                            // ROXL: temp << 32 would act as temp << 0.
+                            // Counts 1 and 32 are handled apart for the same shift-masking reason
+                            // as in ROXL: temp << 32 or temp >>> 32 would act as a shift by 0.
                             if (count == 1)
                                 result = (temp >>> 1) | ((cpu.fX & 1) << 31);
+                            else if (count == 32)
+                                result = (temp << 1) | (cpu.fX & 1);
                             else
                                 result = (temp >>> count)
                                         | (temp << (33 - count))
