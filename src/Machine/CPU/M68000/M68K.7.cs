@@ -278,17 +278,24 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void STOP(M68K cpu)
 		{
-			bool wasUserMode = cpu.fSS != 0;
+			bool wasUserMode = cpu.fSS == 0;
 
-			// The new status word is loaded before the checks, so a trap raised here sees the new
-			// SR.
-			cpu.setStatusReg(cpu.FectOpWordFunc(cpu.PC));
-			cpu.PC += 2;
 			// That's the specified behavior for freescale M68000
-			if (cpu.fSS == 0 & wasUserMode)
+			if (wasUserMode)
 			{
 				cpu.generateException(8); // PRIVILEGE VIOLATION
 				return;
+			}
+
+			// The new status word is loaded before the trace check, so a trace trap raised here
+			// sees the new SR.
+			cpu.setStatusReg(cpu.FectOpWordFunc(cpu.PC));
+			cpu.PC += 2;
+			if (cpu.fSS == 0)
+			{
+                cpu.A[7] ^= cpu.SSP;
+                cpu.SSP ^= cpu.A[7];
+                cpu.A[7] ^= cpu.SSP;
 			}
 
 			if (cpu.fTM != 0)
@@ -310,12 +317,13 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void CHK(M68K cpu)
 		{
-			int ea = cpu.readEA_16();
-			int val = cpu.D[((cpu.OC >> 9) & 7)] & 0xFFFF;
+			int ea = (short)cpu.readEA_16();
+			int val = (short)cpu.D[((cpu.OC >> 9) & 7)];
 			bool shouldTrap;
 
-			// The bound is the 16-bit operand. N records which side failed, and exception 6 is
-			// raised. The Z flag follows the tested value, and V and C are cleared in every case.
+			// The low word of Dn and the 16-bit bound compare as signed values. N records which
+			// side failed, and exception 6 is raised. The Z flag follows the tested value, and V
+			// and C are cleared in every case.
 			if (val < 0)
 			{
 				cpu.fN = 1;
