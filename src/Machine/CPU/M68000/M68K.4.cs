@@ -428,11 +428,10 @@ namespace Phoenix.Machine.CPU.M68000
 			}
 			dst = cpu.D[ x ];
 			// In C#, Int32.MinValue / -1 throws, so this pair is handled before the division: the
-			// register becomes 0 and N, V, C and the fnZ field are set to 0.
+			// quotient 0x80000000 overflows, so only V is set and Dn is kept.
 			if( dst == Int32.MinValue && src == -1 )
 			{
-				cpu.fnZ = cpu.fV = cpu.fC = cpu.fN = 0;
-				cpu.D[ x ] = 0;
+				cpu.fV = 1;
 				cpu.clock_cycles += 50;
 				return;
 			}

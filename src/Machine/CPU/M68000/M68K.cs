@@ -483,7 +483,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			// Reads follow the exact field order and widths that RetrieveState writes, so the two
 			// methods must be changed together.
-			if (buffer == null || offset < 0 || buffer.Length < offset)
+			if (buffer == null || offset < 0 || buffer.Length < offset + StateSize)
 			{
 				return;
 			}
@@ -749,7 +749,8 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			// Runs one instruction and returns its cycle cost. Interrupts are checked first, so an
 			// accepted one redirects PC to its handler, and the handler's first instruction is
-			// fetched in this same call.
+			// fetched in this same call; the interrupt's cycles count with that instruction's.
+			clock_cycles = 0;
 			if (interruptPending)
 			{
 				processInterrupts();
@@ -787,9 +788,7 @@ namespace Phoenix.Machine.CPU.M68000
 			PC += 2; // 2 bytes of program code
 
 			// Do opcode operation and process cycles spent on this
-			clock_cycles = 0;
-
-			// The handler adds its cost to clock_cycles, which was zeroed just above; that cost
+			// The handler adds its cost to clock_cycles, which was zeroed at the start; that cost
 			// then feeds both cycles and timer_cycles.
 			OPTABLE[OC](this);
 			cycles += clock_cycles;
