@@ -38,6 +38,16 @@ namespace Phoenix.Tests
         }
 
         [Fact]
+        public void DmaFillNearTheTopOfVramWrapsToItsStart()
+        {
+            var m = Machine.Load("video");
+            m.Frames(1);
+            // one fill byte at 0xFFFE + 0xF2 lands at 0x00F1; the cart read the word at 0x00F0 back
+            Assert.Equal(0x00, m.Genesis.getByteAt(0xFF0030));
+            Assert.Equal(0x5A, m.Genesis.getByteAt(0xFF0031));
+        }
+
+        [Fact]
         public void InterruptsArriveOncePerFrameAndEveryHintCounterLines()
         {
             var m = Machine.Load("video");

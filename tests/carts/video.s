@@ -1,6 +1,8 @@
 | Draws a known picture for the video tests (H40, 224 lines, 64x32 planes) and counts interrupts.
 | VRAM: tiles 1, 2 (colours 1, 2) by 68000->VRAM DMA; tile 3 by DMA fill (colour 3); tile 4 by DMA
-| copy of tile 1; tiles 5 (colour 4, window) and 6 (colour 6, sprite) by the data port.
+| copy of tile 1; tiles 5 (colour 4, window) and 6 (colour 6, sprite) by the data port. A DMA fill
+| of one byte at 0xFFFE with auto-increment 0xF2 wraps to 0x00F1; the word at 0x00F0 read back goes
+| to RAM 0xFF0030.
 | Plane A 0xC000, window 0xB000, plane B 0xE000, sprites 0xF000, hscroll 0xFC00.
 | Window: the top 8 lines (reg 0x12) and cells 0-3 of every other line (reg 0x11).
 | Cells (row, column): A (2,6) tile 1 over B (2,6) tile 2; B (2,8) tile 2; A (2,10) tile 3;
@@ -50,6 +52,13 @@ start:
 	bsr	set_regs
 	move.l	#0x008000C0, CTRL
 	bsr	dma_wait
+	lea	wrap_regs, %a0
+	bsr	set_regs
+	move.l	#0x7FFE0083, CTRL	| VRAM 0xFFFE, DMA
+	move.w	#0x5A5A, DATA
+	bsr	dma_wait
+	move.l	#0x00F00000, CTRL	| VRAM read 0x00F0
+	move.w	DATA, 0xFF0030
 	move.w	#0x8F02, CTRL
 	lea	writes, %a0
 1:	move.l	(%a0)+, %d0
@@ -113,6 +122,8 @@ fill_regs:
 	.word	0x8F01, 0x9320, 0x9400, 0x9780, 0
 copy_regs:
 	.word	0x9320, 0x9400, 0x9520, 0x9600, 0x97C0, 0
+wrap_regs:
+	.word	0x8FF2, 0x9301, 0x9400, 0x9780, 0
 
 	.align	2
 tiles:

@@ -1205,7 +1205,7 @@ namespace Phoenix.Machine.Video
 				vram[(int)ram_dst_address & 0xffff] = lsb;
 			}
 
-			ram_dst_address += auto_inc;
+			ram_dst_address = (ram_dst_address + auto_inc) & 0xffff;
 
 			for (int i = 0; i < dma_length; i++)
 			{
