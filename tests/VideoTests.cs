@@ -1,5 +1,6 @@
 /*
- * Job 4, run frames and show the picture, on carts/video.s (its header lists what it draws where).
+ * Job 4, run frames and show the picture, on carts/video.s (its header lists what it draws where)
+ * and carts/shadow.s (shadow/highlight mode).
  * The frame is 320x240; in 224-line mode display line y is frame row y + 8.
  */
 using Xunit;
@@ -45,6 +46,16 @@ namespace Phoenix.Tests
             // one fill byte at 0xFFFE + 0xF2 lands at 0x00F1; the cart read the word at 0x00F0 back
             Assert.Equal(0x00, m.Genesis.getByteAt(0xFF0030));
             Assert.Equal(0x5A, m.Genesis.getByteAt(0xFF0031));
+        }
+
+        [Fact]
+        public void ShadowOperatorSpriteDarkensThePixelUnderIt()
+        {
+            var m = Machine.Load("shadow");
+            m.Frames(2);
+            Assert.Equal(Rgba(Red), Pixel(m, 68, 20));   // plane A with priority: full colour
+            // under the shadow operator: each byte halved
+            Assert.Equal((int)((uint)Rgba(Red) >> 1) & 0x7F7F7F7F, Pixel(m, 52, 20));
         }
 
         [Fact]

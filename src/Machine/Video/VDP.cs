@@ -2839,7 +2839,7 @@ namespace Phoenix.Machine.Video
 								else if (colorIdx == 63)
 								{
 									// shadow operator
-									vdp.rgbLineData[dest] = vdp.SHADOW_MASK;
+									vdp.rgbLineData[dest] = (vdp.rgbLineData[dest] >>> 1) & vdp.SHADOW_MASK;
 								}
 								else
 								{
