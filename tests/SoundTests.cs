@@ -41,6 +41,31 @@ namespace Phoenix.Tests
         }
 
         [Fact]
+        public void PsgPeriodicNoisePulsesEverySixteenShiftsOfItsRate()
+        {
+            var m = Machine.Load("psg");   // B held: periodic noise at rate 0, channel 0 silent
+            m.Frames(1);
+            var pad = new byte[12];
+            pad[1] = 1;
+            m.Genesis._input.UpdateGamePads(pad, new byte[12]);
+            m.Frames(3);
+            var sound = m.Genesis._sound;
+            int n = sound.getIntSamplesPerFrame();
+            byte[] buf = sound.getBuffer();
+            int first = -1, last = -1, pulses = 0;
+            for (int i = 1; i < n; i++)
+                if ((short)(buf[4 * i] | buf[4 * i + 1] << 8) > 0 && (short)(buf[4 * i - 4] | buf[4 * i - 3] << 8) == 0)
+                {
+                    pulses++;
+                    if (first < 0) first = i;
+                    last = i;
+                }
+            // The register shifts every 2 * 16 * 16 clocks and its one set bit comes round every 16 shifts.
+            double period = n * 60 * 8192.0 / 3579545;
+            Assert.InRange((last - first) / (double)(pulses - 1), period - 1, period + 1);
+        }
+
+        [Fact]
         public void ConfiguratorSoundOffGivesTheHandlerNoSamples()
         {
             var m = new Machine();

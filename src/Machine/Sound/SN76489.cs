@@ -248,8 +248,8 @@ namespace Phoenix.Machine.Sound
                         psg.Counter[2] += psg.Register[4];
                 }
 
-                // Otherwise the noise channel counts down on its own and adds Register[6] back
-                // each time it triggers.
+                // Otherwise the noise channel counts down on its own and adds its period (16, 32
+                // or 64 from the rate bits) back each time it triggers.
                 if ((psg.Register[6] & 3) != 0x03)
                 {
                     psg.Counter[3] -= freq;
@@ -257,7 +257,7 @@ namespace Phoenix.Machine.Sound
                     {
                         nUpdate = psg.NoiseUpdate;
                         psg.NoiseUpdate = !psg.NoiseUpdate;
-                        psg.Counter[3] += psg.Register[6];
+                        psg.Counter[3] += 0x10 << (psg.Register[6] & 3);
                     }
                 }
                 if (nUpdate)
