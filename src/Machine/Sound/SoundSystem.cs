@@ -158,9 +158,9 @@ namespace Phoenix.Machine.Sound
             samples_per_frame = sample_rate / (ntsc_timing ? 60 : 50);
             d_samples_per_frame = ((double)sample_rate / (ntsc_timing ? 60 : 50));
 
-            // The enum value is used as a shift: ONE_WORD is 1 and TWO_BYTE is 2, so 800 samples
-            // give 1600 or 3200 bytes.
-            BufferSize = samples_per_frame << (byte)sample_size;
+            // createByteBuffer writes four bytes per sample whatever the sample size, so 800 samples
+            // give 3200 bytes.
+            BufferSize = samples_per_frame << 2;
 
             // Arrays are reallocated only when their size changes and are zeroed otherwise, so
             // repeated setup at the same rate keeps the same arrays.
@@ -249,14 +249,14 @@ namespace Phoenix.Machine.Sound
                 if (tmp_b > tmp_c && tmp_x > 0)
                 {
                     TimingTable[i][0] = (int)tmp_c;
-                    tmp_i += (int)tmp_c << (int)sample_size;
+                    tmp_i += (int)tmp_c << 2;
                     tmp_b -= tmp_c;
                     tmp_x--;
                 }
                 else
                 {
                     TimingTable[i][0] = (int)tmp_a;
-                    tmp_i += (int)tmp_a << (int)sample_size;
+                    tmp_i += (int)tmp_a << 2;
                 }
             }
         }
@@ -358,7 +358,7 @@ namespace Phoenix.Machine.Sound
             {
                 position = s << 2;
                 ll = mixbuf_L[s] + mixbuf_L_PSG[s];
-                lr = mixbuf_R[s] + mixbuf_L_PSG[s];
+                lr = mixbuf_R[s] + mixbuf_R_PSG[s];
 
                 if (ll > MAXOUT)
                     ll = MAXOUT;
