@@ -12,6 +12,7 @@ namespace OpenAL
     {
         private const string LIB = "libopenal.so.1";
 
+        public const int AL_NO_ERROR = 0;
         public const int AL_TRUE = 1;
         public const int AL_SOURCE_RELATIVE = 0x202;
         public const int AL_PITCH = 0x1003;

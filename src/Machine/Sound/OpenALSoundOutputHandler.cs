@@ -199,7 +199,8 @@ namespace Phoenix.Machine.Sound
 
         private void check()
         {
-            OpenAL.AL10.alGetError();
+            if (OpenAL.AL10.alGetError() != OpenAL.AL10.AL_NO_ERROR)
+                throw new InvalidOperationException("OpenAL buffer or source generation failed");
         }
 
         public void UpdateContext(bool focusStatus)

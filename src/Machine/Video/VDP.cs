@@ -2371,6 +2371,7 @@ namespace Phoenix.Machine.Video
 						if (spriteDrawnLine > spriteLimitLine)
 						{
 							reg_status.SpriteOverflow = 1;
+							spriteOverflowIdx = IDX_NONE;
 							return num;
 						}
 						if (spriteDrawnPixels > screenHDots)

@@ -48,11 +48,11 @@ namespace Phoenix.Machine.Video
         {
             if (vdp.is_display_enabled() && vdp.Scanline <= vdp.Console.num_visible_scanlines)
             {
-                // A new line restarts the count without adding this call's slots, so in H40 with
-                // one-slot accesses the 19th call on a line is the first to stall.
+                // A new line restarts the count with this call's slots, so in H40 with one-slot
+                // accesses the 18th call on a line is the first to stall.
                 if (line != this.lastLineWritten)
                 {
-                    this.nAccessCurrentLine = 0;
+                    this.nAccessCurrentLine = nAccesses;
                 }
                 else
                 {
