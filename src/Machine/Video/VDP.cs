@@ -1205,7 +1205,7 @@ namespace Phoenix.Machine.Video
 				vram[(int)ram_dst_address & 0xffff] = lsb;
 			}
 
-			ram_dst_address += auto_inc;
+			ram_dst_address = (ram_dst_address + auto_inc) & 0xffff;
 
 			for (int i = 0; i < dma_length; i++)
 			{
@@ -2371,6 +2371,7 @@ namespace Phoenix.Machine.Video
 						if (spriteDrawnLine > spriteLimitLine)
 						{
 							reg_status.SpriteOverflow = 1;
+							spriteOverflowIdx = IDX_NONE;
 							return num;
 						}
 						if (spriteDrawnPixels > screenHDots)
@@ -2839,7 +2840,7 @@ namespace Phoenix.Machine.Video
 								else if (colorIdx == 63)
 								{
 									// shadow operator
-									vdp.rgbLineData[dest] = vdp.SHADOW_MASK;
+									vdp.rgbLineData[dest] = (vdp.rgbLineData[dest] >>> 1) & vdp.SHADOW_MASK;
 								}
 								else
 								{
