@@ -54,7 +54,7 @@ namespace Phoenix.Machine.CPU.Bus
         private int EEPROM_SDA;
         private X24C0x eeprom;
 
-        private bool pagingEnabled;
+        internal bool pagingEnabled;
         private int[] pagingRegisters = new int[8];
 
         private bool sw;
@@ -754,7 +754,7 @@ namespace Phoenix.Machine.CPU.Bus
             z80busack = 1;
             z80bank = 0;
             ramMode = 0;
-            pagingEnabled = false;
+            pagingEnabled = rom.Length > ROMSIZE;
             sramDirty = false;
 
             hasSaveRam = console._rom.saveRamInHeader(rom);

@@ -213,12 +213,12 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							// Absolute short: when bits 22 and 23 of the masked PC are clear, the
-							// extension word is assembled big-endian straight from memory.rom.
-							// Otherwise it goes through the word read map. Both paths sign-extend
-							// it to form the address.
+							// Absolute short: when bits 22 and 23 of the masked PC are clear and the
+							// ROM is not paged, the extension word is assembled big-endian straight
+							// from memory.rom. Otherwise it goes through the word read map. Both
+							// paths sign-extend it to form the address.
 							tmpPC = PC & 0xFFFFFF;
-							if ((tmpPC & 12582912) == 0)
+							if ((tmpPC & 12582912) == 0 && !memory.pagingEnabled)
 							{
 								ep = (short)(((memory.rom[tmpPC] & 255) << 8) | (memory.rom[tmpPC + 1] & 255));
 							}

@@ -37,10 +37,10 @@ namespace Phoenix.Machine.CPU.M68000
 			int offset;
 
 			tmpPC = cpu.PC & 0xFFFFFF;
-			// Displacement words below 0x400000 (bits 22 and 23 clear) are read straight from the
-			// ROM array; higher addresses go through the read table indexed by the address's top
-			// byte.
-			if ((tmpPC & 0xC00000) == 0)
+			// Displacement words below 0x400000 (bits 22 and 23 clear) of a ROM that is not paged
+			// are read straight from the ROM array; others go through the read table indexed by the
+			// address's top byte.
+			if ((tmpPC & 0xC00000) == 0 && !cpu.memory.pagingEnabled)
 			{
 				offset = (short)(((cpu.memory.rom[tmpPC] & 0xFF) << 8) | (cpu.memory.rom[tmpPC + 1] & 0xFF));
 			}

@@ -770,9 +770,9 @@ namespace Phoenix.Machine.CPU.M68000
 			// From entry in the emulated Main68K memory get the OPCODE (optimized)
 			tmpPC = PC & 0x00FFFFFF;
 			// Addresses are cut to 24 bits. When bits 22 and 23 are both 0 (addresses below
-			// 0x400000), the word is read straight from memory.rom, high byte first: the bytes
-			// 0x4E, 0x71 give OC = 0x4E71.
-			if ((tmpPC & 0xC00000) == 0) // check if ROM area for code execution
+			// 0x400000) and the ROM is not paged, the word is read straight from memory.rom, high
+			// byte first: the bytes 0x4E, 0x71 give OC = 0x4E71.
+			if ((tmpPC & 0xC00000) == 0 && !memory.pagingEnabled) // check if ROM area for code execution
 			{
 				OC = (memory.rom[tmpPC] & 0xFF) << 8 | (memory.rom[tmpPC + 1] & 0xFF);
 			}
