@@ -145,7 +145,7 @@ namespace Phoenix.Machine.Genesis
         private int SRAM_SAVE_DELAY = 60;
 
         private bool mode_autoselect = true;
-        private bool _isTrottle = true;
+        private bool _isThrottle = true;
         private bool autofix = true;
         #endregion
 
