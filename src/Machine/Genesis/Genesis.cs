@@ -374,8 +374,6 @@ namespace Phoenix.Machine.Genesis
 
             initSound();
 
-            string _str = _rom.GameName;
-
             if (_paused)
             {
                 resumeEmulation();
@@ -1107,8 +1105,7 @@ namespace Phoenix.Machine.Genesis
 
         public void setWorkingDir(string path)
         {
-            var patch = Path.Combine(path, "sps/");
-            _rom.setSaveSlotDir(patch);
+            _rom.setSaveSlotDir(Path.Combine(path, "sps/"));
         }
         #endregion
 
