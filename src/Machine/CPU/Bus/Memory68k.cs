@@ -121,7 +121,7 @@ namespace Phoenix.Machine.CPU.Bus
                     if ((address & 0xff0000) == 0x200000)
                     {
                         int BRAM_end = address | 0x3fff;
-                        int BRAM_size = (BRAM_end - (int)0x200000) + 1;
+                        int BRAM_size = (BRAM_end - 0x200000) + 1;
                         initBRAM(BRAM_size, 0x200000, BRAM_end);
                         console._rom.reinitSRAM(BRAM_size, 0x200000, BRAM_end);
 
@@ -162,7 +162,7 @@ namespace Phoenix.Machine.CPU.Bus
         //---RAM BYTE---
         private byte R_RAM_B(int address)
         {
-            return wram[(int)address & 0xFFFF];
+            return wram[address & 0xFFFF];
         }
 
         //---BUS BYTE---
@@ -182,7 +182,7 @@ namespace Phoenix.Machine.CPU.Bus
 			switch (addr) {
 			case 0x0000:
 			case 0x2000:
-				return (byte)_z80bus.read8_68k(address & 0x1FFF);
+				return _z80bus.read8_68k(address & 0x1FFF);
 			case 0x4000:
 				return (byte)console._sound.readFM(address & 0x03);
 			case 0x6000:
@@ -190,7 +190,7 @@ namespace Phoenix.Machine.CPU.Bus
 				if (addr == 0x7F00) 
 					return (byte)illegalMemoryRead(address);
 				
-				return (byte)0xFF;
+				return 0xFF;
 			default:
 				return (byte)getNextInstr_8(address);
 			}
@@ -255,7 +255,7 @@ namespace Phoenix.Machine.CPU.Bus
                     if ((address & 0xff0000) == 0x200000)
                     {
                         int BRAM_end = address | 0x3fff;
-                        int BRAM_size = (BRAM_end - (int)0x200000) + 1;
+                        int BRAM_size = (BRAM_end - 0x200000) + 1;
                         initBRAM(BRAM_size, 0x200000, BRAM_end);
                         console._rom.reinitSRAM(BRAM_size, 0x200000, BRAM_end);
                         if (bram != null)
@@ -331,7 +331,7 @@ namespace Phoenix.Machine.CPU.Bus
 					return illegalMemoryRead(address);
 				return 0xFFFF;
 			default:
-				return (ushort)getNextInstr_16(false);
+				return getNextInstr_16(false);
 			}
 
         }
@@ -357,7 +357,7 @@ namespace Phoenix.Machine.CPU.Bus
             if ((address & 0xE700E0) == 0xC00000)
                 return (ushort)_vdp.read_16(address & 0x1F);
 
-            return (ushort)illegalMemoryRead(address);
+            return illegalMemoryRead(address);
         }
 
 #endregion //MEM READS
@@ -377,7 +377,7 @@ namespace Phoenix.Machine.CPU.Bus
                 if ((volatileSaveRam) && ((address & 0xff0000) == 0x200000) && (address > BRAM_end))
                 {
                     int newBRAM_end = address | 0x0f;
-                    int newBRAM_size = (newBRAM_end - (int)0x200000) + 1;
+                    int newBRAM_size = (newBRAM_end - 0x200000) + 1;
 
                     var old_bram = (sbyte[])bram.Clone();
                     initBRAM(newBRAM_size, 0x200000, newBRAM_end);
@@ -423,7 +423,7 @@ namespace Phoenix.Machine.CPU.Bus
                     if ((address & 0xff0000) == 0x200000)
                     {
                         int newBRAM_end = address | 0x0f;
-                        int newBRAM_size = (newBRAM_end - (int)0x200000) + 1;
+                        int newBRAM_size = (newBRAM_end - 0x200000) + 1;
 
                         initBRAM(newBRAM_size, 0x200000, newBRAM_end);
                         console._rom.reinitSRAM(newBRAM_size, 0x200000, newBRAM_end);
@@ -572,7 +572,7 @@ namespace Phoenix.Machine.CPU.Bus
                 if ((volatileSaveRam) && ((address & 0xff0000) == 0x200000) && (address > BRAM_end))
                 {
                     int newBRAM_end = address | 0x0f;
-                    int newBRAM_size = (newBRAM_end - (int)0x200000) + 1;
+                    int newBRAM_size = (newBRAM_end - 0x200000) + 1;
 
                     var old_bram = (sbyte[])bram.Clone();
                     initBRAM(newBRAM_size, 0x200000, newBRAM_end);
@@ -618,7 +618,7 @@ namespace Phoenix.Machine.CPU.Bus
                     if ((address & 0xff0000) == 0x200000)
                     {
                         int newBRAM_end = address | 0x0f;
-                        int newBRAM_size = (newBRAM_end - (int)0x200000) + 1;
+                        int newBRAM_size = (newBRAM_end - 0x200000) + 1;
 
                         initBRAM(newBRAM_size, 0x200000, newBRAM_end);
                         console._rom.reinitSRAM(newBRAM_size, 0x200000, newBRAM_end);
@@ -1339,7 +1339,7 @@ namespace Phoenix.Machine.CPU.Bus
 			{
 			case 0x00:
 			case 0x01:
-				return (int)readRom_8(address);
+				return readRom_8(address);
 			case 0x02:
 			case 0x03:
 				if ((address & 1) == 0) { return 0xFF; }
@@ -1378,7 +1378,7 @@ namespace Phoenix.Machine.CPU.Bus
 					{
 						case 0x04:
 						case 0x06:
-							return ((0xFC | (int)(console._vdp.read_8(address & 0x1F)))) & 0xFF;
+							return ((0xFC | console._vdp.read_8(address & 0x1F))) & 0xFF;
 						case 0x10:
 						case 0x11:
 						case 0x12:
