@@ -767,7 +767,7 @@ namespace Phoenix.Machine.CPU.Bus
 
         public int StateSize
         {
-            get { return (0x10000 + 21 + (8 * 4)); }
+            get { return (RAMSIZE + 21 + (8 * 4)); }
         }
 
         public void RetrieveState(sbyte[] buffer, int offset, int length)
