@@ -120,10 +120,10 @@ namespace Phoenix.Machine.CPU.Bus
                 {
                     if ((address & 0xff0000) == 0x200000)
                     {
-                        int BRAM_end = address | 0x3fff;
-                        int BRAM_size = (BRAM_end - 0x200000) + 1;
-                        initBRAM(BRAM_size, 0x200000, BRAM_end);
-                        console._rom.reinitSRAM(BRAM_size, 0x200000, BRAM_end);
+                        int newBRAM_end = address | 0x3fff;
+                        int newBRAM_size = (newBRAM_end - 0x200000) + 1;
+                        initBRAM(newBRAM_size, 0x200000, newBRAM_end);
+                        console._rom.reinitSRAM(newBRAM_size, 0x200000, newBRAM_end);
 
                         address -= BRAM_start;
                         if (bram != null)
@@ -254,10 +254,10 @@ namespace Phoenix.Machine.CPU.Bus
                 {
                     if ((address & 0xff0000) == 0x200000)
                     {
-                        int BRAM_end = address | 0x3fff;
-                        int BRAM_size = (BRAM_end - 0x200000) + 1;
-                        initBRAM(BRAM_size, 0x200000, BRAM_end);
-                        console._rom.reinitSRAM(BRAM_size, 0x200000, BRAM_end);
+                        int newBRAM_end = address | 0x3fff;
+                        int newBRAM_size = (newBRAM_end - 0x200000) + 1;
+                        initBRAM(newBRAM_size, 0x200000, newBRAM_end);
+                        console._rom.reinitSRAM(newBRAM_size, 0x200000, newBRAM_end);
                         if (bram != null)
                         {
                             address -= BRAM_start;
