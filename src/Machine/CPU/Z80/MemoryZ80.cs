@@ -25,9 +25,9 @@ namespace Phoenix.Machine.CPU.Z80
 			{
 			case 0:
 			case 1:
-				return (int)(this.zram[address & 8191] & 255);
+				return this.zram[address & 8191] & 255;
 			case 2:
-				return (int)this.console._sound.readFM(address & 3);
+				return this.console._sound.readFM(address & 3);
 			case 3:
 				return 0;
 			default:
@@ -36,7 +36,7 @@ namespace Phoenix.Machine.CPU.Z80
 		}
 		public int read16(int address)
 		{
-			return (int)(this.read8(address) & 255) | (int)(this.read8(address + 1) & 255) << 8;
+			return (this.read8(address) & 255) | (this.read8(address + 1) & 255) << 8;
 		}
 		public byte read8_68k(int address)
 		{
