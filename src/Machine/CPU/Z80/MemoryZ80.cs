@@ -89,8 +89,7 @@ namespace Phoenix.Machine.CPU.Z80
 				return;
 			case 3:
 				{
-					int z80_DEVICE_MAIN = address & 65280;
-					switch (z80_DEVICE_MAIN)
+					switch (address & 65280)
 					{
 					case 24576:
 						this.console.Mem68K.write_z80_bank(data & 1);
