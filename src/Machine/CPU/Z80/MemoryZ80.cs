@@ -96,8 +96,8 @@ namespace Phoenix.Machine.CPU.Z80
 						return;
 					case 32512:
 						{
-							int z80_DEVICE_MAIN2 = address & 31;
-							switch (z80_DEVICE_MAIN2)
+							int vdpPort = address & 31;
+							switch (vdpPort)
 							{
 							case 0:
 							case 1:
@@ -109,7 +109,7 @@ namespace Phoenix.Machine.CPU.Z80
 							case 7:
 								return;
 							default:
-								switch (z80_DEVICE_MAIN2)
+								switch (vdpPort)
 								{
 								case 17:
 								case 19:
