@@ -114,48 +114,48 @@ namespace Phoenix.Machine.CPU.Bus
 
         public int ReadData()
         {
-            int num = 0;
+            int value = 0;
             if (this.TH == 0)
             {
                 if (!SixButtonMode)
                 {
-                    num = (this.Data & this.Ctrl | (this.gamePadBtn[6] << 5 | this.gamePadBtn[0] << 4 | this.gamePadBtn[9] << 1 | this.gamePadBtn[8]) & (this.Ctrl ^ 0xFF)) & 0xFF;
-                    return num;
+                    value = (this.Data & this.Ctrl | (this.gamePadBtn[6] << 5 | this.gamePadBtn[0] << 4 | this.gamePadBtn[9] << 1 | this.gamePadBtn[8]) & (this.Ctrl ^ 0xFF)) & 0xFF;
+                    return value;
                 }
 
                 if (this.switchCnt == 3)
                 {
-                    num = (this.Data & this.Ctrl | (this.gamePadBtn[6] << 5 | this.gamePadBtn[0] << 4) & (this.Ctrl ^ 0xFF)) & 0xF0;
+                    value = (this.Data & this.Ctrl | (this.gamePadBtn[6] << 5 | this.gamePadBtn[0] << 4) & (this.Ctrl ^ 0xFF)) & 0xF0;
 
                 }
                 else if (this.switchCnt == 4)
                 {
-                    num = (this.Data & this.Ctrl | (this.gamePadBtn[6] << 5 | this.gamePadBtn[0] << 4) & (this.Ctrl ^ 0xFF)) & 0xF0;
-                    num |= 15;
+                    value = (this.Data & this.Ctrl | (this.gamePadBtn[6] << 5 | this.gamePadBtn[0] << 4) & (this.Ctrl ^ 0xFF)) & 0xF0;
+                    value |= 15;
                 }
                 else
                 {
-                    num = (this.Data & this.Ctrl | (this.gamePadBtn[6] << 5 | this.gamePadBtn[0] << 4 | this.gamePadBtn[9] << 1 | this.gamePadBtn[8]) & (this.Ctrl ^ 0xFF)) & 0xFF;
+                    value = (this.Data & this.Ctrl | (this.gamePadBtn[6] << 5 | this.gamePadBtn[0] << 4 | this.gamePadBtn[9] << 1 | this.gamePadBtn[8]) & (this.Ctrl ^ 0xFF)) & 0xFF;
                 }
             }
             else
             {
                 if (!SixButtonMode)
                 {
-                    num = this.Data & this.Ctrl | (this.gamePadBtn[2] << 5 | this.gamePadBtn[1] << 4 | this.gamePadBtn[11] << 3 | this.gamePadBtn[10] << 2 | this.gamePadBtn[9] << 1 | this.gamePadBtn[8]) & (this.Ctrl ^ 0xFF);
-                    return num;
+                    value = this.Data & this.Ctrl | (this.gamePadBtn[2] << 5 | this.gamePadBtn[1] << 4 | this.gamePadBtn[11] << 3 | this.gamePadBtn[10] << 2 | this.gamePadBtn[9] << 1 | this.gamePadBtn[8]) & (this.Ctrl ^ 0xFF);
+                    return value;
                 }
 
                 if (this.switchCnt == 3)
                 {
-                    num = this.Data & this.Ctrl | (this.gamePadBtn[2] << 5 | this.gamePadBtn[1] << 4 | this.gamePadBtn[7] << 3 | this.gamePadBtn[3] << 2 | this.gamePadBtn[4] << 1 | this.gamePadBtn[5]) & (this.Ctrl ^ 0xFF);
+                    value = this.Data & this.Ctrl | (this.gamePadBtn[2] << 5 | this.gamePadBtn[1] << 4 | this.gamePadBtn[7] << 3 | this.gamePadBtn[3] << 2 | this.gamePadBtn[4] << 1 | this.gamePadBtn[5]) & (this.Ctrl ^ 0xFF);
                 }
                 else
                 {
-                    num = this.Data & this.Ctrl | (this.gamePadBtn[2] << 5 | this.gamePadBtn[1] << 4 | this.gamePadBtn[11] << 3 | this.gamePadBtn[10] << 2 | this.gamePadBtn[9] << 1 | this.gamePadBtn[8]) & (this.Ctrl ^ 0xFF);
+                    value = this.Data & this.Ctrl | (this.gamePadBtn[2] << 5 | this.gamePadBtn[1] << 4 | this.gamePadBtn[11] << 3 | this.gamePadBtn[10] << 2 | this.gamePadBtn[9] << 1 | this.gamePadBtn[8]) & (this.Ctrl ^ 0xFF);
                 }
             }
-            return num;
+            return value;
         }
 
         public int ReadCtrl()
