@@ -93,7 +93,7 @@ namespace Phoenix.Machine.CPU.Bus
             {
                 this.currentCycles = this.genesis._68k.getCPUTicks();
                 this.refreshCycles = this.currentCycles - this.lastUpdate;
-                if (this.refreshCycles >= 8192L)
+                if (this.refreshCycles >= REFRESH_CYCLES)
                 {
                     this.lastUpdate = this.currentCycles;
                     this.switchCnt = 0;
