@@ -222,7 +222,7 @@ namespace Phoenix.Machine.Utils
 								// Only a low SDA in the acknowledge slot continues a sequential
 								// read; the address wraps at 128, so 0x7F is followed by 0x00.
 								address = (address + 1) & 0x7F;
-								data = (int)ram[address] & 0xFF;
+								data = ram[address] & 0xFF;
 							}
 						}
 						//The cycle counter gets reset at the end of the addressing sequence
@@ -295,7 +295,7 @@ namespace Phoenix.Machine.Utils
 								address = (address + 1) & 0xFF;
 								if (SDA_C == SDA_LOW)
 								{
-									data = (int)ram[address] & 0xFF;
+									data = ram[address] & 0xFF;
 									SDA_OUT = (data >> 7) & SDA_MASK;
 								}
 							}
