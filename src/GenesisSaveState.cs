@@ -76,18 +76,18 @@ namespace Phoenix
 			mins = (sbyte)now.Minute;
 			secs = (sbyte)now.Second;
 			hrs = (sbyte)now.Hour;
-			state[0] = (sbyte)day;
-			state[1] = (sbyte)month;
+			state[0] = day;
+			state[1] = month;
 			state[2] = (sbyte)((year >> 8) & 0xFF);
 			state[3] = (sbyte)((year) & 0xFF);
 			state[4] = (sbyte)((frames >> 24) & 0xFF);
 			state[5] = (sbyte)((frames >> 16) & 0xFF);
 			state[6] = (sbyte)((frames >> 8) & 0xFF);
 			state[7] = (sbyte)((frames) & 0xFF);
-			state[8] = (sbyte)secs;
-			state[9] = (sbyte)mins;
-			state[10] = (sbyte)hrs;
-			state[11] = (sbyte)ntsc;
+			state[8] = secs;
+			state[9] = mins;
+			state[10] = hrs;
+			state[11] = ntsc;
 			int offset = STATE_HEADER_SIZE;
 			int size;
 			foreach (IGenesisSaveStateRetriever sr in StateRetrievers) {
