@@ -230,7 +230,7 @@ namespace Phoenix.Machine.Utils
                
                 long crc32 = (int)Crc32.Compute(fbcrc32, 512, crcLen);
                 for (int i = 0; i < ROM_W_EEPROM.Length/2; i++) {
-                    if ((ulong)ROM_W_EEPROM[i, 0] == (uint)crc32) {
+                    if (ROM_W_EEPROM[i, 0] == (uint)crc32) {
                         int type = (int)ROM_W_EEPROM[i, 1];
                         bram_size = X24C0x.TYPE_CAPACITY((X24C0x.TYPE)type);
                         // some CRC addresses are known and constant (3 instances)                           
@@ -498,7 +498,7 @@ namespace Phoenix.Machine.Utils
             int seed = 0;
             for (int i = 512; i < romdata.Length; i++) {
                 if ((i & 1) == 0) {
-                    seed += (((int)romdata[i] & 0xff) * 256);
+                    seed += ((romdata[i] & 0xff) * 256);
                 } else {
                     seed += (romdata[i] & 0xff);
                 }
@@ -790,21 +790,21 @@ namespace Phoenix.Machine.Utils
             try
             {
                 int i = 0x100;
-                while (((sbyte)buffer[i]) == 0x20) i++;
+                while (buffer[i] == 0x20) i++;
                 // "SEGA"
-                if ((sbyte)buffer[i] == 'S')
+                if (buffer[i] == 'S')
                 {
                     s++;
                 }
-                if ((sbyte)buffer[i + 0x01] == 'E')
+                if (buffer[i + 0x01] == 'E')
                 {
                     s++;
                 }
-                if ((sbyte)buffer[i + 0x02] == 'G')
+                if (buffer[i + 0x02] == 'G')
                 {
                     s++;
                 }
-                if ((sbyte)buffer[i + 0x03] == 'A')
+                if (buffer[i + 0x03] == 'A')
                 {
                     s++;
                 }
