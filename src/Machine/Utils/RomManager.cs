@@ -624,8 +624,6 @@ namespace Phoenix.Machine.Utils
         }
         
         public bool saveState(GenesisSaveState state, string filePath) {
-            string path = filePath;
-
             string savepath = Path.GetDirectoryName(filePath);
 
             try
@@ -640,7 +638,7 @@ namespace Phoenix.Machine.Utils
                 scrambleState(buffer);
                 byte[] temp = new byte[buffer.Length];
                 System.Buffer.BlockCopy(buffer, 0, temp, 0, temp.Length);
-                File.WriteAllBytes(path, temp);
+                File.WriteAllBytes(filePath, temp);
                 if(hasSaveRam)
                     saveSRAM_PS();
             }
@@ -654,12 +652,9 @@ namespace Phoenix.Machine.Utils
         }
         
         public void loadState(GenesisSaveState state, string filePath) {
-            string path = filePath;
-
             try
             {
-                int savelen = state.Size;
-                byte[] temp = File.ReadAllBytes(path);
+                byte[] temp = File.ReadAllBytes(filePath);
                 sbyte[] buffer = new sbyte[temp.Length];
 
                 System.Buffer.BlockCopy(temp, 0, buffer, 0, temp.Length);
