@@ -348,16 +348,16 @@ namespace Phoenix.Machine.Utils
                 return false;
             }
             
-            bool ff = false;
+            bool notspace = false;
             StringBuilder sbf = new StringBuilder();
             // Machine
             int j = 0x100;
             for (; j < 0x110; j++) {                
-                if (!ff) {
+                if (!notspace) {
                     if (filebuffer[j] != 0x20)
-                        ff = true;
+                        notspace = true;
                 }
-                if (ff) {
+                if (notspace) {
                     sbf.Append((char)filebuffer[j]);
                 }
             }
@@ -697,17 +697,17 @@ namespace Phoenix.Machine.Utils
         }
         
         public void reinitSRAM(int len, int start, int end) {
-            int isram = 0;
+            int sramlen = 0;
             this.bram_size  = len;
             this.bram_start = start;
             this.bram_end   = end;
             this.hasSaveRam = true;
-            isram = loadSRAM_PS();
-            if (isram == 0) {
+            sramlen = loadSRAM_PS();
+            if (sramlen == 0) {
                 console.Mem68K.initBRAM(bram_size, bram_start, bram_end);
             } else {
-                this.bram_size  = isram;
-                this.bram_end   = this.bram_start + isram - 1;
+                this.bram_size  = sramlen;
+                this.bram_end   = this.bram_start + sramlen - 1;
             }
         }
         public void resizeSRAM(int len, int end) {
