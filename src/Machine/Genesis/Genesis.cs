@@ -145,7 +145,7 @@ namespace Phoenix.Machine.Genesis
         private int SRAM_SAVE_DELAY = 60;
 
         private bool mode_autoselect = true;
-        private bool _isTrottle = true;
+        private bool _isThrottle = true;
         private bool autofix = true;
         #endregion
 
@@ -373,8 +373,6 @@ namespace Phoenix.Machine.Genesis
             _scr.switchON();
 
             initSound();
-
-            string _str = _rom.GameName;
 
             if (_paused)
             {
@@ -1107,8 +1105,7 @@ namespace Phoenix.Machine.Genesis
 
         public void setWorkingDir(string path)
         {
-            var patch = Path.Combine(path, "sps/");
-            _rom.setSaveSlotDir(patch);
+            _rom.setSaveSlotDir(Path.Combine(path, "sps/"));
         }
         #endregion
 

@@ -230,7 +230,7 @@ namespace Phoenix.Machine.Utils
                
                 long crc32 = (int)Crc32.Compute(fbcrc32, 512, crcLen);
                 for (int i = 0; i < ROM_W_EEPROM.Length/2; i++) {
-                    if ((ulong)ROM_W_EEPROM[i, 0] == (uint)crc32) {
+                    if (ROM_W_EEPROM[i, 0] == (uint)crc32) {
                         int type = (int)ROM_W_EEPROM[i, 1];
                         bram_size = X24C0x.TYPE_CAPACITY((X24C0x.TYPE)type);
                         // some CRC addresses are known and constant (3 instances)                           
@@ -348,16 +348,16 @@ namespace Phoenix.Machine.Utils
                 return false;
             }
             
-            bool ff = false;
+            bool notspace = false;
             StringBuilder sbf = new StringBuilder();
             // Machine
             int j = 0x100;
             for (; j < 0x110; j++) {                
-                if (!ff) {
+                if (!notspace) {
                     if (filebuffer[j] != 0x20)
-                        ff = true;
+                        notspace = true;
                 }
-                if (ff) {
+                if (notspace) {
                     sbf.Append((char)filebuffer[j]);
                 }
             }
@@ -498,7 +498,7 @@ namespace Phoenix.Machine.Utils
             int seed = 0;
             for (int i = 512; i < romdata.Length; i++) {
                 if ((i & 1) == 0) {
-                    seed += (((int)romdata[i] & 0xff) * 256);
+                    seed += ((romdata[i] & 0xff) * 256);
                 } else {
                     seed += (romdata[i] & 0xff);
                 }
@@ -624,8 +624,6 @@ namespace Phoenix.Machine.Utils
         }
         
         public bool saveState(GenesisSaveState state, string filePath) {
-            string path = filePath;
-
             string savepath = Path.GetDirectoryName(filePath);
 
             try
@@ -640,7 +638,7 @@ namespace Phoenix.Machine.Utils
                 scrambleState(buffer);
                 byte[] temp = new byte[buffer.Length];
                 System.Buffer.BlockCopy(buffer, 0, temp, 0, temp.Length);
-                File.WriteAllBytes(path, temp);
+                File.WriteAllBytes(filePath, temp);
                 if(hasSaveRam)
                     saveSRAM_PS();
             }
@@ -654,12 +652,9 @@ namespace Phoenix.Machine.Utils
         }
         
         public void loadState(GenesisSaveState state, string filePath) {
-            string path = filePath;
-
             try
             {
-                int savelen = state.Size;
-                byte[] temp = File.ReadAllBytes(path);
+                byte[] temp = File.ReadAllBytes(filePath);
                 sbyte[] buffer = new sbyte[temp.Length];
 
                 System.Buffer.BlockCopy(temp, 0, buffer, 0, temp.Length);
@@ -702,17 +697,17 @@ namespace Phoenix.Machine.Utils
         }
         
         public void reinitSRAM(int len, int start, int end) {
-            int isram = 0;
+            int sramlen = 0;
             this.bram_size  = len;
             this.bram_start = start;
             this.bram_end   = end;
             this.hasSaveRam = true;
-            isram = loadSRAM_PS();
-            if (isram == 0) {
+            sramlen = loadSRAM_PS();
+            if (sramlen == 0) {
                 console.Mem68K.initBRAM(bram_size, bram_start, bram_end);
             } else {
-                this.bram_size  = isram;
-                this.bram_end   = this.bram_start + isram - 1;
+                this.bram_size  = sramlen;
+                this.bram_end   = this.bram_start + sramlen - 1;
             }
         }
         public void resizeSRAM(int len, int end) {
@@ -790,21 +785,21 @@ namespace Phoenix.Machine.Utils
             try
             {
                 int i = 0x100;
-                while (((sbyte)buffer[i]) == 0x20) i++;
+                while (buffer[i] == 0x20) i++;
                 // "SEGA"
-                if ((sbyte)buffer[i] == 'S')
+                if (buffer[i] == 'S')
                 {
                     s++;
                 }
-                if ((sbyte)buffer[i + 0x01] == 'E')
+                if (buffer[i + 0x01] == 'E')
                 {
                     s++;
                 }
-                if ((sbyte)buffer[i + 0x02] == 'G')
+                if (buffer[i + 0x02] == 'G')
                 {
                     s++;
                 }
-                if ((sbyte)buffer[i + 0x03] == 'A')
+                if (buffer[i + 0x03] == 'A')
                 {
                     s++;
                 }

@@ -25,9 +25,9 @@ namespace Phoenix.Machine.CPU.Z80
 			{
 			case 0:
 			case 1:
-				return (int)(this.zram[address & 8191] & 255);
+				return this.zram[address & 8191] & 255;
 			case 2:
-				return (int)this.console._sound.readFM(address & 3);
+				return this.console._sound.readFM(address & 3);
 			case 3:
 				return 0;
 			default:
@@ -36,7 +36,7 @@ namespace Phoenix.Machine.CPU.Z80
 		}
 		public int read16(int address)
 		{
-			return (int)(this.read8(address) & 255) | (int)(this.read8(address + 1) & 255) << 8;
+			return (this.read8(address) & 255) | (this.read8(address + 1) & 255) << 8;
 		}
 		public byte read8_68k(int address)
 		{
@@ -89,16 +89,15 @@ namespace Phoenix.Machine.CPU.Z80
 				return;
 			case 3:
 				{
-					int z80_DEVICE_MAIN = address & 65280;
-					switch (z80_DEVICE_MAIN)
+					switch (address & 65280)
 					{
 					case 24576:
 						this.console.Mem68K.write_z80_bank(data & 1);
 						return;
 					case 32512:
 						{
-							int z80_DEVICE_MAIN2 = address & 31;
-							switch (z80_DEVICE_MAIN2)
+							int vdpPort = address & 31;
+							switch (vdpPort)
 							{
 							case 0:
 							case 1:
@@ -110,7 +109,7 @@ namespace Phoenix.Machine.CPU.Z80
 							case 7:
 								return;
 							default:
-								switch (z80_DEVICE_MAIN2)
+								switch (vdpPort)
 								{
 								case 17:
 								case 19:
