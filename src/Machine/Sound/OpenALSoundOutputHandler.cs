@@ -36,8 +36,7 @@ namespace Phoenix.Machine.Sound
 
         private List<uint> processedBuffers;
 
-        #region BLIP STreams _ MultBufferSolution
-        // MultBufferSolution
+        #region BLIP Streams
 
         /// <summary> Buffer to store sound data. </summary>
         private byte[] soundBuffer;
@@ -57,7 +56,6 @@ namespace Phoenix.Machine.Sound
         public void Init(ISoundSystem system, int SampleRate, int numScanlines, bool ntsc_timing)
         {
             this.SoundSystem = system;
-            // MultBufferSolution
             system.setup(SampleRate, numScanlines, ntsc_timing);
             try
             {
@@ -105,7 +103,6 @@ namespace Phoenix.Machine.Sound
                 OpenAL.AL10.alSourcef(source, OpenAL.AL10.AL_ROLLOFF_FACTOR, 0.0f);
                 OpenAL.AL10.alSourcei(source, OpenAL.AL10.AL_SOURCE_RELATIVE, OpenAL.AL10.AL_TRUE);
 
-                // MultBufferSolution
                 // Do this for each buffer
 
                 for (int i = 0; i < buffers.Length; i++)
@@ -125,7 +122,6 @@ namespace Phoenix.Machine.Sound
                 Enabled = false;
             }
 
-            // MultBufferSolution
             // prepare for copy / play
             isInited = true;
             oldNTSC = ntsc_timing;
@@ -213,7 +209,7 @@ namespace Phoenix.Machine.Sound
         }
         #endregion
 
-        #region BLIP Stream Routines - MultBufferSolution
+        #region BLIP Stream Routines
         public StoreMode StoreMode
         {
             get { return _storeMode; }
@@ -227,7 +223,6 @@ namespace Phoenix.Machine.Sound
 
 
             int queued;
-            // MultBufferSolution
             try
             {
                 OpenAL.AL10.alGetSourcei(source, OpenAL.AL10.AL_BUFFERS_PROCESSED, out queued);
