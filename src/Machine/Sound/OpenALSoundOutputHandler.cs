@@ -222,13 +222,13 @@ namespace Phoenix.Machine.Sound
         {
 
 
-            int queued;
+            int processed;
             try
             {
-                OpenAL.AL10.alGetSourcei(source, OpenAL.AL10.AL_BUFFERS_PROCESSED, out queued);
-                if (queued > 0)
+                OpenAL.AL10.alGetSourcei(source, OpenAL.AL10.AL_BUFFERS_PROCESSED, out processed);
+                if (processed > 0)
                 {
-                    for (uint i = 0; i < queued; i++)
+                    for (uint i = 0; i < processed; i++)
                     {
                         OpenAL.AL10.alSourceUnqueueBuffers(source, 1, pointer);
                         processedBuffers.Add(pointer[0]);
