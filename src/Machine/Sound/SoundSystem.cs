@@ -238,7 +238,7 @@ namespace Phoenix.Machine.Sound
             double tmp_c = 0.0;
             int tmp_i = 0;
 
-            tmp_a = (double)numFrameSamples / (double)numLines;
+            tmp_a = (double)numFrameSamples / numLines;
             tmp_c = Math.Ceiling(tmp_a);
             int tmp_x = numFrameSamples - ((int)(tmp_a) * numLines);
 
@@ -272,11 +272,11 @@ namespace Phoenix.Machine.Sound
 
                 if (tmp_samples > ST_lastUpdateSamplePSG)
                 {
-                    int tmp_numSamples = (int)tmp_samples - ST_lastUpdateSamplePSG;
+                    int tmp_numSamples = tmp_samples - ST_lastUpdateSamplePSG;
 
                     _psg.Update(mixbuf_L_PSG, mixbuf_R_PSG,
                                 ST_lastUpdateSamplePSG, tmp_numSamples, false);
-                    ST_lastUpdateSamplePSG = (int)tmp_samples;
+                    ST_lastUpdateSamplePSG = tmp_samples;
                 }
             }
             _psg.Write(data);
@@ -292,10 +292,10 @@ namespace Phoenix.Machine.Sound
 
                 if (tmp_samples > ST_lastUpdateSampleFM)
                 {
-                    int tmp_numSamples = (int)tmp_samples - ST_lastUpdateSampleFM;
+                    int tmp_numSamples = tmp_samples - ST_lastUpdateSampleFM;
 
                     _fm.update(mixbuf_L, mixbuf_R, ST_lastUpdateSampleFM, tmp_numSamples);
-                    ST_lastUpdateSampleFM = (int)tmp_samples;
+                    ST_lastUpdateSampleFM = tmp_samples;
                 }
             }
             _fm.write(address, data);
@@ -480,7 +480,7 @@ namespace Phoenix.Machine.Sound
         {
             double tmp = 0.0;
 
-            tmp = ((double)currentTickDelta / (double)ST_clksPerFrame) * this.samples_per_frame;
+            tmp = ((double)currentTickDelta / ST_clksPerFrame) * this.samples_per_frame;
             if (tmp > this.samples_per_frame)
                 tmp = this.samples_per_frame;
 
