@@ -233,30 +233,30 @@ namespace Phoenix.Machine.Sound
 
         public void makeTimingTable(int numFrameSamples, int numLines)
         {
-            double tmp_a = 0.0;
-            double tmp_b = 0.0;
-            double tmp_c = 0.0;
-            int tmp_i = 0;
+            double tmp_perLine = 0.0;
+            double tmp_sum = 0.0;
+            double tmp_ceil = 0.0;
+            int tmp_offset = 0;
 
-            tmp_a = (double)numFrameSamples / numLines;
-            tmp_c = Math.Ceiling(tmp_a);
-            int tmp_x = numFrameSamples - ((int)(tmp_a) * numLines);
+            tmp_perLine = (double)numFrameSamples / numLines;
+            tmp_ceil = Math.Ceiling(tmp_perLine);
+            int tmp_extra = numFrameSamples - ((int)(tmp_perLine) * numLines);
 
             for (int i = 0; i < scanlines; i++)
             {
-                tmp_b += tmp_a;
-                TimingTable[i][1] = tmp_i;
-                if (tmp_b > tmp_c && tmp_x > 0)
+                tmp_sum += tmp_perLine;
+                TimingTable[i][1] = tmp_offset;
+                if (tmp_sum > tmp_ceil && tmp_extra > 0)
                 {
-                    TimingTable[i][0] = (int)tmp_c;
-                    tmp_i += (int)tmp_c << 2;
-                    tmp_b -= tmp_c;
-                    tmp_x--;
+                    TimingTable[i][0] = (int)tmp_ceil;
+                    tmp_offset += (int)tmp_ceil << 2;
+                    tmp_sum -= tmp_ceil;
+                    tmp_extra--;
                 }
                 else
                 {
-                    TimingTable[i][0] = (int)tmp_a;
-                    tmp_i += (int)tmp_a << 2;
+                    TimingTable[i][0] = (int)tmp_perLine;
+                    tmp_offset += (int)tmp_perLine << 2;
                 }
             }
         }
