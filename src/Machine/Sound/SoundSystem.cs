@@ -74,7 +74,7 @@ namespace Phoenix.Machine.Sound
         private bool _isEmptyBuffer;
         private long samples_played;
 
-        private StoreMode bl;
+        private StoreMode storeMode;
         private readonly SAMPLE sample_size;
         private readonly ENDIAN endian;
 
