@@ -932,8 +932,8 @@ namespace Phoenix.Machine.Video
 			{
 				case 0: // VRAM read
 					tmp_address = ram_dst_address & 0xfffe;
-					tmp_data = (vram[(int)tmp_address] << 8) |
-						(vram[(int)tmp_address + 1]);
+					tmp_data = (vram[tmp_address] << 8) |
+						(vram[tmp_address + 1]);
 					break;
 
 				case 8: // CRAM read
@@ -941,7 +941,7 @@ namespace Phoenix.Machine.Video
 					break;
 
 				case 4: // SRAM read
-					tmp_data = vsram[(int)(ram_dst_address & 0x7e) >> 1];
+					tmp_data = vsram[(ram_dst_address & 0x7e) >> 1];
 					break;
 			}
 			ram_dst_address = ram_dst_address + auto_inc;
@@ -982,8 +982,8 @@ namespace Phoenix.Machine.Video
 					if ((ram_dst_address & 0x0001) != 0)
 						data = ((data & 0xff) << 8) | ((data >>> 8) & 0xff);
 
-					vram[(int)tmp_address] = (byte)((data >>> 8) & 0xff);
-					vram[(int)tmp_address + 1] = (byte)(data & 0xff);
+					vram[tmp_address] = (byte)((data >>> 8) & 0xff);
+					vram[tmp_address + 1] = (byte)(data & 0xff);
 
 					// if the write hits the sprite attribute table, the sprites must be parsed again
 					if (tmp_address >= baseAddress[SPRITES])
@@ -1003,7 +1003,7 @@ namespace Phoenix.Machine.Video
 					tmp_address = ram_dst_address & 0x7e;
 					int icram = tmp_address >>> 1;
 					tmp_data = (data & 0xEEE);
-					cram[(int)tmp_address] = tmp_data;
+					cram[tmp_address] = tmp_data;
 					int newBGC = useGenesisColors ? convertToRGB(tmp_data) : convertToMonitorRGB(tmp_data);
 					cram_rgb[icram] = newBGC;
 					if (icram == bgcIdx)
@@ -1022,7 +1022,7 @@ namespace Phoenix.Machine.Video
 					ram_dst_address &= 0x7f;
 					if (ram_dst_address < 0x50)
 					{
-						vsram[(int)ram_dst_address >> 1] = data & 0xffff;
+						vsram[ram_dst_address >> 1] = data & 0xffff;
 					}
 					break;
 			}
@@ -1037,7 +1037,7 @@ namespace Phoenix.Machine.Video
 		public int vram_w(int address)
 		{
 			address &= 0xfffe;
-			return ((vram[(int)address] & 0xff) << 8 | vram[(int)address + 1] & 0xff) & 0xffff;
+			return ((vram[address] & 0xff) << 8 | vram[address + 1] & 0xff) & 0xffff;
 		}
 
 		/// <summary>
@@ -1047,7 +1047,7 @@ namespace Phoenix.Machine.Video
 		public int vram_l(int address)
 		{
 			address &= 0xfffc;
-			return ((vram[(int)address] & 0xff) << 24 | (vram[(int)address + 1] & 0xff) << 16 | (vram[(int)address + 2] & 0xff) << 8 | vram[(int)address + 3] & 0xff);
+			return ((vram[address] & 0xff) << 24 | (vram[address + 1] & 0xff) << 16 | (vram[address + 2] & 0xff) << 8 | vram[address + 3] & 0xff);
 		}
 
 
@@ -1155,7 +1155,7 @@ namespace Phoenix.Machine.Video
 		{
 			dma_NextFinishCycle = console._68k.getCPUTicks() + getDMACycles(DMA_MODE_COPY, dma_length << 1);
 
-			int src_add = ((int)dma_src_address >> 1) & 0xffff;
+			int src_add = (dma_src_address >> 1) & 0xffff;
 
 			if (auto_inc == 1 && src_add + dma_length <= vram.Length && ram_dst_address + dma_length <= vram.Length)
 			{
@@ -1168,7 +1168,7 @@ namespace Phoenix.Machine.Video
 			{
 				do
 				{
-					vram[(int)ram_dst_address] = vram[(int)(src_add & 0xffff)];
+					vram[ram_dst_address] = vram[src_add & 0xffff];
 					src_add = (src_add + 1) & 0xffff;
 					ram_dst_address = (ram_dst_address + auto_inc) & 0xffff;
 				}
@@ -1196,20 +1196,20 @@ namespace Phoenix.Machine.Video
 			// FIFO writes interleaved with fill -- see Striker (?) and a few other Gens bugs
 			if ((ram_dst_address & 1) == 0)
 			{
-				vram[(int)ram_dst_address] = lsb;
-				vram[(int)ram_dst_address + 1] = msb;
+				vram[ram_dst_address] = lsb;
+				vram[ram_dst_address + 1] = msb;
 			}
 			else
 			{
-				vram[(int)(ram_dst_address & 0xfffe)] = msb;
-				vram[(int)ram_dst_address & 0xffff] = lsb;
+				vram[ram_dst_address & 0xfffe] = msb;
+				vram[ram_dst_address & 0xffff] = lsb;
 			}
 
 			ram_dst_address = (ram_dst_address + auto_inc) & 0xffff;
 
 			for (int i = 0; i < dma_length; i++)
 			{
-				vram[(int)ram_dst_address ^ 1] = msb;
+				vram[ram_dst_address ^ 1] = msb;
 				ram_dst_address = (ram_dst_address + auto_inc) & 0xffff;
 			}
 
