@@ -1272,7 +1272,7 @@ namespace Phoenix.Machine.Video
 		public int convertToRGB(int cramval)
 		{
 			if (RGBA_mode)
-				return unchecked((int)(((long)((cramval) & 0xE) << 4) | (long)((cramval & 0xE0) << 8) | (long)((cramval & 0xE00) << 12) | 0xff000000L));
+				return unchecked((int)(((cramval & 0xE) << 4) | ((cramval & 0xE0) << 8) | ((cramval & 0xE00) << 12) | 0xff000000L));
 			else
 				return ((cramval & 0xE) << 20) | ((cramval & 0xE0) << 8) | ((cramval & 0xE00) >> 4);
 		}
