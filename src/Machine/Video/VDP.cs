@@ -930,17 +930,17 @@ namespace Phoenix.Machine.Video
 			address_set_pending = false;
 			switch (ram_access_mode & 0x0f)
 			{
-				case 0: // VRAM read
+				case RAM_VRAM_READ: // VRAM read
 					tmp_address = ram_dst_address & 0xfffe;
 					tmp_data = (vram[tmp_address] << 8) |
 						(vram[tmp_address + 1]);
 					break;
 
-				case 8: // CRAM read
+				case RAM_CRAM_READ: // CRAM read
 					tmp_data = cram[(ram_dst_address & 0x7e)];
 					break;
 
-				case 4: // SRAM read
+				case RAM_VSRAM_READ: // SRAM read
 					tmp_data = vsram[(ram_dst_address & 0x7e) >> 1];
 					break;
 			}
@@ -973,7 +973,7 @@ namespace Phoenix.Machine.Video
 			switch (access)
 			{
 				// video ram
-				case 1:
+				case RAM_VRAM_WRITE:
 					vramfifo.put(2, scanline);
 
 					tmp_address = ram_dst_address & 0xfffe;
@@ -996,7 +996,7 @@ namespace Phoenix.Machine.Video
 					break;
 
 				// cram
-				case 3:
+				case RAM_CRAM_WRITE:
 					vramfifo.put(1, scanline);
 
 					// sanitize masked CRAM here
@@ -1017,7 +1017,7 @@ namespace Phoenix.Machine.Video
 					break;
 
 				// vsram
-				case 5:
+				case RAM_VSRAM_WRITE:
 					vramfifo.put(1, scanline);
 					ram_dst_address &= 0x7f;
 					if (ram_dst_address < 0x50)
@@ -1113,7 +1113,7 @@ namespace Phoenix.Machine.Video
 			int temp_length, access, data;
 			temp_length = dma_length;
 			access = ram_access_mode & 0x0f;
-			if (access == 1)
+			if (access == RAM_VRAM_WRITE)
 				temp_length = temp_length << 1;
 
 			long tc = getDMACycles(DMA_MODE_MEM_VRAM, temp_length);
