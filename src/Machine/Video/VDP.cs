@@ -1334,7 +1334,7 @@ namespace Phoenix.Machine.Video
 		/// </summary>
 		public void drawBGLine(int line)
 		{
-			System.Buffer.BlockCopy(bgcLine, 0, rgbLineData, 8 * 4, 320 * 4);
+			System.Buffer.BlockCopy(bgcLine, 0, rgbLineData, 8 * SIZE_OF_INT, 320 * SIZE_OF_INT);
 		}
 
 		/// <summary>
@@ -1430,7 +1430,7 @@ namespace Phoenix.Machine.Video
 					hcellToDraw = bufferStartPointer + (win_h_bp << 3);
 
 					rgbRestoreLength = 8 - (hscroll & 7);
-					System.Buffer.BlockCopy(rgbLineData, hcellToDraw * 4, rgbRestore, 0, rgbRestoreLength * 4);
+					System.Buffer.BlockCopy(rgbLineData, hcellToDraw * SIZE_OF_INT, rgbRestore, 0, rgbRestoreLength * SIZE_OF_INT);
 
 				}
 				else
@@ -1817,7 +1817,7 @@ namespace Phoenix.Machine.Video
 				// there's overlapping cell(s)
 				if (rgbRestoreLength > 0)
 				{
-					System.Buffer.BlockCopy(rgbRestore, 0, rgbLineData, hcellToDraw * 4, rgbRestoreLength * 4);
+					System.Buffer.BlockCopy(rgbRestore, 0, rgbLineData, hcellToDraw * SIZE_OF_INT, rgbRestoreLength * SIZE_OF_INT);
 				}
 				renderWindow(line, wstart, wend, priority);
 			}
@@ -2318,7 +2318,7 @@ namespace Phoenix.Machine.Video
 				spriteMaskMode = false;
 				spriteSpecialMaskMode = false;
 				lineReallyMasked = false;
-				System.Buffer.BlockCopy(defaulLineMasked, 0, lineMasked, 0, lineMasked.Length * 4);
+				System.Buffer.BlockCopy(defaulLineMasked, 0, lineMasked, 0, lineMasked.Length * SIZE_OF_INT);
 				System.Buffer.BlockCopy(defaulLineSpecialMask, 0, lineSpecialMask, 0, lineSpecialMask.Length);
 			}
 
@@ -2426,7 +2426,7 @@ namespace Phoenix.Machine.Video
 		public void renderSprites(int line, bool priority)
 		{
 			if (!priority)
-				System.Buffer.BlockCopy(defaulSpritePixelMask, 0, spritePixelMask, 0, spritePixelMask.Length * 4);
+				System.Buffer.BlockCopy(defaulSpritePixelMask, 0, spritePixelMask, 0, spritePixelMask.Length * SIZE_OF_INT);
 			line <<= ilce_shift;
 			for (int s = lowestPrioritySpriteLineIdx; s >= 0; s--)
 			{
@@ -2782,7 +2782,7 @@ namespace Phoenix.Machine.Video
 				{
 					// save the pixels that the overflowing sprite must not cover
 					restoreDest = vdp.bufferStartPointer + vdp.spriteRestoreX;
-					System.Buffer.BlockCopy(vdp.rgbLineData, restoreDest * 4, vdp.spriteRestore, 0, vdp.spriteRestoreLength * 4);
+					System.Buffer.BlockCopy(vdp.rgbLineData, restoreDest * SIZE_OF_INT, vdp.spriteRestore, 0, vdp.spriteRestoreLength * SIZE_OF_INT);
 					restoreNeeded = true;
 				}
 
@@ -2890,7 +2890,7 @@ namespace Phoenix.Machine.Video
 
 				if (restoreNeeded)
 				{
-					System.Buffer.BlockCopy(vdp.spriteRestore, 0, vdp.rgbLineData, restoreDest * 4, vdp.spriteRestoreLength * 4);
+					System.Buffer.BlockCopy(vdp.spriteRestore, 0, vdp.rgbLineData, restoreDest * SIZE_OF_INT, vdp.spriteRestoreLength * SIZE_OF_INT);
 				}
 			}
 
@@ -2920,7 +2920,7 @@ namespace Phoenix.Machine.Video
 				if (index == vdp.spriteOverflowIdx)
 				{
 					restoreDest = vdp.bufferStartPointer + vdp.spriteRestoreX;
-					System.Buffer.BlockCopy(vdp.rgbLineData, restoreDest * 4, vdp.spriteRestore, 0, vdp.spriteRestoreLength * 4);
+					System.Buffer.BlockCopy(vdp.rgbLineData, restoreDest * SIZE_OF_INT, vdp.spriteRestore, 0, vdp.spriteRestoreLength * SIZE_OF_INT);
 					restoreNeeded = true;
 				}
 
@@ -2976,7 +2976,7 @@ namespace Phoenix.Machine.Video
 
 				if (restoreNeeded)
 				{
-					System.Buffer.BlockCopy(vdp.spriteRestore, 0, vdp.rgbLineData, restoreDest * 4, vdp.spriteRestoreLength * 4);
+					System.Buffer.BlockCopy(vdp.spriteRestore, 0, vdp.rgbLineData, restoreDest * SIZE_OF_INT, vdp.spriteRestoreLength * SIZE_OF_INT);
 				}
 			}
 		}
