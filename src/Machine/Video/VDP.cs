@@ -716,9 +716,8 @@ namespace Phoenix.Machine.Video
 			}
 			// Set VDP Registers:
 			int reg;
-			int temp = data & 0xc000;
 
-			if (temp == 0x8000)
+			if ((data & 0xc000) == 0x8000)
 			{
 				tmp_data = data & 0xff;
 				ram_access_mode = 0;
@@ -968,9 +967,7 @@ namespace Phoenix.Machine.Video
 				return;
 			}
 
-			int access = (ram_access_mode & 0x0f);
-
-			switch (access)
+			switch (ram_access_mode & 0x0f)
 			{
 				// video ram
 				case RAM_VRAM_WRITE:
@@ -1110,10 +1107,9 @@ namespace Phoenix.Machine.Video
 		/// </summary>
 		public void dma_mem_vram()
 		{
-			int temp_length, access, data;
+			int temp_length, data;
 			temp_length = dma_length;
-			access = ram_access_mode & 0x0f;
-			if (access == RAM_VRAM_WRITE)
+			if ((ram_access_mode & 0x0f) == RAM_VRAM_WRITE)
 				temp_length = temp_length << 1;
 
 			long tc = getDMACycles(DMA_MODE_MEM_VRAM, temp_length);
