@@ -136,12 +136,12 @@ namespace Phoenix.Machine.Video
 		private readonly int[] spriteLineIds = new int[20];
 
 		private readonly int[] lineMasked = new int[480];
-		private readonly int[] defaulLineMasked = new int[480];
+		private readonly int[] defaultLineMasked = new int[480];
 		private readonly bool[] lineSpecialMask = new bool[480];
-		private readonly bool[] defaulLineSpecialMask = new bool[480];
+		private readonly bool[] defaultLineSpecialMask = new bool[480];
 		
 		private readonly int[] spritePixelMask = new int[320+16];
-		private readonly int[] defaulSpritePixelMask = new int[320+16];
+		private readonly int[] defaultSpritePixelMask = new int[320+16];
 
 		// line spacing
 		public int hint_timer = 0;
@@ -339,8 +339,8 @@ namespace Phoenix.Machine.Video
 			for (int i = 0; i < lineMasked.Length; i++)
 			{
 				lineMasked[i] = VECTOR_SPRITE_INDEX;
-				defaulLineMasked[i] = VECTOR_SPRITE_INDEX;
-				defaulLineSpecialMask[i] = false;
+				defaultLineMasked[i] = VECTOR_SPRITE_INDEX;
+				defaultLineSpecialMask[i] = false;
 			}
 
 			// blank composition line
@@ -353,9 +353,9 @@ namespace Phoenix.Machine.Video
 			Array.Clear(bgcLine, 0, bgcLine.Length);
 
 
-			for (int i = 0; i < defaulSpritePixelMask.Length; i++)
+			for (int i = 0; i < defaultSpritePixelMask.Length; i++)
 			{
-				defaulSpritePixelMask[i] = VECTOR_SPRITE_INDEX;
+				defaultSpritePixelMask[i] = VECTOR_SPRITE_INDEX;
 			}
 
 			//Initialize some varibles to 0
@@ -2314,8 +2314,8 @@ namespace Phoenix.Machine.Video
 				spriteMaskMode = false;
 				spriteSpecialMaskMode = false;
 				lineReallyMasked = false;
-				System.Buffer.BlockCopy(defaulLineMasked, 0, lineMasked, 0, lineMasked.Length * SIZE_OF_INT);
-				System.Buffer.BlockCopy(defaulLineSpecialMask, 0, lineSpecialMask, 0, lineSpecialMask.Length);
+				System.Buffer.BlockCopy(defaultLineMasked, 0, lineMasked, 0, lineMasked.Length * SIZE_OF_INT);
+				System.Buffer.BlockCopy(defaultLineSpecialMask, 0, lineSpecialMask, 0, lineSpecialMask.Length);
 			}
 
 			do
@@ -2422,7 +2422,7 @@ namespace Phoenix.Machine.Video
 		public void renderSprites(int line, bool priority)
 		{
 			if (!priority)
-				System.Buffer.BlockCopy(defaulSpritePixelMask, 0, spritePixelMask, 0, spritePixelMask.Length * SIZE_OF_INT);
+				System.Buffer.BlockCopy(defaultSpritePixelMask, 0, spritePixelMask, 0, spritePixelMask.Length * SIZE_OF_INT);
 			line <<= ilce_shift;
 			for (int s = lowestPrioritySpriteLineIdx; s >= 0; s--)
 			{
