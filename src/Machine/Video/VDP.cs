@@ -1357,7 +1357,7 @@ namespace Phoenix.Machine.Video
 		{
 			int charData;
 			int x, y;
-			bool isHighColor;
+			bool vflip;
 			bool mirror;
 			int temp;
 			int paletteIdx;
@@ -1479,9 +1479,9 @@ namespace Phoenix.Machine.Video
 					currentChar = (vram[charData & 0xfffe] << 8) | (vram[(charData & 0xfffe) + 1]);
 
 					//flip-x/y?
-					isHighColor = ((currentChar & 0x1000) != 0);
+					vflip = ((currentChar & 0x1000) != 0);
 					mirror = ((currentChar & 0x0800) != 0);
-					charData = ((currentChar & 0x7ff) << (5 + ilce_shift)) + (isHighColor ? ((8 << ilce_shift) - 1 - chlnAdd - (ilce_shift << 3)) << 2 + ilce_shift : (chlnAdd << 2 + ilce_shift));
+					charData = ((currentChar & 0x7ff) << (5 + ilce_shift)) + (vflip ? ((8 << ilce_shift) - 1 - chlnAdd - (ilce_shift << 3)) << 2 + ilce_shift : (chlnAdd << 2 + ilce_shift));
 					paletteIdx = (currentChar >> 13) & 3;
 					paletteIdx <<= 4;//0-24, palette * 16
 
@@ -1704,9 +1704,9 @@ namespace Phoenix.Machine.Video
 					else
 					{
 						//flip-x/y?
-						isHighColor = ((currentChar & 0x1000) != 0);
+						vflip = ((currentChar & 0x1000) != 0);
 						mirror = ((currentChar & 0x0800) != 0);
-						charData = ((currentChar & 0x7ff) << (5 + ilce_shift)) + (isHighColor ? ((8 << ilce_shift) - 1 - chlnAdd - (ilce_shift << 3)) << 2 + ilce_shift : (chlnAdd << 2 + ilce_shift));
+						charData = ((currentChar & 0x7ff) << (5 + ilce_shift)) + (vflip ? ((8 << ilce_shift) - 1 - chlnAdd - (ilce_shift << 3)) << 2 + ilce_shift : (chlnAdd << 2 + ilce_shift));
 
 						paletteIdx = (currentChar >> 13) & 3;
 						paletteIdx <<= 4;//0-24, palette * 16
@@ -1832,7 +1832,7 @@ namespace Phoenix.Machine.Video
 			int line_base;
 			int leftColPitch;
 			int tileLine;
-			bool mirror, high;
+			bool mirror, vflip;
 
 			int tchar;
 
@@ -1851,10 +1851,10 @@ namespace Phoenix.Machine.Video
 					tmpIdx = (line_base + (hcell << 1)) & 0xfffe;
 					tchar = ((vram[tmpIdx] << 8) | (vram[tmpIdx + 1])) & 0xffff;
 
-					high = ((tchar & 0x1000) != 0);
+					vflip = ((tchar & 0x1000) != 0);
 					mirror = ((tchar & 0x0800) != 0);
 
-					charData = ((tchar & 0x7ff) << (5 + ilce_shift)) + (high ? (((8 << ilce_shift) - 1 - tileLine - (ilce_shift << 3)) << 2 + ilce_shift) : (tileLine << 2 + ilce_shift));
+					charData = ((tchar & 0x7ff) << (5 + ilce_shift)) + (vflip ? (((8 << ilce_shift) - 1 - tileLine - (ilce_shift << 3)) << 2 + ilce_shift) : (tileLine << 2 + ilce_shift));
 
 					palette = ((tchar >> 13) & 3) << 4;
 
@@ -2068,10 +2068,10 @@ namespace Phoenix.Machine.Video
 				// name table data location
 				tmpIdx = (line_base + (hcell << 1)) & 0xfffe;
 				tchar = ((vram[tmpIdx] << 8) | (vram[tmpIdx + 1])) & 0xffff;
-				high = ((tchar & 0x1000) != 0);
+				vflip = ((tchar & 0x1000) != 0);
 				mirror = ((tchar & 0x0800) != 0);
 
-				charData = ((tchar & 0x7ff) << (5 + ilce_shift)) + (high ? (((8 << ilce_shift) - 1 - tileLine - (ilce_shift << 3)) << 2 + ilce_shift) : (tileLine << 2 + ilce_shift));
+				charData = ((tchar & 0x7ff) << (5 + ilce_shift)) + (vflip ? (((8 << ilce_shift) - 1 - tileLine - (ilce_shift << 3)) << 2 + ilce_shift) : (tileLine << 2 + ilce_shift));
 
 				palette = ((tchar >> 13) & 3) << 4;
 
