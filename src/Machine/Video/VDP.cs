@@ -644,7 +644,7 @@ namespace Phoenix.Machine.Video
 		/// </summary>
 		public int read_ctrl()
 		{
-			int temp;
+			int status;
 
 			address_set_pending = false;
 			// >> Mask:
@@ -685,20 +685,20 @@ namespace Phoenix.Machine.Video
 				reg_status.DMAbusy = 0;
 
 
-			temp = reg_status.read();
+			status = reg_status.read();
 
 			// bad temp fix from Gens rerecording
 			// Disables display register status
 			if (!disp_enabled)
 			{
-				temp |= 0x0008;
+				status |= 0x0008;
 			}
 
 			// clear VINT, sprite collision, sprite overflow
 			reg_status.VINTpending = 0;
 			reg_status.SpriteCollision = 0;
 			reg_status.SpriteOverflow = 0;
-			return temp;
+			return status;
 		}
 
 		/// <summary>
