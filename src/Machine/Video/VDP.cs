@@ -1050,7 +1050,7 @@ namespace Phoenix.Machine.Video
 
 		public long getDMACycles(int dmaType, int length)
 		{
-			int iColumn = scanline;
+			int iLine = scanline;
 			double iCycle = 0;
 			double iRowTmp = 0;
 			double scanlineCycles = 488;
@@ -1075,7 +1075,7 @@ namespace Phoenix.Machine.Video
 			}
 			do
 			{
-				if (iColumn < console.num_visible_scanlines && disp_enabled)
+				if (iLine < console.num_visible_scanlines && disp_enabled)
 				{
 					iRowTmp += dcyctab;
 				}
@@ -1087,10 +1087,10 @@ namespace Phoenix.Machine.Video
 				{
 					iCycle += iRowTmp;
 					iRowTmp = 0;
-					iColumn++;
-					if (iColumn > console.num_scanlines)
+					iLine++;
+					if (iLine > console.num_scanlines)
 					{
-						iColumn = 0;
+						iLine = 0;
 					}
 				}
 			} while ((length -= 1) > 0);
