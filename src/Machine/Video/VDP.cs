@@ -2342,7 +2342,7 @@ namespace Phoenix.Machine.Video
 		public int evalSpriteLine(int line)
 		{
 			// evaluate how many sprites are on line, and if masking will take place on the line:
-			int num = 0;
+			int spriteCount = 0;
 			lineReallyMasked = false;
 			spriteDrawnLine = 0;
 			spriteDrawnPixels = 0;
@@ -2368,12 +2368,12 @@ namespace Phoenix.Machine.Video
 						{
 							reg_status.SpriteOverflow = 1;
 							spriteOverflowIdx = IDX_NONE;
-							return num;
+							return spriteCount;
 						}
 						if (spriteDrawnPixels > screenHDots)
 						{
 							reg_status.SpriteOverflow = 1;
-							lowestPrioritySpriteLineIdx = num;
+							lowestPrioritySpriteLineIdx = spriteCount;
 							spriteOverflowIdx = b;
 							spriteRestoreLength = (spriteDrawnPixels - screenHDots) % screenHDots;
 							spriteRestoreX = spritebuf[b].x + spritebuf[b].hDots - spriteRestoreLength;
@@ -2399,21 +2399,21 @@ namespace Phoenix.Machine.Video
 									spriteRestoreX = 0;
 								}
 							}
-							spriteLineIds[num++] = b;
+							spriteLineIds[spriteCount++] = b;
 							// the next sprite remains
-							return num;
+							return spriteCount;
 						}
 						else
 						{
-							lowestPrioritySpriteLineIdx = num;
-							spriteLineIds[num++] = b;
+							lowestPrioritySpriteLineIdx = spriteCount;
+							spriteLineIds[spriteCount++] = b;
 						}
 					}
 				}
 			}
 			// no overflow
 			spriteOverflowIdx = IDX_NONE;
-			return num;
+			return spriteCount;
 		}
 
 		/// <summary>
