@@ -2223,7 +2223,7 @@ namespace Phoenix.Machine.Video
 					}
 				}
 				// there are 2 segments on each step that is drawn (priority = 1 and 0)
-				bool wtd = false;
+				bool cprio1 = false;
 
 				// Draw scrolling plane B
 				if (console.render_scrollb) renderScrollLayer(line, SCROLL_B, false);
@@ -2239,7 +2239,7 @@ namespace Phoenix.Machine.Video
 					// Draw scrolling plane A
 					if (console.render_scrolla) renderScrollLayer(line, SCROLL_A, false);
 				}
-				wtd = wrongPriority;
+				cprio1 = wrongPriority;
 				wrongPriority = false;
 				bool cprio2 = (evalSpriteLine(line) != 0);
 
@@ -2258,7 +2258,7 @@ namespace Phoenix.Machine.Video
 
 				if (winLineDrawn)
 				{
-					if (wtd)
+					if (cprio1)
 					{
 						// Draw window plane
 						if (console.render_win) renderWindow(line, 0, screenHCells, true);
@@ -2266,7 +2266,7 @@ namespace Phoenix.Machine.Video
 				}
 				else
 				{
-					if (wtd)
+					if (cprio1)
 					{
 						// Draw scrolling plane A
 						if (console.render_scrolla) renderScrollLayer(line, SCROLL_A, true);
