@@ -187,7 +187,7 @@ namespace Phoenix.Machine.Sound
                 // freq 4 with 2706 left over.
                 psg.CounterPos += psg.SampleStep;
                 int freq = psg.CounterPos >> 12;
-                psg.CounterPos &= (1 << 12) - 1;
+                psg.CounterPos &= FIXED_STEP - 1;
 
                 psg.Counter[0] -= freq;
                 // A zero period holds the channel at positive full scale with its counter at 0, so
