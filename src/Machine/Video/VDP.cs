@@ -136,12 +136,12 @@ namespace Phoenix.Machine.Video
 		private readonly int[] spriteLineIds = new int[20];
 
 		private readonly int[] lineMasked = new int[480];
-		private readonly int[] defaulLineMasked = new int[480];
+		private readonly int[] defaultLineMasked = new int[480];
 		private readonly bool[] lineSpecialMask = new bool[480];
-		private readonly bool[] defaulLineSpecialMask = new bool[480];
+		private readonly bool[] defaultLineSpecialMask = new bool[480];
 		
 		private readonly int[] spritePixelMask = new int[320+16];
-		private readonly int[] defaulSpritePixelMask = new int[320+16];
+		private readonly int[] defaultSpritePixelMask = new int[320+16];
 
 		// line spacing
 		public int hint_timer = 0;
@@ -339,8 +339,8 @@ namespace Phoenix.Machine.Video
 			for (int i = 0; i < lineMasked.Length; i++)
 			{
 				lineMasked[i] = VECTOR_SPRITE_INDEX;
-				defaulLineMasked[i] = VECTOR_SPRITE_INDEX;
-				defaulLineSpecialMask[i] = false;
+				defaultLineMasked[i] = VECTOR_SPRITE_INDEX;
+				defaultLineSpecialMask[i] = false;
 			}
 
 			// blank composition line
@@ -353,9 +353,9 @@ namespace Phoenix.Machine.Video
 			Array.Clear(bgcLine, 0, bgcLine.Length);
 
 
-			for (int i = 0; i < defaulSpritePixelMask.Length; i++)
+			for (int i = 0; i < defaultSpritePixelMask.Length; i++)
 			{
-				defaulSpritePixelMask[i] = VECTOR_SPRITE_INDEX;
+				defaultSpritePixelMask[i] = VECTOR_SPRITE_INDEX;
 			}
 
 			//Initialize some varibles to 0
@@ -644,7 +644,7 @@ namespace Phoenix.Machine.Video
 		/// </summary>
 		public int read_ctrl()
 		{
-			int temp;
+			int status;
 
 			address_set_pending = false;
 			// >> Mask:
@@ -685,20 +685,20 @@ namespace Phoenix.Machine.Video
 				reg_status.DMAbusy = 0;
 
 
-			temp = reg_status.read();
+			status = reg_status.read();
 
 			// bad temp fix from Gens rerecording
 			// Disables display register status
 			if (!disp_enabled)
 			{
-				temp |= 0x0008;
+				status |= 0x0008;
 			}
 
 			// clear VINT, sprite collision, sprite overflow
 			reg_status.VINTpending = 0;
 			reg_status.SpriteCollision = 0;
 			reg_status.SpriteOverflow = 0;
-			return temp;
+			return status;
 		}
 
 		/// <summary>
@@ -716,9 +716,8 @@ namespace Phoenix.Machine.Video
 			}
 			// Set VDP Registers:
 			int reg;
-			int temp = data & 0xc000;
 
-			if (temp == 0x8000)
+			if ((data & 0xc000) == 0x8000)
 			{
 				tmp_data = data & 0xff;
 				ram_access_mode = 0;
@@ -930,18 +929,18 @@ namespace Phoenix.Machine.Video
 			address_set_pending = false;
 			switch (ram_access_mode & 0x0f)
 			{
-				case 0: // VRAM read
+				case RAM_VRAM_READ: // VRAM read
 					tmp_address = ram_dst_address & 0xfffe;
-					tmp_data = (vram[(int)tmp_address] << 8) |
-						(vram[(int)tmp_address + 1]);
+					tmp_data = (vram[tmp_address] << 8) |
+						(vram[tmp_address + 1]);
 					break;
 
-				case 8: // CRAM read
+				case RAM_CRAM_READ: // CRAM read
 					tmp_data = cram[(ram_dst_address & 0x7e)];
 					break;
 
-				case 4: // SRAM read
-					tmp_data = vsram[(int)(ram_dst_address & 0x7e) >> 1];
+				case RAM_VSRAM_READ: // SRAM read
+					tmp_data = vsram[(ram_dst_address & 0x7e) >> 1];
 					break;
 			}
 			ram_dst_address = ram_dst_address + auto_inc;
@@ -968,12 +967,10 @@ namespace Phoenix.Machine.Video
 				return;
 			}
 
-			int access = (ram_access_mode & 0x0f);
-
-			switch (access)
+			switch (ram_access_mode & 0x0f)
 			{
 				// video ram
-				case 1:
+				case RAM_VRAM_WRITE:
 					vramfifo.put(2, scanline);
 
 					tmp_address = ram_dst_address & 0xfffe;
@@ -982,8 +979,8 @@ namespace Phoenix.Machine.Video
 					if ((ram_dst_address & 0x0001) != 0)
 						data = ((data & 0xff) << 8) | ((data >>> 8) & 0xff);
 
-					vram[(int)tmp_address] = (byte)((data >>> 8) & 0xff);
-					vram[(int)tmp_address + 1] = (byte)(data & 0xff);
+					vram[tmp_address] = (byte)((data >>> 8) & 0xff);
+					vram[tmp_address + 1] = (byte)(data & 0xff);
 
 					// if the write hits the sprite attribute table, the sprites must be parsed again
 					if (tmp_address >= baseAddress[SPRITES])
@@ -996,14 +993,14 @@ namespace Phoenix.Machine.Video
 					break;
 
 				// cram
-				case 3:
+				case RAM_CRAM_WRITE:
 					vramfifo.put(1, scanline);
 
 					// sanitize masked CRAM here
 					tmp_address = ram_dst_address & 0x7e;
 					int icram = tmp_address >>> 1;
 					tmp_data = (data & 0xEEE);
-					cram[(int)tmp_address] = tmp_data;
+					cram[tmp_address] = tmp_data;
 					int newBGC = useGenesisColors ? convertToRGB(tmp_data) : convertToMonitorRGB(tmp_data);
 					cram_rgb[icram] = newBGC;
 					if (icram == bgcIdx)
@@ -1017,12 +1014,12 @@ namespace Phoenix.Machine.Video
 					break;
 
 				// vsram
-				case 5:
+				case RAM_VSRAM_WRITE:
 					vramfifo.put(1, scanline);
 					ram_dst_address &= 0x7f;
 					if (ram_dst_address < 0x50)
 					{
-						vsram[(int)ram_dst_address >> 1] = data & 0xffff;
+						vsram[ram_dst_address >> 1] = data & 0xffff;
 					}
 					break;
 			}
@@ -1037,7 +1034,7 @@ namespace Phoenix.Machine.Video
 		public int vram_w(int address)
 		{
 			address &= 0xfffe;
-			return ((vram[(int)address] & 0xff) << 8 | vram[(int)address + 1] & 0xff) & 0xffff;
+			return ((vram[address] & 0xff) << 8 | vram[address + 1] & 0xff) & 0xffff;
 		}
 
 		/// <summary>
@@ -1047,13 +1044,13 @@ namespace Phoenix.Machine.Video
 		public int vram_l(int address)
 		{
 			address &= 0xfffc;
-			return ((vram[(int)address] & 0xff) << 24 | (vram[(int)address + 1] & 0xff) << 16 | (vram[(int)address + 2] & 0xff) << 8 | vram[(int)address + 3] & 0xff);
+			return ((vram[address] & 0xff) << 24 | (vram[address + 1] & 0xff) << 16 | (vram[address + 2] & 0xff) << 8 | vram[address + 3] & 0xff);
 		}
 
 
 		public long getDMACycles(int dmaType, int length)
 		{
-			int iColumn = scanline;
+			int iLine = scanline;
 			double iCycle = 0;
 			double iRowTmp = 0;
 			double scanlineCycles = 488;
@@ -1078,7 +1075,7 @@ namespace Phoenix.Machine.Video
 			}
 			do
 			{
-				if (iColumn < console.num_visible_scanlines && disp_enabled)
+				if (iLine < console.num_visible_scanlines && disp_enabled)
 				{
 					iRowTmp += dcyctab;
 				}
@@ -1090,10 +1087,10 @@ namespace Phoenix.Machine.Video
 				{
 					iCycle += iRowTmp;
 					iRowTmp = 0;
-					iColumn++;
-					if (iColumn > console.num_scanlines)
+					iLine++;
+					if (iLine > console.num_scanlines)
 					{
-						iColumn = 0;
+						iLine = 0;
 					}
 				}
 			} while ((length -= 1) > 0);
@@ -1110,10 +1107,9 @@ namespace Phoenix.Machine.Video
 		/// </summary>
 		public void dma_mem_vram()
 		{
-			int temp_length, access, data;
+			int temp_length, data;
 			temp_length = dma_length;
-			access = ram_access_mode & 0x0f;
-			if (access == 1)
+			if ((ram_access_mode & 0x0f) == RAM_VRAM_WRITE)
 				temp_length = temp_length << 1;
 
 			long tc = getDMACycles(DMA_MODE_MEM_VRAM, temp_length);
@@ -1155,7 +1151,7 @@ namespace Phoenix.Machine.Video
 		{
 			dma_NextFinishCycle = console._68k.getCPUTicks() + getDMACycles(DMA_MODE_COPY, dma_length << 1);
 
-			int src_add = ((int)dma_src_address >> 1) & 0xffff;
+			int src_add = (dma_src_address >> 1) & 0xffff;
 
 			if (auto_inc == 1 && src_add + dma_length <= vram.Length && ram_dst_address + dma_length <= vram.Length)
 			{
@@ -1168,7 +1164,7 @@ namespace Phoenix.Machine.Video
 			{
 				do
 				{
-					vram[(int)ram_dst_address] = vram[(int)(src_add & 0xffff)];
+					vram[ram_dst_address] = vram[src_add & 0xffff];
 					src_add = (src_add + 1) & 0xffff;
 					ram_dst_address = (ram_dst_address + auto_inc) & 0xffff;
 				}
@@ -1196,20 +1192,20 @@ namespace Phoenix.Machine.Video
 			// FIFO writes interleaved with fill -- see Striker (?) and a few other Gens bugs
 			if ((ram_dst_address & 1) == 0)
 			{
-				vram[(int)ram_dst_address] = lsb;
-				vram[(int)ram_dst_address + 1] = msb;
+				vram[ram_dst_address] = lsb;
+				vram[ram_dst_address + 1] = msb;
 			}
 			else
 			{
-				vram[(int)(ram_dst_address & 0xfffe)] = msb;
-				vram[(int)ram_dst_address & 0xffff] = lsb;
+				vram[ram_dst_address & 0xfffe] = msb;
+				vram[ram_dst_address & 0xffff] = lsb;
 			}
 
 			ram_dst_address = (ram_dst_address + auto_inc) & 0xffff;
 
 			for (int i = 0; i < dma_length; i++)
 			{
-				vram[(int)ram_dst_address ^ 1] = msb;
+				vram[ram_dst_address ^ 1] = msb;
 				ram_dst_address = (ram_dst_address + auto_inc) & 0xffff;
 			}
 
@@ -1272,7 +1268,7 @@ namespace Phoenix.Machine.Video
 		public int convertToRGB(int cramval)
 		{
 			if (RGBA_mode)
-				return unchecked((int)(((long)((cramval) & 0xE) << 4) | (long)((cramval & 0xE0) << 8) | (long)((cramval & 0xE00) << 12) | 0xff000000L));
+				return unchecked((int)(((cramval & 0xE) << 4) | ((cramval & 0xE0) << 8) | ((cramval & 0xE00) << 12) | 0xff000000L));
 			else
 				return ((cramval & 0xE) << 20) | ((cramval & 0xE0) << 8) | ((cramval & 0xE00) >> 4);
 		}
@@ -1334,7 +1330,7 @@ namespace Phoenix.Machine.Video
 		/// </summary>
 		public void drawBGLine(int line)
 		{
-			System.Buffer.BlockCopy(bgcLine, 0, rgbLineData, 8 * 4, 320 * 4);
+			System.Buffer.BlockCopy(bgcLine, 0, rgbLineData, 8 * SIZE_OF_INT, 320 * SIZE_OF_INT);
 		}
 
 		/// <summary>
@@ -1361,7 +1357,7 @@ namespace Phoenix.Machine.Video
 		{
 			int charData;
 			int x, y;
-			bool isHighColor;
+			bool vflip;
 			bool mirror;
 			int temp;
 			int paletteIdx;
@@ -1430,7 +1426,7 @@ namespace Phoenix.Machine.Video
 					hcellToDraw = bufferStartPointer + (win_h_bp << 3);
 
 					rgbRestoreLength = 8 - (hscroll & 7);
-					System.Buffer.BlockCopy(rgbLineData, hcellToDraw * 4, rgbRestore, 0, rgbRestoreLength * 4);
+					System.Buffer.BlockCopy(rgbLineData, hcellToDraw * SIZE_OF_INT, rgbRestore, 0, rgbRestoreLength * SIZE_OF_INT);
 
 				}
 				else
@@ -1483,9 +1479,9 @@ namespace Phoenix.Machine.Video
 					currentChar = (vram[charData & 0xfffe] << 8) | (vram[(charData & 0xfffe) + 1]);
 
 					//flip-x/y?
-					isHighColor = ((currentChar & 0x1000) != 0);
+					vflip = ((currentChar & 0x1000) != 0);
 					mirror = ((currentChar & 0x0800) != 0);
-					charData = ((currentChar & 0x7ff) << (5 + ilce_shift)) + (isHighColor ? ((8 << ilce_shift) - 1 - chlnAdd - (ilce_shift << 3)) << 2 + ilce_shift : (chlnAdd << 2 + ilce_shift));
+					charData = ((currentChar & 0x7ff) << (5 + ilce_shift)) + (vflip ? ((8 << ilce_shift) - 1 - chlnAdd - (ilce_shift << 3)) << 2 + ilce_shift : (chlnAdd << 2 + ilce_shift));
 					paletteIdx = (currentChar >> 13) & 3;
 					paletteIdx <<= 4;//0-24, palette * 16
 
@@ -1708,9 +1704,9 @@ namespace Phoenix.Machine.Video
 					else
 					{
 						//flip-x/y?
-						isHighColor = ((currentChar & 0x1000) != 0);
+						vflip = ((currentChar & 0x1000) != 0);
 						mirror = ((currentChar & 0x0800) != 0);
-						charData = ((currentChar & 0x7ff) << (5 + ilce_shift)) + (isHighColor ? ((8 << ilce_shift) - 1 - chlnAdd - (ilce_shift << 3)) << 2 + ilce_shift : (chlnAdd << 2 + ilce_shift));
+						charData = ((currentChar & 0x7ff) << (5 + ilce_shift)) + (vflip ? ((8 << ilce_shift) - 1 - chlnAdd - (ilce_shift << 3)) << 2 + ilce_shift : (chlnAdd << 2 + ilce_shift));
 
 						paletteIdx = (currentChar >> 13) & 3;
 						paletteIdx <<= 4;//0-24, palette * 16
@@ -1817,7 +1813,7 @@ namespace Phoenix.Machine.Video
 				// there's overlapping cell(s)
 				if (rgbRestoreLength > 0)
 				{
-					System.Buffer.BlockCopy(rgbRestore, 0, rgbLineData, hcellToDraw * 4, rgbRestoreLength * 4);
+					System.Buffer.BlockCopy(rgbRestore, 0, rgbLineData, hcellToDraw * SIZE_OF_INT, rgbRestoreLength * SIZE_OF_INT);
 				}
 				renderWindow(line, wstart, wend, priority);
 			}
@@ -1836,7 +1832,7 @@ namespace Phoenix.Machine.Video
 			int line_base;
 			int leftColPitch;
 			int tileLine;
-			bool mirror, high;
+			bool mirror, vflip;
 
 			int tchar;
 
@@ -1855,10 +1851,10 @@ namespace Phoenix.Machine.Video
 					tmpIdx = (line_base + (hcell << 1)) & 0xfffe;
 					tchar = ((vram[tmpIdx] << 8) | (vram[tmpIdx + 1])) & 0xffff;
 
-					high = ((tchar & 0x1000) != 0);
+					vflip = ((tchar & 0x1000) != 0);
 					mirror = ((tchar & 0x0800) != 0);
 
-					charData = ((tchar & 0x7ff) << (5 + ilce_shift)) + (high ? (((8 << ilce_shift) - 1 - tileLine - (ilce_shift << 3)) << 2 + ilce_shift) : (tileLine << 2 + ilce_shift));
+					charData = ((tchar & 0x7ff) << (5 + ilce_shift)) + (vflip ? (((8 << ilce_shift) - 1 - tileLine - (ilce_shift << 3)) << 2 + ilce_shift) : (tileLine << 2 + ilce_shift));
 
 					palette = ((tchar >> 13) & 3) << 4;
 
@@ -2072,10 +2068,10 @@ namespace Phoenix.Machine.Video
 				// name table data location
 				tmpIdx = (line_base + (hcell << 1)) & 0xfffe;
 				tchar = ((vram[tmpIdx] << 8) | (vram[tmpIdx + 1])) & 0xffff;
-				high = ((tchar & 0x1000) != 0);
+				vflip = ((tchar & 0x1000) != 0);
 				mirror = ((tchar & 0x0800) != 0);
 
-				charData = ((tchar & 0x7ff) << (5 + ilce_shift)) + (high ? (((8 << ilce_shift) - 1 - tileLine - (ilce_shift << 3)) << 2 + ilce_shift) : (tileLine << 2 + ilce_shift));
+				charData = ((tchar & 0x7ff) << (5 + ilce_shift)) + (vflip ? (((8 << ilce_shift) - 1 - tileLine - (ilce_shift << 3)) << 2 + ilce_shift) : (tileLine << 2 + ilce_shift));
 
 				palette = ((tchar >> 13) & 3) << 4;
 
@@ -2227,7 +2223,7 @@ namespace Phoenix.Machine.Video
 					}
 				}
 				// there are 2 segments on each step that is drawn (priority = 1 and 0)
-				bool wtd = false;
+				bool cprio1 = false;
 
 				// Draw scrolling plane B
 				if (console.render_scrollb) renderScrollLayer(line, SCROLL_B, false);
@@ -2243,7 +2239,7 @@ namespace Phoenix.Machine.Video
 					// Draw scrolling plane A
 					if (console.render_scrolla) renderScrollLayer(line, SCROLL_A, false);
 				}
-				wtd = wrongPriority;
+				cprio1 = wrongPriority;
 				wrongPriority = false;
 				bool cprio2 = (evalSpriteLine(line) != 0);
 
@@ -2262,7 +2258,7 @@ namespace Phoenix.Machine.Video
 
 				if (winLineDrawn)
 				{
-					if (wtd)
+					if (cprio1)
 					{
 						// Draw window plane
 						if (console.render_win) renderWindow(line, 0, screenHCells, true);
@@ -2270,7 +2266,7 @@ namespace Phoenix.Machine.Video
 				}
 				else
 				{
-					if (wtd)
+					if (cprio1)
 					{
 						// Draw scrolling plane A
 						if (console.render_scrolla) renderScrollLayer(line, SCROLL_A, true);
@@ -2318,8 +2314,8 @@ namespace Phoenix.Machine.Video
 				spriteMaskMode = false;
 				spriteSpecialMaskMode = false;
 				lineReallyMasked = false;
-				System.Buffer.BlockCopy(defaulLineMasked, 0, lineMasked, 0, lineMasked.Length * 4);
-				System.Buffer.BlockCopy(defaulLineSpecialMask, 0, lineSpecialMask, 0, lineSpecialMask.Length);
+				System.Buffer.BlockCopy(defaultLineMasked, 0, lineMasked, 0, lineMasked.Length * SIZE_OF_INT);
+				System.Buffer.BlockCopy(defaultLineSpecialMask, 0, lineSpecialMask, 0, lineSpecialMask.Length);
 			}
 
 			do
@@ -2346,7 +2342,7 @@ namespace Phoenix.Machine.Video
 		public int evalSpriteLine(int line)
 		{
 			// evaluate how many sprites are on line, and if masking will take place on the line:
-			int num = 0;
+			int spriteCount = 0;
 			lineReallyMasked = false;
 			spriteDrawnLine = 0;
 			spriteDrawnPixels = 0;
@@ -2372,12 +2368,12 @@ namespace Phoenix.Machine.Video
 						{
 							reg_status.SpriteOverflow = 1;
 							spriteOverflowIdx = IDX_NONE;
-							return num;
+							return spriteCount;
 						}
 						if (spriteDrawnPixels > screenHDots)
 						{
 							reg_status.SpriteOverflow = 1;
-							lowestPrioritySpriteLineIdx = num;
+							lowestPrioritySpriteLineIdx = spriteCount;
 							spriteOverflowIdx = b;
 							spriteRestoreLength = (spriteDrawnPixels - screenHDots) % screenHDots;
 							spriteRestoreX = spritebuf[b].x + spritebuf[b].hDots - spriteRestoreLength;
@@ -2403,21 +2399,21 @@ namespace Phoenix.Machine.Video
 									spriteRestoreX = 0;
 								}
 							}
-							spriteLineIds[num++] = b;
+							spriteLineIds[spriteCount++] = b;
 							// the next sprite remains
-							return num;
+							return spriteCount;
 						}
 						else
 						{
-							lowestPrioritySpriteLineIdx = num;
-							spriteLineIds[num++] = b;
+							lowestPrioritySpriteLineIdx = spriteCount;
+							spriteLineIds[spriteCount++] = b;
 						}
 					}
 				}
 			}
 			// no overflow
 			spriteOverflowIdx = IDX_NONE;
-			return num;
+			return spriteCount;
 		}
 
 		/// <summary>
@@ -2426,7 +2422,7 @@ namespace Phoenix.Machine.Video
 		public void renderSprites(int line, bool priority)
 		{
 			if (!priority)
-				System.Buffer.BlockCopy(defaulSpritePixelMask, 0, spritePixelMask, 0, spritePixelMask.Length * 4);
+				System.Buffer.BlockCopy(defaultSpritePixelMask, 0, spritePixelMask, 0, spritePixelMask.Length * SIZE_OF_INT);
 			line <<= ilce_shift;
 			for (int s = lowestPrioritySpriteLineIdx; s >= 0; s--)
 			{
@@ -2782,7 +2778,7 @@ namespace Phoenix.Machine.Video
 				{
 					// save the pixels that the overflowing sprite must not cover
 					restoreDest = vdp.bufferStartPointer + vdp.spriteRestoreX;
-					System.Buffer.BlockCopy(vdp.rgbLineData, restoreDest * 4, vdp.spriteRestore, 0, vdp.spriteRestoreLength * 4);
+					System.Buffer.BlockCopy(vdp.rgbLineData, restoreDest * SIZE_OF_INT, vdp.spriteRestore, 0, vdp.spriteRestoreLength * SIZE_OF_INT);
 					restoreNeeded = true;
 				}
 
@@ -2890,7 +2886,7 @@ namespace Phoenix.Machine.Video
 
 				if (restoreNeeded)
 				{
-					System.Buffer.BlockCopy(vdp.spriteRestore, 0, vdp.rgbLineData, restoreDest * 4, vdp.spriteRestoreLength * 4);
+					System.Buffer.BlockCopy(vdp.spriteRestore, 0, vdp.rgbLineData, restoreDest * SIZE_OF_INT, vdp.spriteRestoreLength * SIZE_OF_INT);
 				}
 			}
 
@@ -2920,7 +2916,7 @@ namespace Phoenix.Machine.Video
 				if (index == vdp.spriteOverflowIdx)
 				{
 					restoreDest = vdp.bufferStartPointer + vdp.spriteRestoreX;
-					System.Buffer.BlockCopy(vdp.rgbLineData, restoreDest * 4, vdp.spriteRestore, 0, vdp.spriteRestoreLength * 4);
+					System.Buffer.BlockCopy(vdp.rgbLineData, restoreDest * SIZE_OF_INT, vdp.spriteRestore, 0, vdp.spriteRestoreLength * SIZE_OF_INT);
 					restoreNeeded = true;
 				}
 
@@ -2976,7 +2972,7 @@ namespace Phoenix.Machine.Video
 
 				if (restoreNeeded)
 				{
-					System.Buffer.BlockCopy(vdp.spriteRestore, 0, vdp.rgbLineData, restoreDest * 4, vdp.spriteRestoreLength * 4);
+					System.Buffer.BlockCopy(vdp.spriteRestore, 0, vdp.rgbLineData, restoreDest * SIZE_OF_INT, vdp.spriteRestoreLength * SIZE_OF_INT);
 				}
 			}
 		}
