@@ -183,7 +183,7 @@ namespace Phoenix.Machine.CPU.M68000
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
+					tmp1 = FetchOpWordFunc(PC);
 					PC += 2;
 					ep += (sbyte)tmp1;
 					if ((tmp1 & 32768) == 0)
@@ -231,7 +231,7 @@ namespace Phoenix.Machine.CPU.M68000
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							PC += 4;
 							return ReadByteFunc(ep);
 						}
@@ -240,14 +240,14 @@ namespace Phoenix.Machine.CPU.M68000
 							// PC-relative addressing takes PC before it is advanced, so the
 							// displacement is measured from the extension word's own address.
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadByteFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
+							tmp1 = FetchOpWordFunc(PC);
 							PC += 2;
 							ep += (sbyte)tmp1;
 							if ((tmp1 & 32768) == 0)
@@ -272,7 +272,7 @@ namespace Phoenix.Machine.CPU.M68000
 							// An immediate byte still occupies a whole extension word. The value
 							// is its low byte, at PC+1 in big-endian order, and PC skips both
 							// bytes.
-							ep = FectOpByteFunc(PC + 1);
+							ep = FetchOpByteFunc(PC + 1);
 							PC += 2;
 							return ep;
 						}
@@ -326,7 +326,7 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					ep = A[_operand];
-					ep += (short)FectOpWordFunc(PC);
+					ep += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					// This path goes through the word read map with a 24-bit masked address
 					// instead of ReadWordFunc.
@@ -335,7 +335,7 @@ namespace Phoenix.Machine.CPU.M68000
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
+					tmp1 = FetchOpWordFunc(PC);
 					PC += 2;
 					ep += (sbyte)tmp1;
 					if ((tmp1 & 32768) == 0)
@@ -363,27 +363,27 @@ namespace Phoenix.Machine.CPU.M68000
 						{
 							// Absolute short addresses are sign-extended, so 0x8000 becomes -32768
 							// and then reaches high memory through the accessor.
-							ep = (short)FectOpWordFunc(PC);
+							ep = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadWordFunc(ep);
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							PC += 4;
 							return ReadWordFunc(ep);
 						}
 						case 2:
 						{
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadWordFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
+							tmp1 = FetchOpWordFunc(PC);
 							PC += 2;
 							ep += (sbyte)tmp1;
 							if ((tmp1 & 32768) == 0)
@@ -407,7 +407,7 @@ namespace Phoenix.Machine.CPU.M68000
 						{
 							// The immediate word is the value itself, not an address, and PC skips
 							// it.
-							ep = FectOpWordFunc(PC);
+							ep = FetchOpWordFunc(PC);
 							PC += 2;
 							return ep;
 						}
@@ -458,7 +458,7 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					ep = A[_operand];
-					ep += (short)FectOpWordFunc(PC);
+					ep += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					// Displacement mode still uses a 16-bit signed displacement for long accesses.
 					// Only the access width changes.
@@ -467,7 +467,7 @@ namespace Phoenix.Machine.CPU.M68000
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
+					tmp1 = FetchOpWordFunc(PC);
 					PC += 2;
 					ep += (sbyte)tmp1;
 					if ((tmp1 & 32768) == 0)
@@ -493,27 +493,27 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							ep = (short)FectOpWordFunc(PC);
+							ep = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadLongFunc(ep);
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							PC += 4;
 							return ReadLongFunc(ep);
 						}
 						case 2:
 						{
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadLongFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
+							tmp1 = FetchOpWordFunc(PC);
 							PC += 2;
 							ep += (sbyte)tmp1;
 							if ((tmp1 & 32768) == 0)
@@ -537,7 +537,7 @@ namespace Phoenix.Machine.CPU.M68000
 						{
 							// A long immediate consumes four bytes, so PC advances by 4 and the
 							// fetched long is returned as the operand.
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							PC += 4;
 							return ep;
 						}
@@ -601,7 +601,7 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					adr = A[register];
-					adr += (short)FectOpWordFunc(PC);
+					adr += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					WriteByteFunc(adr, value);
 					return;
@@ -610,7 +610,7 @@ namespace Phoenix.Machine.CPU.M68000
 				{
 					// The brief extension word is fetched and PC advanced before the address is
 					// built, so later extension words follow it correctly.
-					tmp1 = FectOpWordFunc(PC);
+					tmp1 = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
 					adr += (sbyte)tmp1;
@@ -643,14 +643,14 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							adr = (short)FectOpWordFunc(PC);
+							adr = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteByteFunc(adr, value);
 							return;
 						}
 						case 1:
 						{
-							adr = FectOpLongFunc(PC);
+							adr = FetchOpLongFunc(PC);
 							PC += 4;
 							WriteByteFunc(adr, value);
 							return;
@@ -658,7 +658,7 @@ namespace Phoenix.Machine.CPU.M68000
 						case 2:
 						{
 							adr = PC;
-							adr += (short)FectOpWordFunc(PC);
+							adr += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteByteFunc(adr, value);
 							return;
@@ -666,7 +666,7 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FectOpWordFunc(PC);
+							tmp1 = FetchOpWordFunc(PC);
 							PC += 2;
 							adr += (sbyte)tmp1;
 							if ((tmp1 & 32768) == 0)
@@ -761,14 +761,14 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					adr = A[register];
-					adr += (short)FectOpWordFunc(PC);
+					adr += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					memory.WRITE_MAP_WORD[(adr >> V_RESERVED_04) & 0xff](adr & 0xFFFFFF, value);
 					return;
 				}
 				case 6:
 				{
-					tmp1 = FectOpWordFunc(PC);
+					tmp1 = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
 					adr += (sbyte)tmp1;
@@ -799,14 +799,14 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							adr = (short)FectOpWordFunc(PC);
+							adr = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteWordFunc(adr, value);
 							return;
 						}
 						case 1:
 						{
-							adr = FectOpLongFunc(PC);
+							adr = FetchOpLongFunc(PC);
 							PC += 4;
 							WriteWordFunc(adr, value);
 							return;
@@ -814,7 +814,7 @@ namespace Phoenix.Machine.CPU.M68000
 						case 2:
 						{
 							adr = PC;
-							adr += (short)FectOpWordFunc(PC);
+							adr += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteWordFunc(adr, value);
 							return;
@@ -822,7 +822,7 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FectOpWordFunc(PC);
+							tmp1 = FetchOpWordFunc(PC);
 							PC += 2;
 							adr += (sbyte)tmp1;
 							if ((tmp1 & 32768) == 0)
@@ -912,14 +912,14 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					adr = A[register];
-					adr += (short)FectOpWordFunc(PC);
+					adr += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					WriteLongFunc(adr, value);
 					return;
 				}
 				case 6:
 				{
-					tmp1 = FectOpWordFunc(PC);
+					tmp1 = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
 					adr += (sbyte)tmp1;
@@ -950,14 +950,14 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							adr = (short)FectOpWordFunc(PC);
+							adr = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteLongFunc(adr, value);
 							return;
 						}
 						case 1:
 						{
-							adr = FectOpLongFunc(PC);
+							adr = FetchOpLongFunc(PC);
 							PC += 4;
 							WriteLongFunc(adr, value);
 							return;
@@ -965,7 +965,7 @@ namespace Phoenix.Machine.CPU.M68000
 						case 2:
 						{
 							adr = PC;
-							adr += (short)FectOpWordFunc(PC);
+							adr += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteLongFunc(adr, value);
 							return;
@@ -973,7 +973,7 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FectOpWordFunc(PC);
+							tmp1 = FetchOpWordFunc(PC);
 							PC += 2;
 							adr += (sbyte)tmp1;
 							if ((tmp1 & 32768) == 0)
@@ -1042,13 +1042,13 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					adr = A[register];
-					adr += (short)FectOpWordFunc(PC);
+					adr += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					return adr;
 				}
 				case 6:
 				{
-					tmp1 = FectOpWordFunc(PC);
+					tmp1 = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
 					adr += (sbyte)tmp1;
@@ -1075,27 +1075,27 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							adr = (short)FectOpWordFunc(PC);
+							adr = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return adr;
 						}
 						case 1:
 						{
-							adr = FectOpLongFunc(PC);
+							adr = FetchOpLongFunc(PC);
 							PC += 4;
 							return adr;
 						}
 						case 2:
 						{
 							adr = PC;
-							adr += (short)FectOpWordFunc(PC);
+							adr += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return adr;
 						}
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FectOpWordFunc(PC);
+							tmp1 = FetchOpWordFunc(PC);
 							PC += 2;
 							adr += (sbyte)tmp1;
 							if ((tmp1 & 32768) == 0)
@@ -1178,13 +1178,13 @@ namespace Phoenix.Machine.CPU.M68000
 				{
 					ep = A[_operand];
 					// The displacement word is read at PC, but PC is not advanced.
-					ep += (short)FectOpWordFunc(PC);
+					ep += (short)FetchOpWordFunc(PC);
 					return ReadByteFunc(ep);
 				}
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
+					tmp1 = FetchOpWordFunc(PC);
 					ep += (sbyte)tmp1;
 					if ((tmp1 & 32768) == 0)
 					{
@@ -1209,26 +1209,26 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							ep = (short)FectOpWordFunc(PC);
+							ep = (short)FetchOpWordFunc(PC);
 							// Absolute short is sign-extended as in readEA_8, but read through
 							// ReadByteFunc instead of the direct memory.rom path.
 							return ReadByteFunc(ep);
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							return ReadByteFunc(ep);
 						}
 						case 2:
 						{
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							return ReadByteFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
+							tmp1 = FetchOpWordFunc(PC);
 							ep += (sbyte)tmp1;
 							if ((tmp1 & 32768) == 0)
 							{
@@ -1251,7 +1251,7 @@ namespace Phoenix.Machine.CPU.M68000
 						{
 							// The immediate byte is the low byte of the extension word at PC+1,
 							// and PC stays where it is.
-							ep = FectOpByteFunc(PC + 1);
+							ep = FetchOpByteFunc(PC + 1);
 							return ep;
 						}
 					}
@@ -1302,13 +1302,13 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					ep = A[_operand];
-					ep += (short)FectOpWordFunc(PC);
+					ep += (short)FetchOpWordFunc(PC);
 					return ReadWordFunc(ep);
 				}
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
+					tmp1 = FetchOpWordFunc(PC);
 					ep += (sbyte)tmp1;
 					if ((tmp1 & 32768) == 0)
 					{
@@ -1333,24 +1333,24 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							ep = (short)FectOpWordFunc(PC);
+							ep = (short)FetchOpWordFunc(PC);
 							return ReadWordFunc(ep);
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							return ReadWordFunc(ep);
 						}
 						case 2:
 						{
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							return ReadWordFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
+							tmp1 = FetchOpWordFunc(PC);
 							ep += (sbyte)tmp1;
 							if ((tmp1 & 32768) == 0)
 							{
@@ -1373,7 +1373,7 @@ namespace Phoenix.Machine.CPU.M68000
 						{
 							// The immediate word is read at PC, with PC left unchanged for a later
 							// consuming read.
-							ep = FectOpWordFunc(PC);
+							ep = FetchOpWordFunc(PC);
 							return ep;
 						}
 					}

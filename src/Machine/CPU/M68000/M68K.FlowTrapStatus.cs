@@ -77,7 +77,7 @@ namespace Phoenix.Machine.CPU.M68000
 				return;
 			}
 
-			int offset = (short)cpu.FectOpWordFunc(cpu.PC);
+			int offset = (short)cpu.FetchOpWordFunc(cpu.PC);
 			cpu.PC += offset;
 			cpu.clock_cycles += 10;
 		}
@@ -128,7 +128,7 @@ namespace Phoenix.Machine.CPU.M68000
 				return;
 			}
 
-			int val = cpu.FectOpWordFunc(cpu.PC);
+			int val = cpu.FetchOpWordFunc(cpu.PC);
 			cpu.PC += 2;
 
 			// When fSS has just become zero, the XOR swap exchanges A7 and SSP without needing a
@@ -152,7 +152,7 @@ namespace Phoenix.Machine.CPU.M68000
 				return;
 			}
 
-			int val = cpu.FectOpWordFunc(cpu.PC);
+			int val = cpu.FetchOpWordFunc(cpu.PC);
 			cpu.PC += 2;
 
 			cpu.setStatusReg(cpu.buildSR() ^ val);
@@ -174,7 +174,7 @@ namespace Phoenix.Machine.CPU.M68000
 				return;
 			}
 
-			int val = cpu.FectOpWordFunc(cpu.PC);
+			int val = cpu.FetchOpWordFunc(cpu.PC);
 			cpu.PC += 2;
 
 			cpu.setStatusReg(cpu.buildSR() | val);
@@ -289,7 +289,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 			// The new status word is loaded before the trace check, so a trace trap raised here
 			// sees the new SR.
-			cpu.setStatusReg(cpu.FectOpWordFunc(cpu.PC));
+			cpu.setStatusReg(cpu.FetchOpWordFunc(cpu.PC));
 			cpu.PC += 2;
 			if (cpu.fSS == 0)
 			{
@@ -393,7 +393,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void ANDICCR(M68K cpu)
 		{
-			int val = cpu.FectOpByteFunc(cpu.PC + 1); // PC + 1 = 16-bit value, MSB is ignored.
+			int val = cpu.FetchOpByteFunc(cpu.PC + 1); // PC + 1 = 16-bit value, MSB is ignored.
 			cpu.PC += 2;
 
 			int sr = cpu.buildSR();
@@ -405,7 +405,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void EORICCR(M68K cpu)
 		{
-			int val = cpu.FectOpByteFunc(cpu.PC + 1);
+			int val = cpu.FetchOpByteFunc(cpu.PC + 1);
 			cpu.PC += 2;
 
 			int sr = cpu.buildSR();
@@ -415,7 +415,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void ORICCR(M68K cpu)
 		{
-			int val = cpu.FectOpByteFunc(cpu.PC + 1);
+			int val = cpu.FetchOpByteFunc(cpu.PC + 1);
 			cpu.PC += 2;
 
 			int sr = cpu.buildSR();

@@ -3,7 +3,7 @@
  * handlers. Each handler takes the M68K instance, decodes bit fields of the current opcode cpu.OC,
  * and updates operands, flags and timing in place. Read-modify-write destinations are read with
  * getEA_OP_* and written back with writeEA_*, using the same mode and register fields. Plain
- * sources use readEA_*, and immediates that follow the opcode are fetched through the FectOp*Func
+ * sources use readEA_*, and immediates that follow the opcode are fetched through the FetchOp*Func
  * delegates at PC. Every handler sets fN from the result, stores the result in fnZ and clears or
  * computes fV and fC. It then adds cycles either from OPCODE_CYCLES, indexed by the opcode, or
  * from a count-dependent formula for the register shifts.
@@ -93,7 +93,7 @@ namespace Phoenix.Machine.CPU.M68000
                 case 0: // Byte
                     // A byte immediate sits in the low half of its extension word, so it is read
                     // at PC+1 while PC still steps by a whole word.
-                    src = cpu.FectOpByteFunc.Invoke(cpu.PC + 1);
+                    src = cpu.FetchOpByteFunc.Invoke(cpu.PC + 1);
                     // PC is moved past the immediate before the destination is resolved, because
                     // any extension words of the destination follow the immediate in the
                     // instruction stream.
@@ -103,14 +103,14 @@ namespace Phoenix.Machine.CPU.M68000
                     cpu.writeEA_8(ea, r_dst, d);
                     break;
                 case 1: // Word
-                    src = cpu.FectOpWordFunc.Invoke(cpu.PC);
+                    src = cpu.FetchOpWordFunc.Invoke(cpu.PC);
                     cpu.PC += 2;
                     d = (cpu.getEA_OP_16() ^ src) & 0xffff;
                     cpu.fN = d >>> V_RESERVED_03 & 1;
                     cpu.writeEA_16(ea, r_dst, d);
                     break;
                 case 2: // Long
-                    src = cpu.FectOpLongFunc.Invoke(cpu.PC);
+                    src = cpu.FetchOpLongFunc.Invoke(cpu.PC);
                     // A long immediate occupies two extension words, hence the step of 4.
                     cpu.PC += 4;
                     d = cpu.getEA_OP_32() ^ src;
@@ -214,14 +214,14 @@ namespace Phoenix.Machine.CPU.M68000
                 case 0: // Byte
                     // As in EORI, a byte immediate is read from the low half of the extension word
                     // at PC+1.
-                    src = cpu.FectOpByteFunc.Invoke(cpu.PC + 1);
+                    src = cpu.FetchOpByteFunc.Invoke(cpu.PC + 1);
                     cpu.PC += 2;
                     d = (cpu.getEA_OP_8() | src) & 0xff;
                     cpu.fN = d >>> 7 & 1;
                     cpu.writeEA_8(ea, r_dst, d);
                     break;
                 case 1: // Word
-                    src = cpu.FectOpWordFunc.Invoke(cpu.PC);
+                    src = cpu.FetchOpWordFunc.Invoke(cpu.PC);
                     cpu.PC += 2;
                     d = (cpu.getEA_OP_16() | src) & 0xffff;
                     cpu.fN = d >>> V_RESERVED_03 & 1;
@@ -230,7 +230,7 @@ namespace Phoenix.Machine.CPU.M68000
                 case 2: // Long
                     // The delegate is called directly here rather than through Invoke, with the
                     // same effect.
-                    src = cpu.FectOpLongFunc(cpu.PC);
+                    src = cpu.FetchOpLongFunc(cpu.PC);
                     cpu.PC += 4;
                     d = cpu.getEA_OP_32() | src;
                     cpu.fN = d >>> V_INT_REQUEST_LEVEL_7 & 1;

@@ -36,13 +36,13 @@ namespace Phoenix.Machine.CPU.M68000
                     addr = A[reg];
                     // The extension word is cast to short, so words 0x8000-0xFFFF become negative:
                     // A[reg] = 0x1000 with word 0xFFFE reads at 0x0FFE.
-                    addr += (short)FectOpWordFunc(PC);
+                    addr += (short)FetchOpWordFunc(PC);
                     return ReadLongFunc(addr);
                 case 6:
                     addr = A[reg];
                     // This extension word holds a signed 8-bit displacement in its low byte, the
                     // index register kind in bit 15 and the index size in bit 11.
-                    j = FectOpWordFunc(PC);
+                    j = FetchOpWordFunc(PC);
                     addr += (sbyte)j;
                     // Bit 15 clear takes the index from D. Bit 11 clear uses only the
                     // sign-extended low word of that register; bit 11 set adds all 32 bits.
@@ -64,23 +64,23 @@ namespace Phoenix.Machine.CPU.M68000
                         case 0:
                             // Absolute short form: the word is sign-extended, so 0xFF00 addresses
                             // 0xFFFFFF00.
-                            addr = (short)FectOpWordFunc(PC);
+                            addr = (short)FetchOpWordFunc(PC);
                             return ReadLongFunc(addr);
                         case 1:
                             // Absolute long form: the whole fetched long is the address.
-                            addr = FectOpLongFunc(PC);
+                            addr = FetchOpLongFunc(PC);
                             return ReadLongFunc(addr);
                         case 2:
                             // The PC-relative forms add to PC as it stands when this method is
                             // called.
                             addr = PC;
-                            addr += (short)FectOpWordFunc(PC);
+                            addr += (short)FetchOpWordFunc(PC);
                             return ReadLongFunc(addr);
                         case 3:
                             addr = PC;
                             // Same extension-word layout as mode 6, but the base is PC instead of
                             // A[reg].
-                            j = FectOpWordFunc(PC);
+                            j = FetchOpWordFunc(PC);
                             addr += (sbyte)j;
                             if ((j & 0x8000) == 0)
                             {
@@ -95,7 +95,7 @@ namespace Phoenix.Machine.CPU.M68000
                         case 4:
                             // The fetched long is returned as the operand value itself, with no
                             // memory read.
-                            addr = FectOpLongFunc(PC);
+                            addr = FetchOpLongFunc(PC);
                             return addr;
                     }
                     break;
@@ -222,7 +222,7 @@ namespace Phoenix.Machine.CPU.M68000
         private static void MOVEM(M68K cpu)
         {
             int EA = cpu.OC >> 3 & 7, reg = cpu.OC & 7, i, addr;
-            int nextword = cpu.FectOpWordFunc(cpu.PC);
+            int nextword = cpu.FetchOpWordFunc(cpu.PC);
             // PC is moved past the mask word before any operand address is decoded.
             cpu.PC += 2;
             int nwords = 0;
@@ -444,7 +444,7 @@ namespace Phoenix.Machine.CPU.M68000
         private static void MOVEP(M68K cpu)
         {
             int val, addr, backup, reg = cpu.OC >> 9 & 7;
-            int temp = (short)cpu.FectOpWordFunc(cpu.PC);
+            int temp = (short)cpu.FetchOpWordFunc(cpu.PC);
             cpu.PC += 2;
             addr = cpu.A[cpu.OC & 0x0007] + temp;
 
@@ -554,7 +554,7 @@ namespace Phoenix.Machine.CPU.M68000
         /// </summary>
         private static void LINK(M68K cpu)
         {
-            int disp = (short)cpu.FectOpWordFunc(cpu.PC);
+            int disp = (short)cpu.FetchOpWordFunc(cpu.PC);
             cpu.PC += 2;
             int reg = cpu.OC & 7;
 
@@ -1052,7 +1052,7 @@ namespace Phoenix.Machine.CPU.M68000
                 case 0x00000000:
                     // A byte immediate still takes a full word; the byte at PC+1 is its low half,
                     // and PC moves by 2.
-                    dst = cpu.FectOpByteFunc(cpu.PC + 1);
+                    dst = cpu.FetchOpByteFunc(cpu.PC + 1);
                     cpu.PC += 2;
                     src = cpu.getEA_OP_8();
                     res = src + dst;
@@ -1066,7 +1066,7 @@ namespace Phoenix.Machine.CPU.M68000
                     cpu.writeEA_8(EA_MODE, EA, res);
                     break;
                 case 0x00000001:
-                    dst = cpu.FectOpWordFunc(cpu.PC);
+                    dst = cpu.FetchOpWordFunc(cpu.PC);
                     cpu.PC += 2;
 
                     src = cpu.getEA_OP_16();
@@ -1083,7 +1083,7 @@ namespace Phoenix.Machine.CPU.M68000
                 case 0x00000002:
                     // A long immediate takes 4 bytes, so PC moves by 4 before the operand is
                     // decoded.
-                    dst = cpu.FectOpLongFunc(cpu.PC);
+                    dst = cpu.FetchOpLongFunc(cpu.PC);
                     cpu.PC += 4;
                     src = cpu.getEA_OP_32();
                     res = src + dst;

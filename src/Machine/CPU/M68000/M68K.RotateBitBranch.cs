@@ -2,7 +2,7 @@
  * Implements a group of M68K opcode handlers: rotates and shifts on registers and memory, half
  * swaps, single-bit operations, packed-decimal arithmetic, branches, calls and jumps. Each one is
  * a static method that takes the CPU object and decodes the fields it needs from the current
- * opcode in OC. Handlers work on the registers D and A, PC and memory through the FectOp,
+ * opcode in OC. Handlers work on the registers D and A, PC and memory through the FetchOp,
  * Read/Write and effective-address helpers. They then set fX, fC, fV, fN and fnZ and add to
  * clock_cycles. Z is stored inversely: fnZ is zero exactly when Z is set, as the BEQ and BNE tests
  * show. When a handler runs, PC already points to the word after the opcode, so forms with an
@@ -382,7 +382,7 @@ namespace Phoenix.Machine.CPU.M68000 {
                 } else {
                     // PC points at the extension word, so PC+1 is its low-order byte in the
                     // big-endian layout.
-                    bit = cpu.FectOpByteFunc(cpu.PC + 1) & 31;
+                    bit = cpu.FetchOpByteFunc(cpu.PC + 1) & 31;
                     // Skip the extension word that holds the bit number.
                     cpu.PC += 2;
                     cpu.clock_cycles += 12;
@@ -393,7 +393,7 @@ namespace Phoenix.Machine.CPU.M68000 {
                     // Memory operands are bytes, so the bit number is taken modulo 8.
                     bit = cpu.D[(cpu.OC >> 9) & 7] & 7;
                 } else {
-                    bit = cpu.FectOpByteFunc(cpu.PC + 1) & 7;
+                    bit = cpu.FetchOpByteFunc(cpu.PC + 1) & 7;
                     cpu.PC += 2;
                 }
                 operand = cpu.getEA_OP_8();
@@ -420,7 +420,7 @@ namespace Phoenix.Machine.CPU.M68000 {
                     bit = cpu.D[(cpu.OC >> 9) & 7] & 31;
                     cpu.clock_cycles += 10;
                 } else {
-                    bit = cpu.FectOpByteFunc(cpu.PC + 1) & 31;
+                    bit = cpu.FetchOpByteFunc(cpu.PC + 1) & 31;
                     cpu.PC += 2;
                     cpu.clock_cycles += 14;
                 }
@@ -431,7 +431,7 @@ namespace Phoenix.Machine.CPU.M68000 {
                 if ((cpu.OC & 448) == 384) {
                     bit = cpu.D[(cpu.OC >> 9) & 7] & 7;
                 } else {
-                    bit = cpu.FectOpByteFunc(cpu.PC + 1) & 7;
+                    bit = cpu.FetchOpByteFunc(cpu.PC + 1) & 7;
                     cpu.PC += 2;
                 }
                 operand = cpu.getEA_OP_8();
@@ -456,7 +456,7 @@ namespace Phoenix.Machine.CPU.M68000 {
                     bit = cpu.D[(cpu.OC >> 9) & 7] & 31;
                     cpu.clock_cycles += 8;
                 } else {
-                    bit = cpu.FectOpByteFunc(cpu.PC + 1) & 31;
+                    bit = cpu.FetchOpByteFunc(cpu.PC + 1) & 31;
                     cpu.PC += 2;
                     cpu.clock_cycles += 12;
                 }
@@ -465,7 +465,7 @@ namespace Phoenix.Machine.CPU.M68000 {
                 if ((cpu.OC & 448) == 448) {
                     bit = cpu.D[(cpu.OC >> 9) & 7] & 7;
                 } else {
-                    bit = cpu.FectOpByteFunc(cpu.PC + 1) & 7;
+                    bit = cpu.FetchOpByteFunc(cpu.PC + 1) & 7;
                     cpu.PC += 2;
                 }
                 operand = cpu.getEA_OP_8();
@@ -490,7 +490,7 @@ namespace Phoenix.Machine.CPU.M68000 {
                     bit = cpu.D[(cpu.OC >> 9) & 7] & 31;
                     cpu.clock_cycles += 6;
                 } else {
-                    bit = cpu.FectOpByteFunc(cpu.PC + 1) & 31;
+                    bit = cpu.FetchOpByteFunc(cpu.PC + 1) & 31;
                     cpu.PC += 2;
                     cpu.clock_cycles += 10;
                 }
@@ -498,7 +498,7 @@ namespace Phoenix.Machine.CPU.M68000 {
                 if ((cpu.OC & 448) == 256) {
                     bit = cpu.D[(cpu.OC >> 9) & 7] & 7;
                 } else {
-                    bit = cpu.FectOpByteFunc(cpu.PC + 1) & 7;
+                    bit = cpu.FetchOpByteFunc(cpu.PC + 1) & 7;
                     cpu.PC += 2;
                 }
                 operand = cpu.readEA_8();
@@ -714,7 +714,7 @@ namespace Phoenix.Machine.CPU.M68000 {
         /// </summary>
         private static void BHI_I(M68K cpu) {
             if ((cpu.fnZ != 0) && (cpu.fC == 0)) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -735,7 +735,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BLS_I(M68K cpu) {
             if ((cpu.fnZ == 0) || (cpu.fC != 0)) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -756,7 +756,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BCC_I(M68K cpu) {
             if (cpu.fC == 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -777,7 +777,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BCS_I(M68K cpu) {
             if (cpu.fC != 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -798,7 +798,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BNE_I(M68K cpu) {
             if (cpu.fnZ != 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -816,7 +816,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BEQ_I(M68K cpu) {
             if (cpu.fnZ == 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -837,7 +837,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BVC_I(M68K cpu) {
             if (cpu.fV == 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -855,7 +855,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BVS_I(M68K cpu) {
             if (cpu.fV != 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -876,7 +876,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BPL_I(M68K cpu) {
             if (cpu.fN == 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -894,7 +894,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BMI_I(M68K cpu) {
             if (cpu.fN != 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -915,7 +915,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BGE_I(M68K cpu) {
             if (((cpu.fN ^ cpu.fV) & 1) == 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -933,7 +933,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BLT_I(M68K cpu) {
             if (((cpu.fN ^ cpu.fV) & 1) != 0) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -954,7 +954,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BGT_I(M68K cpu) {
             if ((cpu.fnZ != 0) && (((cpu.fN ^ cpu.fV) & 1) == 0)) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -975,7 +975,7 @@ namespace Phoenix.Machine.CPU.M68000 {
 
         private static void BLE_I(M68K cpu) {
             if ((cpu.fnZ == 0) || (((cpu.fN ^ cpu.fV) & 1) != 0)) {
-                cpu.PC += (short) cpu.FectOpWordFunc(cpu.PC);
+                cpu.PC += (short) cpu.FetchOpWordFunc(cpu.PC);
                 cpu.clock_cycles += 10;
             } else {
                 cpu.PC += 2;
@@ -1000,7 +1000,7 @@ namespace Phoenix.Machine.CPU.M68000 {
         private static void BRA_I(M68K cpu) {
             int pc = cpu.PC;
             cpu.lPC = pc;
-            cpu.PC += (short) cpu.FectOpWordFunc(pc);
+            cpu.PC += (short) cpu.FetchOpWordFunc(pc);
             cpu.clock_cycles += 10;
         }
 
@@ -1026,7 +1026,7 @@ namespace Phoenix.Machine.CPU.M68000 {
             cpu.WriteLongFunc(cpu.A[7], cpu.PC + 2);
             int pc = cpu.PC;
             cpu.lPC = pc;
-            cpu.PC += (short) cpu.FectOpWordFunc(pc);
+            cpu.PC += (short) cpu.FetchOpWordFunc(pc);
             cpu.clock_cycles += 18;
         }
 

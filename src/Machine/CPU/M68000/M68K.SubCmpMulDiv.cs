@@ -154,7 +154,7 @@ namespace Phoenix.Machine.CPU.M68000
 				case 0: // 8 Bit
 					// A byte immediate still fills a whole extension word, and on this big-endian
 					// bus its value is the low byte at PC+1, so PC advances by 2.
-					src = cpu.FectOpByteFunc( cpu.PC + 1 );
+					src = cpu.FetchOpByteFunc( cpu.PC + 1 );
 					cpu.PC += 2;
 					dst = cpu.getEA_OP_8();
 					result = dst - src;
@@ -165,7 +165,7 @@ namespace Phoenix.Machine.CPU.M68000
 					cpu.writeEA_8( mod, reg, result );
 					break;
 				case 1: // 16 Bit
-					src = cpu.FectOpWordFunc( cpu.PC );
+					src = cpu.FetchOpWordFunc( cpu.PC );
 					cpu.PC += 2;
 					dst = cpu.getEA_OP_16();
 					result = dst - src;
@@ -176,7 +176,7 @@ namespace Phoenix.Machine.CPU.M68000
 					cpu.writeEA_16( mod, reg, result );
 					break;
 				case 2: // 32 Bit
-					src = cpu.FectOpLongFunc( cpu.PC );
+					src = cpu.FetchOpLongFunc( cpu.PC );
 					cpu.PC += 4;
 					dst = cpu.getEA_OP_32();
 					result = dst - src;
@@ -630,7 +630,7 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		private static void CMPI_B( M68K cpu )
 		{
-			int src = cpu.FectOpByteFunc( cpu.PC + 1 );
+			int src = cpu.FetchOpByteFunc( cpu.PC + 1 );
 			cpu.PC += 2;
 			int dst = cpu.readEA_8();
 			cpu.fnZ = dst - src;
@@ -643,7 +643,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void CMPI_W( M68K cpu )
 		{
-			int src = cpu.FectOpWordFunc( cpu.PC );
+			int src = cpu.FetchOpWordFunc( cpu.PC );
 			cpu.PC += 2;
 			int dst = cpu.readEA_16();
 			cpu.fnZ = dst - src;
@@ -656,7 +656,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void CMPI_L( M68K cpu )
 		{
-			int src = cpu.FectOpLongFunc( cpu.PC );
+			int src = cpu.FetchOpLongFunc( cpu.PC );
 			cpu.PC += 4;
 			int dst = cpu.readEA_32();
 			cpu.fnZ = dst - src;
@@ -941,21 +941,21 @@ namespace Phoenix.Machine.CPU.M68000
 				case 0: // 8 Bit
 					// The byte immediate is the low byte of its extension word, fetched at PC+1
 					// just as in SUBI.
-					num = cpu.FectOpByteFunc( cpu.PC + 1 );
+					num = cpu.FetchOpByteFunc( cpu.PC + 1 );
 					cpu.PC += 2;
 					dst = ( cpu.getEA_OP_8() & num ) & 0xFF;
 					cpu.fN = ( dst >>> 7 ) & 1;
 					cpu.writeEA_8( mod, reg, dst );
 					break;
 				case 1:// 16 Bit
-					num = cpu.FectOpWordFunc( cpu.PC );
+					num = cpu.FetchOpWordFunc( cpu.PC );
 					cpu.PC += 2;
 					dst = ( cpu.getEA_OP_16() & num ) & 0xFFFF;
 					cpu.fN = ( dst >>> 15 ) & 1;
 					cpu.writeEA_16( mod, reg, dst );
 					break;
 				case 2:// 32 Bit
-					num = cpu.FectOpLongFunc( cpu.PC );
+					num = cpu.FetchOpLongFunc( cpu.PC );
 					cpu.PC += 4;
 					dst = cpu.getEA_OP_32() & num;
 					cpu.fN = ( dst >>> 31 ) & 1;

@@ -280,13 +280,13 @@ namespace Phoenix.Machine.CPU.M68000
 		private static int tmpPC = 0;
 
 		// Memory access delegates
-		private Func<int, int> FectOpByteFunc;
+		private Func<int, int> FetchOpByteFunc;
 		/// <summary>
 		/// Bound once in the constructor to the matching Memory68K methods; the reset vector reads
 		/// and exception stack pushes in this class all go through them.
 		/// </summary>
-		private Func<int, int> FectOpWordFunc;
-		private Func<int, int> FectOpLongFunc;
+		private Func<int, int> FetchOpWordFunc;
+		private Func<int, int> FetchOpLongFunc;
 		private Func<int, byte> ReadByteFunc;
 		private Func<int, ushort> ReadWordFunc;
 		private Func<int, int> ReadLongFunc;
@@ -310,9 +310,9 @@ namespace Phoenix.Machine.CPU.M68000
 			this.memory = memory;
 
 			// Memory access functions
-			this.FectOpByteFunc = memory.fetchOpByte;
-			this.FectOpWordFunc = memory.fetchOpWord;
-			this.FectOpLongFunc = memory.fetchOpLong;
+			this.FetchOpByteFunc = memory.fetchOpByte;
+			this.FetchOpWordFunc = memory.fetchOpWord;
+			this.FetchOpLongFunc = memory.fetchOpLong;
 			this.ReadByteFunc = memory.readByte;
 			this.ReadWordFunc = memory.readWord;
 			this.ReadLongFunc = memory.readLong;
@@ -762,7 +762,7 @@ namespace Phoenix.Machine.CPU.M68000
 			{
 				if (externalResetRequest)
 				{
-					resetCPU(FectOpWordFunc.Invoke(V_SYSTEM_PC << 2), FectOpWordFunc.Invoke(V_SYSTEM_SSP << 2));
+					resetCPU(FetchOpWordFunc.Invoke(V_SYSTEM_PC << 2), FetchOpWordFunc.Invoke(V_SYSTEM_SSP << 2));
 				}
 				return 120;
 			}
