@@ -124,7 +124,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
@@ -148,7 +148,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
@@ -170,7 +170,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
@@ -194,7 +194,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
@@ -220,7 +220,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
@@ -249,7 +249,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
@@ -283,7 +283,7 @@ namespace Phoenix.Machine.CPU.M68000
 			// That's the specified behavior for freescale M68000
 			if (wasUserMode)
 			{
-				cpu.generateException(8); // PRIVILEGE VIOLATION
+				cpu.generateException(V_PRIVILEGE_VIOLATION); // PRIVILEGE VIOLATION
 				return;
 			}
 
@@ -300,7 +300,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 			if (cpu.fTM != 0)
 			{
-				cpu.generateException(9); // TRACE VIOLATION
+				cpu.generateException(V_TRACE_EXCEPTION); // TRACE VIOLATION
 				return;
 			}
 
@@ -345,7 +345,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 			if (shouldTrap)
 			{
-				cpu.generateException(6);
+				cpu.generateException(V_CHK_EXCEPTION);
 				cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
 			}
 		}
@@ -360,7 +360,7 @@ namespace Phoenix.Machine.CPU.M68000
 		private static void TRAPV(M68K cpu)
 		{
 			if (cpu.fV != 0)
-				cpu.generateException(7);
+				cpu.generateException(V_TRAPV_EXCEPTION);
 			else
 				cpu.clock_cycles+=4;
 		}
@@ -373,17 +373,17 @@ namespace Phoenix.Machine.CPU.M68000
 			if (cpu.OC == 0x4AFC)
 			{
 				cpu.PC -= 2;
-				cpu.generateException(4);
+				cpu.generateException(V_ILLEGAL_INSTRUCTION);
 			}
 			else if ((cpu.OC & 0xF000) == 0xF000)
 			{
 				cpu.PC -= 2;
-				cpu.generateException(11);
+				cpu.generateException(V_LINE_F_EMULATOR);
 			}
 			else if ((cpu.OC & 0xF000) == 0xA000)
 			{
 				cpu.PC -= 2;
-				cpu.generateException(10);
+				cpu.generateException(V_LINE_A_EMULATOR);
 			}
 			else
 			{

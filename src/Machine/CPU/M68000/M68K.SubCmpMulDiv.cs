@@ -423,7 +423,7 @@ namespace Phoenix.Machine.CPU.M68000
 			// A zero divisor raises exception 5 and leaves the register and flags as they are.
 			if( src == 0 )
 			{
-				cpu.generateException( 5 );
+				cpu.generateException( V_DIVISION_BY_ZERO );
 				return;
 			}
 			dst = cpu.D[ x ];
@@ -466,7 +466,7 @@ namespace Phoenix.Machine.CPU.M68000
 			int src = cpu.readEA_16();
 			if( src == 0 )
 			{
-				cpu.generateException( 5 );
+				cpu.generateException( V_DIVISION_BY_ZERO );
 				cpu.clock_cycles += 14;
 				return;
 			}
