@@ -19,15 +19,15 @@ namespace Phoenix.Machine.CPU.M68000
 		/// <summary>
 		/// Splits a 16-bit status word into the separate flag fields, so the rest of the core tests
 		/// flags as ints. For example, 0x2704 gives intMask 7, Z set (so fnZ 0), and X, N, V and C
-		/// all 0. fTM and fSS come from the bit positions named by V_RESERVED_03 and V_RESERVED_01.
+		/// all 0. fTM and fSS come from bit positions 15 and 13.
 		/// </summary>
 		protected void setStatusReg(int val)
 		{
 			// Bits above 15 are dropped first, so callers may pass a value whose upper half holds
 			// other data.
 			val &= 65535;
-			fTM = ((val >> V_RESERVED_03) & 1);
-			fSS = ((val >> V_RESERVED_01) & 1);
+			fTM = ((val >> 15) & 1);
+			fSS = ((val >> 13) & 1);
 			intMask = ((val >> 8) & 7);
 			fX = ((val >> 4) & 1);
 			fN = ((val >> 3) & 1);
@@ -45,9 +45,9 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected bool check_condition(int condition_code)
 		{
-			// Only the bits kept by V_RESERVED_03 choose the case, so callers can pass the raw
+			// Only the bits kept by the mask 15 choose the case, so callers can pass the raw
 			// opcode without shifting off higher fields first.
-			switch ((int)(condition_code & V_RESERVED_03))
+			switch ((int)(condition_code & 15))
 			{
 				case 0:
 				{
@@ -153,7 +153,7 @@ namespace Phoenix.Machine.CPU.M68000
 				{
 					// The read map is indexed by the upper bits of the 24-bit address, and the
 					// chosen handler receives the full masked address.
-					return memory.READ_MAP_BYTE[(A[_operand] & 0xFFFFFF) >> V_RESERVED_04](A[_operand] & 0xFFFFFF);
+					return memory.READ_MAP_BYTE[(A[_operand] & 0xFFFFFF) >> 16](A[_operand] & 0xFFFFFF);
 				}
 				case 3:
 				{
@@ -162,7 +162,7 @@ namespace Phoenix.Machine.CPU.M68000
 					// pointer stays even after byte accesses. The read uses the pre-increment
 					// value saved in ep.
 					A[_operand] += ((_operand == 7) ? 2 : 1);
-					return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> V_RESERVED_04](ep & 0xFFFFFF);
+					return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> 16](ep & 0xFFFFFF);
 				}
 				case 4:
 				{
@@ -176,9 +176,9 @@ namespace Phoenix.Machine.CPU.M68000
 					ep = A[_operand];
 					// The displacement word is sign-extended through short, so 0xFFFC adds -4
 					// rather than 65532. PC then moves past that word.
-					ep += (short)memory.READ_MAP_WORD[(PC & 0xFFFFFF) >> V_RESERVED_04](PC & 0xFFFFFF);
+					ep += (short)memory.READ_MAP_WORD[(PC & 0xFFFFFF) >> 16](PC & 0xFFFFFF);
 					PC += 2;
-					return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> V_RESERVED_04](ep & 0xFFFFFF);
+					return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> 16](ep & 0xFFFFFF);
 				}
 				case 6:
 				{
@@ -192,19 +192,19 @@ namespace Phoenix.Machine.CPU.M68000
 						{
 							// Bit 11 clear means word-sized index: the register's low half is
 							// sign-extended, so a data register holding 0x0001FFFF contributes -1.
-							return ReadByteFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadByteFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 						}
-						return ReadByteFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadByteFunc((ep + D[((tmp1 >> 12) & 15)]));
 					}
 					else
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							// With bit 15 set, the field extracted via V_RESERVED_00 and
-							// V_RESERVED_03 lands in 8 to 15. Subtracting 8 maps it onto A0 to A7.
-							return ReadByteFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							// With bit 15 set, the field extracted by the shift 12 and
+							// the mask 15 lands in 8 to 15. Subtracting 8 maps it onto A0 to A7.
+							return ReadByteFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 						}
-						return ReadByteFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadByteFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -224,10 +224,10 @@ namespace Phoenix.Machine.CPU.M68000
 							}
 							else
 							{
-								ep = (short)memory.READ_MAP_WORD[(tmpPC >> V_RESERVED_04) & 255](tmpPC);
+								ep = (short)memory.READ_MAP_WORD[(tmpPC >> 16) & 255](tmpPC);
 							}
 							PC += 2;
-							return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> V_RESERVED_04](ep & 0xFFFFFF);
+							return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> 16](ep & 0xFFFFFF);
 						}
 						case 1:
 						{
@@ -254,17 +254,17 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadByteFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 								}
-								return ReadByteFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadByteFunc((ep + D[((tmp1 >> 12) & 15)]));
 							}
 							else
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadByteFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 								}
-								return ReadByteFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadByteFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
@@ -330,7 +330,7 @@ namespace Phoenix.Machine.CPU.M68000
 					PC += 2;
 					// This path goes through the word read map with a 24-bit masked address
 					// instead of ReadWordFunc.
-					return memory.READ_MAP_WORD[(ep & 0xFFFFFF) >> V_RESERVED_04](ep & 0xFFFFFF);
+					return memory.READ_MAP_WORD[(ep & 0xFFFFFF) >> 16](ep & 0xFFFFFF);
 				}
 				case 6:
 				{
@@ -342,17 +342,17 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadWordFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 						}
-						return ReadWordFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadWordFunc((ep + D[((tmp1 >> 12) & 15)]));
 					}
 					else
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							return ReadWordFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 						}
-						return ReadWordFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadWordFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -390,17 +390,17 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadWordFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 								}
-								return ReadWordFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadWordFunc((ep + D[((tmp1 >> 12) & 15)]));
 							}
 							else
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadWordFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 								}
-								return ReadWordFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadWordFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
@@ -474,17 +474,17 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return ReadLongFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadLongFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 						}
-						return ReadLongFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadLongFunc((ep + D[((tmp1 >> 12) & 15)]));
 					}
 					else
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return ReadLongFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							return ReadLongFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 						}
-						return ReadLongFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadLongFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -520,17 +520,17 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadLongFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadLongFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 								}
-								return ReadLongFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadLongFunc((ep + D[((tmp1 >> 12) & 15)]));
 							}
 							else
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadLongFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadLongFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 								}
-								return ReadLongFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadLongFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
@@ -580,7 +580,7 @@ namespace Phoenix.Machine.CPU.M68000
 				{
 					// The write map is indexed with the shifted address masked to 8 bits, and the
 					// handler receives the 24-bit masked address.
-					memory.WRITE_MAP_BYTE[(A[register] >> V_RESERVED_04) & 0xff](A[register] & 0xFFFFFF, value);
+					memory.WRITE_MAP_BYTE[(A[register] >> 16) & 0xff](A[register] & 0xFFFFFF, value);
 					return;
 				}
 				case 3:
@@ -618,20 +618,20 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							WriteByteFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+							WriteByteFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
 							return;
 						}
-						WriteByteFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+						WriteByteFunc(adr + D[(tmp1 >> 12) & 15], value);
 						return;
 					}
 					else
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							WriteByteFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+							WriteByteFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
 							return;
 						}
-						WriteByteFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+						WriteByteFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
 					}
 					// The address-index path has already written by this point. The break only
 					// leaves the switch, and nothing else runs.
@@ -673,20 +673,20 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									WriteByteFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+									WriteByteFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
 									return;
 								}
-								WriteByteFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+								WriteByteFunc(adr + D[(tmp1 >> 12) & 15], value);
 								return;
 							}
 							else
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									WriteByteFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+									WriteByteFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
 									return;
 								}
-								WriteByteFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+								WriteByteFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
 							}
 							break;
 						}
@@ -740,7 +740,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 2:
 				{
-					memory.WRITE_MAP_WORD[(A[register] >> V_RESERVED_04) & 0xff](A[register] & 0xFFFFFF, value);
+					memory.WRITE_MAP_WORD[(A[register] >> 16) & 0xff](A[register] & 0xFFFFFF, value);
 					return;
 				}
 				case 3:
@@ -749,7 +749,7 @@ namespace Phoenix.Machine.CPU.M68000
 					A[register] += 2;
 					// The write uses the address saved before the increment, routed through the
 					// word write map.
-					memory.WRITE_MAP_WORD[(adr >> V_RESERVED_04) & 0xff](adr & 0xFFFFFF, value);
+					memory.WRITE_MAP_WORD[(adr >> 16) & 0xff](adr & 0xFFFFFF, value);
 					return;
 				}
 				case 4:
@@ -763,7 +763,7 @@ namespace Phoenix.Machine.CPU.M68000
 					adr = A[register];
 					adr += (short)FetchOpWordFunc(PC);
 					PC += 2;
-					memory.WRITE_MAP_WORD[(adr >> V_RESERVED_04) & 0xff](adr & 0xFFFFFF, value);
+					memory.WRITE_MAP_WORD[(adr >> 16) & 0xff](adr & 0xFFFFFF, value);
 					return;
 				}
 				case 6:
@@ -776,20 +776,20 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							WriteWordFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+							WriteWordFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
 							return;
 						}
-						WriteWordFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+						WriteWordFunc(adr + D[(tmp1 >> 12) & 15], value);
 						return;
 					}
 					else
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							WriteWordFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+							WriteWordFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
 							return;
 						}
-						WriteWordFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+						WriteWordFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
 					}
 					break;
 				}
@@ -829,20 +829,20 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									WriteWordFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+									WriteWordFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
 									return;
 								}
-								WriteWordFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+								WriteWordFunc(adr + D[(tmp1 >> 12) & 15], value);
 								return;
 							}
 							else
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									WriteWordFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+									WriteWordFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
 									return;
 								}
-								WriteWordFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+								WriteWordFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
 							}
 							break;
 						}
@@ -927,20 +927,20 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							WriteLongFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+							WriteLongFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
 							return;
 						}
-						WriteLongFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+						WriteLongFunc(adr + D[(tmp1 >> 12) & 15], value);
 						return;
 					}
 					else
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							WriteLongFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+							WriteLongFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
 							return;
 						}
-						WriteLongFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+						WriteLongFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
 					}
 					break;
 				}
@@ -980,20 +980,20 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									WriteLongFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+									WriteLongFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
 									return;
 								}
-								WriteLongFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+								WriteLongFunc(adr + D[(tmp1 >> 12) & 15], value);
 								return;
 							}
 							else
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									WriteLongFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+									WriteLongFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
 									return;
 								}
-								WriteLongFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+								WriteLongFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
 							}
 							break;
 						}
@@ -1056,17 +1056,17 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03];
+							return adr + (short)D[(tmp1 >> 12) & 15];
 						}
-						return adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03];
+						return adr + D[(tmp1 >> 12) & 15];
 					}
 					else
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8];
+							return adr + (short)A[((tmp1 >> 12) & 15) - 8];
 						}
-						return adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8];
+						return adr + A[((tmp1 >> 12) & 15) - 8];
 					}
 				}
 				case 7:
@@ -1102,17 +1102,17 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03];
+									return adr + (short)D[(tmp1 >> 12) & 15];
 								}
-								return adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03];
+								return adr + D[(tmp1 >> 12) & 15];
 							}
 							else
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8];
+									return adr + (short)A[((tmp1 >> 12) & 15) - 8];
 								}
-								return adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8];
+								return adr + A[((tmp1 >> 12) & 15) - 8];
 							}
 						}
 						default:
@@ -1190,17 +1190,17 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return ReadByteFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadByteFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 						}
-						return ReadByteFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadByteFunc((ep + D[((tmp1 >> 12) & 15)]));
 					}
 					else
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return ReadByteFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							return ReadByteFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 						}
-						return ReadByteFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadByteFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -1234,17 +1234,17 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadByteFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 								}
-								return ReadByteFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadByteFunc((ep + D[((tmp1 >> 12) & 15)]));
 							}
 							else
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadByteFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 								}
-								return ReadByteFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadByteFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
@@ -1314,17 +1314,17 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadWordFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 						}
-						return ReadWordFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadWordFunc((ep + D[((tmp1 >> 12) & 15)]));
 					}
 					else
 					{
 						if ((tmp1 & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							return ReadWordFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 						}
-						return ReadWordFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadWordFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -1356,17 +1356,17 @@ namespace Phoenix.Machine.CPU.M68000
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadWordFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
 								}
-								return ReadWordFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadWordFunc((ep + D[((tmp1 >> 12) & 15)]));
 							}
 							else
 							{
 								if ((tmp1 & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadWordFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
 								}
-								return ReadWordFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadWordFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:

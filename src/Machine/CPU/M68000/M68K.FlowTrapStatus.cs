@@ -353,8 +353,8 @@ namespace Phoenix.Machine.CPU.M68000
 		private static void TRAP(M68K cpu)
 		{
 			// The vector is V_TRAP_00_EXCEPTION offset by the low opcode bits masked with
-			// V_RESERVED_03.
-			cpu.generateException(V_TRAP_00_EXCEPTION + (cpu.OC & V_RESERVED_03));
+			// 15.
+			cpu.generateException(V_TRAP_00_EXCEPTION + (cpu.OC & 15));
 		}
 
 		private static void TRAPV(M68K cpu)

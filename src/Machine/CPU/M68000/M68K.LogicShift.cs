@@ -51,9 +51,9 @@ namespace Phoenix.Machine.CPU.M68000
                     src = cpu.getEA_OP_16();
                     dst &= 0xffff;
                     d = (dst ^ src) & 0xffff;
-                    // fN takes the bit at position V_RESERVED_03 of the 16-bit result, masked to 0
+                    // fN takes the bit at position 15 of the 16-bit result, masked to 0
                     // or 1.
-                    cpu.fN = d >>> V_RESERVED_03 & 1;
+                    cpu.fN = d >>> 15 & 1;
                     cpu.writeEA_16(ea, r_dst, d);
                     break;
                 case 6: // Long
@@ -61,7 +61,7 @@ namespace Phoenix.Machine.CPU.M68000
                     // No mask is needed for long: all 32 bits take part, and fN is read with an
                     // unsigned shift.
                     d = dst ^ src;
-                    cpu.fN = d >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fN = d >>> 31 & 1;
                     cpu.writeEA_32(ea, r_dst, d);
                     break;
             }
@@ -106,7 +106,7 @@ namespace Phoenix.Machine.CPU.M68000
                     src = cpu.FetchOpWordFunc.Invoke(cpu.PC);
                     cpu.PC += 2;
                     d = (cpu.getEA_OP_16() ^ src) & 0xffff;
-                    cpu.fN = d >>> V_RESERVED_03 & 1;
+                    cpu.fN = d >>> 15 & 1;
                     cpu.writeEA_16(ea, r_dst, d);
                     break;
                 case 2: // Long
@@ -114,7 +114,7 @@ namespace Phoenix.Machine.CPU.M68000
                     // A long immediate occupies two extension words, hence the step of 4.
                     cpu.PC += 4;
                     d = cpu.getEA_OP_32() ^ src;
-                    cpu.fN = d >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fN = d >>> 31 & 1;
                     cpu.writeEA_32(ea, r_dst, d);
                     break;
             }
@@ -156,13 +156,13 @@ namespace Phoenix.Machine.CPU.M68000
                     src = cpu.readEA_16();
                     dst &= 0xffff;
                     d = (src | dst) & 0xffff;
-                    cpu.fN = d >>> V_RESERVED_03 & 1;
+                    cpu.fN = d >>> 15 & 1;
                     // The upper word of Dn is kept and only the low 16 bits take the result.
                     cpu.D[reg] = (int)(cpu.D[reg] & (~0xffffU)) | d;
                     break;
                 case (2 << 6): // Long
                     d = cpu.readEA_32() | dst;
-                    cpu.fN = d >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fN = d >>> 31 & 1;
                     // The long form overwrites all 32 bits of Dn.
                     cpu.D[reg] = d;
                     break;
@@ -180,14 +180,14 @@ namespace Phoenix.Machine.CPU.M68000
                     src = dst & 0xffff;
                     dst = cpu.getEA_OP_16();
                     d = (src | dst) & 0xffff;
-                    cpu.fN = d >>> V_RESERVED_03 & 1;
+                    cpu.fN = d >>> 15 & 1;
                     cpu.writeEA_16(ea, r_dst, d);
                     break;
                 case (6 << 6): // Long
                     src = dst;
                     dst = cpu.getEA_OP_32();
                     d = src | dst;
-                    cpu.fN = d >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fN = d >>> 31 & 1;
                     cpu.writeEA_32(ea, r_dst, d);
                     break;
             }
@@ -224,7 +224,7 @@ namespace Phoenix.Machine.CPU.M68000
                     src = cpu.FetchOpWordFunc.Invoke(cpu.PC);
                     cpu.PC += 2;
                     d = (cpu.getEA_OP_16() | src) & 0xffff;
-                    cpu.fN = d >>> V_RESERVED_03 & 1;
+                    cpu.fN = d >>> 15 & 1;
                     cpu.writeEA_16(ea, r_dst, d);
                     break;
                 case 2: // Long
@@ -233,7 +233,7 @@ namespace Phoenix.Machine.CPU.M68000
                     src = cpu.FetchOpLongFunc(cpu.PC);
                     cpu.PC += 4;
                     d = cpu.getEA_OP_32() | src;
-                    cpu.fN = d >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fN = d >>> 31 & 1;
                     cpu.writeEA_32(ea, r_dst, d);
                     break;
             }
@@ -264,13 +264,13 @@ namespace Phoenix.Machine.CPU.M68000
                     break;
                 case 1: // Word
                     d = ~cpu.getEA_OP_16() & 0xffff;
-                    cpu.fN = d >>> V_RESERVED_03 & 1;
+                    cpu.fN = d >>> 15 & 1;
                     cpu.writeEA_16(ea, r_dst, d);
                     break;
                 case 2: // Long
                     // Long needs no mask; an operand of 0 becomes -1, which gives a non-zero fnZ.
                     d = ~cpu.getEA_OP_32();
-                    cpu.fN = d >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fN = d >>> 31 & 1;
                     cpu.writeEA_32(ea, r_dst, d);
                     break;
             }
@@ -297,10 +297,10 @@ namespace Phoenix.Machine.CPU.M68000
         private static void TST_W(M68K cpu)
         {
             // The word operand goes straight into fnZ, and fN is then read from it at position
-            // V_RESERVED_03.
+            // 15.
             cpu.fnZ = cpu.readEA_16();
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
-            cpu.fN = cpu.fnZ >>> V_RESERVED_03 & 1;
+            cpu.fN = cpu.fnZ >>> 15 & 1;
             cpu.fV = cpu.fC = 0;
         } // TST.W
 
@@ -309,7 +309,7 @@ namespace Phoenix.Machine.CPU.M68000
             // The full 32-bit operand goes into fnZ, so any set bit makes it non-zero.
             cpu.fnZ = cpu.readEA_32();
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
-            cpu.fN = cpu.fnZ >>> V_INT_REQUEST_LEVEL_7;
+            cpu.fN = cpu.fnZ >>> 31;
             cpu.fV = cpu.fC = 0;
         } // TST.L
 
@@ -321,9 +321,9 @@ namespace Phoenix.Machine.CPU.M68000
         {
             int ea = cpu.OC >> 3 & 7;
             int r_dst = cpu.OC & 7;
-            // The condition field starts at bit 8, is masked with V_RESERVED_03 and is passed to
+            // The condition field starts at bit 8, is masked with 15 and is passed to
             // check_condition, which returns whether it holds.
-            bool cc = cpu.check_condition(cpu.OC >> 8 & V_RESERVED_03);
+            bool cc = cpu.check_condition(cpu.OC >> 8 & 15);
             int d = cc ? 0xff : 0x00;
 
             // Mode 0 is the data-register form; it is handled inline so that its timing can depend
@@ -356,12 +356,12 @@ namespace Phoenix.Machine.CPU.M68000
             int size = cpu.OC >> 6 & 3;
             int r_dst = cpu.OC & 7;
 
-            // When every bit of V_TRAP_00_EXCEPTION is set in the opcode, the count comes from the
-            // data register named in bits 9-11, masked with V_RESERVED_27; otherwise bits 9-11
+            // When bit 5 (32) is set in the opcode, the count comes from the
+            // data register named in bits 9-11, masked with 63; otherwise bits 9-11
             // hold an immediate count.
-            if ((cpu.OC & V_TRAP_00_EXCEPTION) == V_TRAP_00_EXCEPTION)
+            if ((cpu.OC & 32) == 32)
             {
-                count = cpu.D[cpu.OC >> 9 & 7] & V_RESERVED_27;
+                count = cpu.D[cpu.OC >> 9 & 7] & 63;
             }
             else
             {
@@ -453,7 +453,7 @@ namespace Phoenix.Machine.CPU.M68000
                             // so C = X = 1 and r = 0x0002.
                             cpu.fX = cpu.fC = d << count >>> (8 + 8) & 1;
                             r = d << count & 0xffff;
-                            cpu.fN = r >>> V_RESERVED_03 & 1;
+                            cpu.fN = r >>> 15 & 1;
                             cpu.fnZ = r;
 
                             // Only the low word of Dn is replaced.
@@ -494,7 +494,7 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.fV = 0;
                         cpu.fC = 0;
-                        cpu.fN = d >>> V_RESERVED_03 & 1;
+                        cpu.fN = d >>> 15 & 1;
                         cpu.fnZ = d;
                         cpu.clock_cycles += 6;
                     }
@@ -514,7 +514,7 @@ namespace Phoenix.Machine.CPU.M68000
                             // C# masks a 32-bit shift count to five bits, which is why counts of
                             // 32 or more take the separate branch below.
                             r = d << count;
-                            cpu.fN = r >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            cpu.fN = r >>> 31 & 1;
                             cpu.fnZ = r;
                             cpu.D[r_dst] = r;
                             cpu.fV = 0;
@@ -554,7 +554,7 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.fV = 0;
                         cpu.fC = 0;
-                        cpu.fN = d >>> V_INT_REQUEST_LEVEL_7 & 1;
+                        cpu.fN = d >>> 31 & 1;
                         cpu.fnZ = d;
                         cpu.clock_cycles += 8;
                     }
@@ -570,9 +570,9 @@ namespace Phoenix.Machine.CPU.M68000
             int size = cpu.OC >> 6 & 3;
             int r_dst = cpu.OC & 7;
 
-            if ((cpu.OC & V_TRAP_00_EXCEPTION) == V_TRAP_00_EXCEPTION)
+            if ((cpu.OC & 32) == 32)
             {
-                count = cpu.D[cpu.OC >> 9 & 7] & V_RESERVED_27;
+                count = cpu.D[cpu.OC >> 9 & 7] & 63;
             }
             else
             {
@@ -765,9 +765,9 @@ namespace Phoenix.Machine.CPU.M68000
             int size = cpu.OC >> 6 & 3;
             int r_dst = cpu.OC & 7;
 
-            if ((cpu.OC & V_TRAP_00_EXCEPTION) == V_TRAP_00_EXCEPTION)
+            if ((cpu.OC & 32) == 32)
             {
-                count = cpu.D[cpu.OC >> 9 & 7] & V_RESERVED_27;
+                count = cpu.D[cpu.OC >> 9 & 7] & 63;
             }
             else
             {
@@ -830,7 +830,7 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.fX = cpu.fC = data << count >>> (8 + 8) & 1;
                             r = data << count & 0xffff;
                             cpu.fV = 0;
-                            cpu.fN = r >>> V_RESERVED_03 & 1;
+                            cpu.fN = r >>> 15 & 1;
                             cpu.fnZ = r;
 
                             cpu.D[r_dst] = (int)(cpu.D[r_dst] & (~0xffffU)) | r;
@@ -852,7 +852,7 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.fV = 0;
                         cpu.fC = 0;
-                        cpu.fN = data >>> V_RESERVED_03 & 1;
+                        cpu.fN = data >>> 15 & 1;
                         cpu.fnZ = data;
                         cpu.clock_cycles += 6;
                     }
@@ -869,7 +869,7 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.fX = cpu.fC = data >>> 32 - count & 1;
                             r = data << count;
                             cpu.fV = 0;
-                            cpu.fN = r >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            cpu.fN = r >>> 31 & 1;
                             cpu.fnZ = r;
                             cpu.D[r_dst] = r;
                             cpu.clock_cycles += 8;
@@ -904,7 +904,7 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.fV = 0;
                         cpu.fC = 0;
-                        cpu.fN = data >>> V_INT_REQUEST_LEVEL_7 & 1;
+                        cpu.fN = data >>> 31 & 1;
                         cpu.fnZ = data;
                         cpu.clock_cycles += 8;
                     }
@@ -920,9 +920,9 @@ namespace Phoenix.Machine.CPU.M68000
             int size = cpu.OC >> 6 & 3;
             int r_dst = cpu.OC & 7;
 
-            if ((cpu.OC & V_TRAP_00_EXCEPTION) == V_TRAP_00_EXCEPTION)
+            if ((cpu.OC & 32) == 32)
             {
-                count = cpu.D[cpu.OC >> 9 & 7] & V_RESERVED_27;
+                count = cpu.D[cpu.OC >> 9 & 7] & 63;
             }
             else
             {
@@ -1004,7 +1004,7 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.fV = 0;
                         cpu.fC = 0;
-                        cpu.fN = data >>> V_RESERVED_03 & 1;
+                        cpu.fN = data >>> 15 & 1;
                         cpu.fnZ = data;
                         cpu.clock_cycles += 6;
                     }
@@ -1027,8 +1027,8 @@ namespace Phoenix.Machine.CPU.M68000
                         else if (count == 32)
                         {
                             // At a count of exactly 32 the carry comes from the original value
-                            // shifted by V_INT_REQUEST_LEVEL_7, and the register becomes zero.
-                            cpu.fC = data >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            // shifted by 31, and the register becomes zero.
+                            cpu.fC = data >>> 31 & 1;
                             cpu.fX = cpu.fC;
                             cpu.fN = 0;
                             cpu.fnZ = 0;
@@ -1053,7 +1053,7 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.fV = 0;
                         cpu.fC = 0;
-                        cpu.fN = data >>> V_INT_REQUEST_LEVEL_7 & 1;
+                        cpu.fN = data >>> 31 & 1;
                         cpu.fnZ = data;
                         cpu.clock_cycles += 8;
                     }
@@ -1069,9 +1069,9 @@ namespace Phoenix.Machine.CPU.M68000
             int size = cpu.OC >> 6 & 3;
             int r_dst = cpu.OC & 7;
 
-            if ((cpu.OC & V_TRAP_00_EXCEPTION) == V_TRAP_00_EXCEPTION)
+            if ((cpu.OC & 32) == 32)
             {
-                count = cpu.D[cpu.OC >> 9 & 7] & V_RESERVED_27;
+                count = cpu.D[cpu.OC >> 9 & 7] & 63;
             }
             else
             {
@@ -1134,7 +1134,7 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.fC = data << count >>> 16 & 1;
                             r = (data << count | data >>> 16 - count) & 0xffff;
                             cpu.fV = 0;
-                            cpu.fN = r >>> V_RESERVED_03 & 1;
+                            cpu.fN = r >>> 15 & 1;
                             cpu.fnZ = r;
 
                             cpu.D[r_dst] = (int)(cpu.D[r_dst] & (~0xffffU)) | r & 0xffff;
@@ -1143,7 +1143,7 @@ namespace Phoenix.Machine.CPU.M68000
                         {
                             cpu.fV = 0;
                             cpu.fC = data & 1;
-                            cpu.fN = data >>> V_RESERVED_03 & 1;
+                            cpu.fN = data >>> 15 & 1;
                             cpu.fnZ = data;
                         }
                     }
@@ -1151,7 +1151,7 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.fV = 0;
                         cpu.fC = 0;
-                        cpu.fN = data >>> V_RESERVED_03 & 1;
+                        cpu.fN = data >>> 15 & 1;
                         cpu.fnZ = data;
                         cpu.clock_cycles += 6;
                     }
@@ -1161,16 +1161,16 @@ namespace Phoenix.Machine.CPU.M68000
                     if (count != 0)
                     {
                         cpu.clock_cycles += (count << 1) + 8;
-                        // For long the count is reduced by masking with V_INT_REQUEST_LEVEL_7, and
+                        // For long the count is reduced by masking with 31, and
                         // a reduced count of zero keeps the register and sets C from bit 0.
-                        if ((count &= V_INT_REQUEST_LEVEL_7) != 0)
+                        if ((count &= 31) != 0)
                         {
                             cpu.fC = data >>> 32 - count & 1;
                             // The rotate is built from a left shift and a right shift by the
                             // complementary amount, which together cover every bit.
                             r = data << count | data >>> 32 - count;
                             cpu.fV = 0;
-                            cpu.fN = r >>> V_INT_REQUEST_LEVEL_7;
+                            cpu.fN = r >>> 31;
                             cpu.fnZ = r;
                             cpu.D[r_dst] = r;
                         }
@@ -1178,7 +1178,7 @@ namespace Phoenix.Machine.CPU.M68000
                         {
                             cpu.fV = 0;
                             cpu.fC = data & 1;
-                            cpu.fN = data >>> V_INT_REQUEST_LEVEL_7;
+                            cpu.fN = data >>> 31;
                             cpu.fnZ = data;
                         }
                     }
@@ -1186,7 +1186,7 @@ namespace Phoenix.Machine.CPU.M68000
                     {
                         cpu.fV = 0;
                         cpu.fC = 0;
-                        cpu.fN = data >>> V_INT_REQUEST_LEVEL_7;
+                        cpu.fN = data >>> 31;
                         cpu.fnZ = data;
                         cpu.clock_cycles += 8;
                     }
@@ -1202,9 +1202,9 @@ namespace Phoenix.Machine.CPU.M68000
             int size = cpu.OC >> 6 & 3;
             int r_dst = cpu.OC & 7;
 
-            if ((cpu.OC & V_TRAP_00_EXCEPTION) == V_TRAP_00_EXCEPTION)
+            if ((cpu.OC & 32) == 32)
             {
-                count = cpu.D[(cpu.OC >>> 9) & 7] & V_RESERVED_27;
+                count = cpu.D[(cpu.OC >>> 9) & 7] & 63;
             }
             else
             {

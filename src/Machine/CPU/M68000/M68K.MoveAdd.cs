@@ -48,15 +48,15 @@ namespace Phoenix.Machine.CPU.M68000
                     // sign-extended low word of that register; bit 11 set adds all 32 bits.
                     if ((j & 0x8000) == 0)
                     {
-                        if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)D[j >>> V_RESERVED_00 & V_RESERVED_03]);
-                        else return ReadLongFunc(addr + D[j >>> V_RESERVED_00 & V_RESERVED_03]);
+                        if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)D[j >>> 12 & 15]);
+                        else return ReadLongFunc(addr + D[j >>> 12 & 15]);
                     }
                     else
                     {
                         // With bit 15 set, the extracted register field is reduced by 8 before
                         // indexing A, so the same shift and mask serve both register files.
-                        if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)A[(j >>> V_RESERVED_00 & V_RESERVED_03) - 8]);
-                        else return ReadLongFunc(addr + A[(j >>> V_RESERVED_00 & V_RESERVED_03) - 8]);
+                        if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)A[(j >>> 12 & 15) - 8]);
+                        else return ReadLongFunc(addr + A[(j >>> 12 & 15) - 8]);
                     }
                 case 7:
                     switch (reg)
@@ -84,13 +84,13 @@ namespace Phoenix.Machine.CPU.M68000
                             addr += (sbyte)j;
                             if ((j & 0x8000) == 0)
                             {
-                                if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)D[j >>> V_RESERVED_00 & V_RESERVED_03]);
-                                else return ReadLongFunc(addr + D[j >>> V_RESERVED_00 & V_RESERVED_03]);
+                                if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)D[j >>> 12 & 15]);
+                                else return ReadLongFunc(addr + D[j >>> 12 & 15]);
                             }
                             else
                             {
-                                if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)A[(j >>> V_RESERVED_00 & V_RESERVED_03) - 8]);
-                                else return ReadLongFunc(addr + A[(j >>> V_RESERVED_00 & V_RESERVED_03) - 8]);
+                                if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)A[(j >>> 12 & 15) - 8]);
+                                else return ReadLongFunc(addr + A[(j >>> 12 & 15) - 8]);
                             }
                         case 4:
                             // The fetched long is returned as the operand value itself, with no
@@ -118,7 +118,7 @@ namespace Phoenix.Machine.CPU.M68000
         private static void MOVEQ(M68K cpu)
         {
             cpu.fnZ = cpu.D[cpu.OC >> 9 & 7] = (sbyte)cpu.OC;
-            cpu.fN = cpu.fnZ >>> V_INT_REQUEST_LEVEL_7;
+            cpu.fN = cpu.fnZ >>> 31;
             cpu.fC = cpu.fV = 0;
             cpu.clock_cycles += 4;
         }
@@ -141,7 +141,7 @@ namespace Phoenix.Machine.CPU.M68000
         }
 
         /// <summary>
-        /// Word version of MOVE_B; fN is the bit of the moved word selected by the V_RESERVED_03
+        /// Word version of MOVE_B; fN is the bit of the moved word selected by the 15
         /// shift.
         /// </summary>
         private static void MOVE_W(M68K cpu)
@@ -149,7 +149,7 @@ namespace Phoenix.Machine.CPU.M68000
             cpu.fnZ = cpu.readEA_16();
             cpu.writeEA_16(cpu.OC >> 6 & 7, cpu.OC >> 9 & 7, cpu.fnZ);
             cpu.fC = cpu.fV = 0;
-            cpu.fN = (cpu.fnZ >>> V_RESERVED_03 & 1);
+            cpu.fN = (cpu.fnZ >>> 15 & 1);
 
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
         }
@@ -164,23 +164,23 @@ namespace Phoenix.Machine.CPU.M68000
             cpu.fnZ = cpu.readEA_32();
 
             // The long is stored as two word writes. The low word goes first at A-2, then the bits
-            // above the V_RESERVED_04 shift at A-4, so A[reg] drops by 4 in total. Example: A =
+            // above the 16 shift at A-4, so A[reg] drops by 4 in total. Example: A =
             // 0x2000 writes at 0x1FFE, then at 0x1FFC, and A ends at 0x1FFC.
             if (EA_DST == 4)
             {
                 int reg = cpu.OC >> 9 & 7;
                 cpu.A[reg] -= 2;
                 // WRITE_MAP_WORD is a 256-entry handler table indexed by the address bits above
-                // the V_RESERVED_04 shift; the handler receives the address cut to its low 24
+                // the 16 shift; the handler receives the address cut to its low 24
                 // bits.
-                cpu.memory.WRITE_MAP_WORD[cpu.A[reg] >> V_RESERVED_04 & 0xFF](cpu.A[reg] & 0xFFFFFF, cpu.fnZ & 0xFFFF);
+                cpu.memory.WRITE_MAP_WORD[cpu.A[reg] >> 16 & 0xFF](cpu.A[reg] & 0xFFFFFF, cpu.fnZ & 0xFFFF);
                 cpu.A[reg] -= 2;
-                cpu.memory.WRITE_MAP_WORD[cpu.A[reg] >> V_RESERVED_04 & 0xFF](cpu.A[reg] & 0xFFFFFF, cpu.fnZ >>> V_RESERVED_04 & 0xFFFF);
+                cpu.memory.WRITE_MAP_WORD[cpu.A[reg] >> 16 & 0xFF](cpu.A[reg] & 0xFFFFFF, cpu.fnZ >>> 16 & 0xFFFF);
             }
             else cpu.writeEA_32(EA_DST, cpu.OC >> 9 & 7, cpu.fnZ);
 
             cpu.fC = cpu.fV = 0;
-            cpu.fN = (cpu.fnZ >>> V_INT_REQUEST_LEVEL_7 & 1);
+            cpu.fN = (cpu.fnZ >>> 31 & 1);
 
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
         }
@@ -333,7 +333,7 @@ namespace Phoenix.Machine.CPU.M68000
                 if ((cpu.OC & 0x0400) == 0)
                 {
                     // Long predecrement store: for each register, the low word is written at the
-                    // higher address and the bits above the V_RESERVED_04 shift go just below it,
+                    // higher address and the bits above the 16 shift go just below it,
                     // so each register takes 4 bytes.
                     if (EA == 4)
                     {
@@ -346,7 +346,7 @@ namespace Phoenix.Machine.CPU.M68000
                                 addr -= 2;
                                 cpu.WriteWordFunc(addr, val & 0xFFFF);
                                 addr -= 2;
-                                cpu.WriteWordFunc(addr, val >>> V_RESERVED_04);
+                                cpu.WriteWordFunc(addr, val >>> 16);
                                 nwords++;
                             }
                         }
@@ -356,9 +356,9 @@ namespace Phoenix.Machine.CPU.M68000
                             {
                                 var val = cpu.D[15 - i];
                                 addr -= 2;
-                                cpu.memory.WRITE_MAP_WORD[addr >> V_RESERVED_04 & 0xFF](addr & 0xFFFFFF, val & 0xFFFF);
+                                cpu.memory.WRITE_MAP_WORD[addr >> 16 & 0xFF](addr & 0xFFFFFF, val & 0xFFFF);
                                 addr -= 2;
-                                cpu.memory.WRITE_MAP_WORD[addr >> V_RESERVED_04 & 0xFF](addr & 0xFFFFFF, val >>> V_RESERVED_04);
+                                cpu.memory.WRITE_MAP_WORD[addr >> 16 & 0xFF](addr & 0xFFFFFF, val >>> 16);
                                 nwords++;
                             }
                         }
@@ -465,7 +465,7 @@ namespace Phoenix.Machine.CPU.M68000
                 case 0x0140:
                     temp = cpu.ReadByteFunc(addr);
                     backup = cpu.ReadByteFunc(addr + 2);
-                    val = (int)((temp & 0xFF) << V_SPURIOUS_EXCEPTION | (backup & 0xFF) << V_RESERVED_04);
+                    val = (int)((temp & 0xFF) << 24 | (backup & 0xFF) << 16);
 
                     temp = cpu.ReadByteFunc(addr + 4);
                     backup = cpu.ReadByteFunc(addr + 6);
@@ -483,8 +483,8 @@ namespace Phoenix.Machine.CPU.M68000
                 case 0x01C0:
                     // Long write goes from the most significant part down, one byte per alternate
                     // address.
-                    cpu.WriteByteFunc(addr, cpu.D[reg] >> V_SPURIOUS_EXCEPTION & 0xFF);
-                    cpu.WriteByteFunc(addr + 2, cpu.D[reg] >> V_RESERVED_04 & 0xFF);
+                    cpu.WriteByteFunc(addr, cpu.D[reg] >> 24 & 0xFF);
+                    cpu.WriteByteFunc(addr + 2, cpu.D[reg] >> 16 & 0xFF);
                     cpu.WriteByteFunc(addr + 4, cpu.D[reg] >> 8 & 0xFF);
                     cpu.WriteByteFunc(addr + 6, cpu.D[reg] & 0xFF);
                     cpu.clock_cycles += 24;
@@ -631,8 +631,8 @@ namespace Phoenix.Machine.CPU.M68000
         }
 
         /// <summary>
-        /// Word form of ADD_MR_B. fN and fC/fX come from the bits selected by the V_RESERVED_03 and
-        /// V_RESERVED_04 shifts of the unmasked sum, and D keeps its upper 16 bits.
+        /// Word form of ADD_MR_B. fN and fC/fX come from the bits selected by the 15 and
+        /// 16 shifts of the unmasked sum, and D keeps its upper 16 bits.
         /// </summary>
         private static void ADD_MR_W(M68K cpu)
         {
@@ -642,11 +642,11 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = src + dst;
 
-            cpu.fN = ((cpu.fnZ >>> V_RESERVED_03) & 1);
-            cpu.fC = cpu.fX = ((cpu.fnZ >>> V_RESERVED_04) & 1);
+            cpu.fN = ((cpu.fnZ >>> 15) & 1);
+            cpu.fC = cpu.fX = ((cpu.fnZ >>> 16) & 1);
 
             cpu.fnZ &= 0xFFFF;
-            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> V_RESERVED_03 & 1;
+            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> 15 & 1;
 
             cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFF0000) | cpu.fnZ);
 
@@ -665,15 +665,15 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.D[rx] = cpu.fnZ = src + dst;
 
-            cpu.fN = (cpu.fnZ >>> V_INT_REQUEST_LEVEL_7 & 1);
+            cpu.fN = (cpu.fnZ >>> 31 & 1);
             // Halving both operands and adding back the carry of their lowest bits gives the
             // 33-bit sum shifted right by one, which fits in an int. Its highest bit is the carry
             // out of the 32-bit add. Example: 0x80000000 + 0x80000000 gives 0x40000000 +
             // 0x40000000 + 0 = 0x80000000, top bit set, so fC = fX = 1, while the stored sum wraps
             // to 0.
-            cpu.fC = cpu.fX = (((src & dst) & 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+            cpu.fC = cpu.fX = (((src & dst) & 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
-            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> 31 & 1;
 
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
         }
@@ -713,11 +713,11 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fN = cpu.fnZ >>> V_RESERVED_03 & 1;
-            cpu.fC = cpu.fX = cpu.fnZ >>> V_RESERVED_04 & 1;
+            cpu.fN = cpu.fnZ >>> 15 & 1;
+            cpu.fC = cpu.fX = cpu.fnZ >>> 16 & 1;
 
             cpu.fnZ &= 0xFFFF;
-            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> V_RESERVED_03 & 1;
+            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> 15 & 1;
 
             cpu.writeEA_16(EA_MODE, EA, cpu.fnZ);
 
@@ -735,9 +735,9 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fN = cpu.fnZ >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fC = cpu.fX = ((src & dst & 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> 31 & 1;
+            cpu.fN = cpu.fnZ >>> 31 & 1;
+            cpu.fC = cpu.fX = ((src & dst & 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
             cpu.writeEA_32(EA_MODE, EA, cpu.fnZ);
 
@@ -815,11 +815,11 @@ namespace Phoenix.Machine.CPU.M68000
                             dst &= 0xFFFF;
                             bkp = src + dst + cpu.fX;
 
-                            cpu.fN = bkp >>> V_RESERVED_03 & 1;
-                            cpu.fC = cpu.fX = (bkp >>> V_RESERVED_04) & 1;
+                            cpu.fN = bkp >>> 15 & 1;
+                            cpu.fC = cpu.fX = (bkp >>> 16) & 1;
 
                             bkp &= 0xFFFF;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_RESERVED_03 & 1;
+                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 15 & 1;
 
                             cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFF0000) | bkp);
                             cpu.clock_cycles += 4;
@@ -828,10 +828,10 @@ namespace Phoenix.Machine.CPU.M68000
                             // Long register form: the wrapped int sum is stored, and fC/fX use the
                             // halved-sum method.
                             bkp = src + dst + cpu.fX;
-                            cpu.fN = bkp >>> V_INT_REQUEST_LEVEL_7 & 1;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            cpu.fN = bkp >>> 31 & 1;
+                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 31 & 1;
 
-                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
                             cpu.D[rx] = bkp;
                             cpu.clock_cycles += 8;
@@ -867,10 +867,10 @@ namespace Phoenix.Machine.CPU.M68000
                             dst = cpu.ReadWordFunc(cpu.A[rx]);
 
                             bkp = src + dst + cpu.fX;
-                            cpu.fN = bkp >>> V_RESERVED_03 & 1;
-                            cpu.fC = cpu.fX = (bkp >>> V_RESERVED_04) & 1;
+                            cpu.fN = bkp >>> 15 & 1;
+                            cpu.fC = cpu.fX = (bkp >>> 16) & 1;
                             bkp &= 0xFFFF;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_RESERVED_03 & 1;
+                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 15 & 1;
 
                             cpu.WriteWordFunc(cpu.A[rx], bkp);
                             cpu.clock_cycles += 18;
@@ -884,9 +884,9 @@ namespace Phoenix.Machine.CPU.M68000
                             dst = cpu.ReadLongFunc(cpu.A[rx]);
 
                             bkp = src + dst + cpu.fX;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-                            cpu.fN = bkp >>> V_INT_REQUEST_LEVEL_7 & 1;
-                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 31 & 1;
+                            cpu.fN = bkp >>> 31 & 1;
+                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
                             cpu.WriteLongFunc(cpu.A[rx], bkp);
                             cpu.clock_cycles += 30;
@@ -922,8 +922,8 @@ namespace Phoenix.Machine.CPU.M68000
         }
 
         /// <summary>
-        /// Word form; only D's low 16 bits change, and the flag bits come from the V_RESERVED_03
-        /// and V_RESERVED_04 shifts of the unmasked sum.
+        /// Word form; only D's low 16 bits change, and the flag bits come from the 15
+        /// and 16 shifts of the unmasked sum.
         /// </summary>
         private static void ADDQ_D_W(M68K cpu)
         {
@@ -933,11 +933,11 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fC = cpu.fX = (cpu.fnZ >>> V_RESERVED_04) & 1;
-            cpu.fN = cpu.fnZ >>> V_RESERVED_03 & 1;
+            cpu.fC = cpu.fX = (cpu.fnZ >>> 16) & 1;
+            cpu.fN = cpu.fnZ >>> 15 & 1;
 
             cpu.fnZ &= 0xFFFF;
-            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> V_RESERVED_03 & 1;
+            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> 15 & 1;
 
             cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFF0000) | cpu.fnZ);
             cpu.clock_cycles += 4;
@@ -954,9 +954,9 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.D[rx] = cpu.fnZ = dst + src;
 
-            cpu.fC = cpu.fX = (((src & dst) & 1) + (src >>> 1) + (dst >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fN = cpu.fnZ >>> V_INT_REQUEST_LEVEL_7 & 1;
+            cpu.fC = cpu.fX = (((src & dst) & 1) + (src >>> 1) + (dst >>> 1)) >>> 31 & 1;
+            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> 31 & 1;
+            cpu.fN = cpu.fnZ >>> 31 & 1;
 
             cpu.clock_cycles += 8;
         }
@@ -1003,11 +1003,11 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fC = cpu.fX = (cpu.fnZ >>> V_RESERVED_04) & 1;
-            cpu.fN = cpu.fnZ >>> V_RESERVED_03 & 1;
+            cpu.fC = cpu.fX = (cpu.fnZ >>> 16) & 1;
+            cpu.fN = cpu.fnZ >>> 15 & 1;
 
             cpu.fnZ &= 0xFFFF;
-            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> V_RESERVED_03 & 1;
+            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> 15 & 1;
 
             cpu.writeEA_16(EA_MODE, EA, cpu.fnZ);
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
@@ -1025,9 +1025,9 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fC = cpu.fX = (((src & dst) & 1) + (src >>> 1) + (dst >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fN = cpu.fnZ >>> V_INT_REQUEST_LEVEL_7;
+            cpu.fC = cpu.fX = (((src & dst) & 1) + (src >>> 1) + (dst >>> 1)) >>> 31 & 1;
+            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> 31 & 1;
+            cpu.fN = cpu.fnZ >>> 31;
 
             cpu.writeEA_32(EA_MODE, EA, cpu.fnZ);
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
@@ -1072,11 +1072,11 @@ namespace Phoenix.Machine.CPU.M68000
                     src = cpu.getEA_OP_16();
                     res = src + dst;
 
-                    cpu.fC = cpu.fX = (res >>> V_RESERVED_04) & 1;
-                    cpu.fN = res >>> V_RESERVED_03 & 1;
+                    cpu.fC = cpu.fX = (res >>> 16) & 1;
+                    cpu.fN = res >>> 15 & 1;
 
                     res &= 0xFFFF;
-                    cpu.fV = ((dst ^ res) & (src ^ res)) >>> V_RESERVED_03 & 1;
+                    cpu.fV = ((dst ^ res) & (src ^ res)) >>> 15 & 1;
 
                     cpu.writeEA_16(EA_MODE, EA, res);
                     break;
@@ -1088,10 +1088,10 @@ namespace Phoenix.Machine.CPU.M68000
                     src = cpu.getEA_OP_32();
                     res = src + dst;
 
-                    cpu.fC = cpu.fX = (((dst & src) & 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-                    cpu.fN = res >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fC = cpu.fX = (((dst & src) & 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
+                    cpu.fN = res >>> 31 & 1;
 
-                    cpu.fV = ((dst ^ res) & (src ^ res)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fV = ((dst ^ res) & (src ^ res)) >>> 31 & 1;
 
                     cpu.writeEA_32(EA_MODE, EA, res);
                     break;

@@ -779,9 +779,9 @@ namespace Phoenix.Machine.CPU.M68000
 			else
 			{
 				// Other addresses are read through READ_MAP_WORD, indexed by tmpPC shifted right
-				// by V_RESERVED_04 (16) and masked to 8 bits, which is the top byte of the 24-bit
+				// by 16 and masked to 8 bits, which is the top byte of the 24-bit
 				// address: 0xFF0100 uses entry 0xFF.
-				OC = memory.READ_MAP_WORD[tmpPC >> V_RESERVED_04 & 0xFF](tmpPC);
+				OC = memory.READ_MAP_WORD[tmpPC >> 16 & 0xFF](tmpPC);
 			}
 			// PC is advanced before dispatch, so handlers see PC at the first word after the
 			// opcode.
@@ -1534,11 +1534,11 @@ namespace Phoenix.Machine.CPU.M68000
 		protected int buildSR()
 		{
 		  // fnZ is normalized in place to 0 or 1 so it can be inverted into Z with ^ 1. Bit
-		  // layout: fTM at 15 (V_RESERVED_03), fSS at 13 (V_RESERVED_01), intMask at 8-10, then X
+		  // layout: fTM at 15, fSS at 13, intMask at 8-10, then X
 		  // at 4, N at 3, Z at 2, V at 1 and C at 0. Example: supervisor mode, mask 7, zero result
 		  // and other flags clear gives 0x2000 | 0x700 | 0x4 = 0x2704.
 		  fnZ = ((fnZ == 0) ? 0 : 1); // normalize the flag
-          return (fTM << V_RESERVED_03 | fSS << V_RESERVED_01 | intMask << 8 | fX << 4 | fN << 3 | (fnZ ^ 1) << 2 | fV << 1 | fC) & 0xFFFF;
+          return (fTM << 15 | fSS << 13 | intMask << 8 | fX << 4 | fN << 3 | (fnZ ^ 1) << 2 | fV << 1 | fC) & 0xFFFF;
 		}
 	}
 }
