@@ -133,7 +133,7 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int readEA_8()
 		{
-			int tmp1;
+			int ext;
 			int reg = ((OC >> 3) & 7);
 			int _operand = (OC & 7);
 			int ep = 0;
@@ -183,28 +183,28 @@ namespace Phoenix.Machine.CPU.M68000
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FetchOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
 							// Bit 11 clear means word-sized index: the register's low half is
 							// sign-extended, so a data register holding 0x0001FFFF contributes -1.
-							return ReadByteFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+							return ReadByteFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadByteFunc((ep + D[((tmp1 >> 12) & 15)]));
+						return ReadByteFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
 							// With bit 15 set, the field extracted by the shift 12 and
 							// the mask 15 lands in 8 to 15. Subtracting 8 maps it onto A0 to A7.
-							return ReadByteFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+							return ReadByteFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadByteFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+						return ReadByteFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -247,24 +247,24 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FetchOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+									return ReadByteFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadByteFunc((ep + D[((tmp1 >> 12) & 15)]));
+								return ReadByteFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+									return ReadByteFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadByteFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+								return ReadByteFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
@@ -292,7 +292,7 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int readEA_16()
 		{
-			int tmp1;
+			int ext;
 			int _operand = (OC & 7);
 			int reg = ((OC >> 3) & 7);
 			int ep = 0;
@@ -335,24 +335,24 @@ namespace Phoenix.Machine.CPU.M68000
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FetchOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+							return ReadWordFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadWordFunc((ep + D[((tmp1 >> 12) & 15)]));
+						return ReadWordFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+							return ReadWordFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadWordFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+						return ReadWordFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -383,24 +383,24 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FetchOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+									return ReadWordFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadWordFunc((ep + D[((tmp1 >> 12) & 15)]));
+								return ReadWordFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+									return ReadWordFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadWordFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+								return ReadWordFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
@@ -426,7 +426,7 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int readEA_32()
 		{
-			int tmp1;
+			int ext;
 			int _operand = (OC & 7);
 			int reg = ((OC >> 3) & 7);
 			int ep = 0;
@@ -467,24 +467,24 @@ namespace Phoenix.Machine.CPU.M68000
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FetchOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadLongFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+							return ReadLongFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadLongFunc((ep + D[((tmp1 >> 12) & 15)]));
+						return ReadLongFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadLongFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+							return ReadLongFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadLongFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+						return ReadLongFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -513,24 +513,24 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FetchOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadLongFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+									return ReadLongFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadLongFunc((ep + D[((tmp1 >> 12) & 15)]));
+								return ReadLongFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadLongFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+									return ReadLongFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadLongFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+								return ReadLongFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
@@ -558,7 +558,7 @@ namespace Phoenix.Machine.CPU.M68000
 		protected void writeEA_8(int mode, int register, int value)
 		{
 			int adr = 0;
-			int tmp1;
+			int ext;
 			switch (mode)
 			{
 				case 0:
@@ -610,28 +610,28 @@ namespace Phoenix.Machine.CPU.M68000
 				{
 					// The brief extension word is fetched and PC advanced before the address is
 					// built, so later extension words follow it correctly.
-					tmp1 = FetchOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
-					adr += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					adr += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteByteFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
+							WriteByteFunc(adr + (short)D[(ext >> 12) & 15], value);
 							return;
 						}
-						WriteByteFunc(adr + D[(tmp1 >> 12) & 15], value);
+						WriteByteFunc(adr + D[(ext >> 12) & 15], value);
 						return;
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteByteFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
+							WriteByteFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 							return;
 						}
-						WriteByteFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
+						WriteByteFunc(adr + A[((ext >> 12) & 15) - 8], value);
 					}
 					// The address-index path has already written by this point. The break only
 					// leaves the switch, and nothing else runs.
@@ -666,27 +666,27 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FetchOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							adr += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							adr += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteByteFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
+									WriteByteFunc(adr + (short)D[(ext >> 12) & 15], value);
 									return;
 								}
-								WriteByteFunc(adr + D[(tmp1 >> 12) & 15], value);
+								WriteByteFunc(adr + D[(ext >> 12) & 15], value);
 								return;
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteByteFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
+									WriteByteFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 									return;
 								}
-								WriteByteFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
+								WriteByteFunc(adr + A[((ext >> 12) & 15) - 8], value);
 							}
 							break;
 						}
@@ -721,7 +721,7 @@ namespace Phoenix.Machine.CPU.M68000
 		protected void writeEA_16(int mode, int register, int value)
 		{
 			int adr = 0;
-			int tmp1;
+			int ext;
 			switch (mode)
 			{
 				case 0:
@@ -768,28 +768,28 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 6:
 				{
-					tmp1 = FetchOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
-					adr += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					adr += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteWordFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
+							WriteWordFunc(adr + (short)D[(ext >> 12) & 15], value);
 							return;
 						}
-						WriteWordFunc(adr + D[(tmp1 >> 12) & 15], value);
+						WriteWordFunc(adr + D[(ext >> 12) & 15], value);
 						return;
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteWordFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
+							WriteWordFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 							return;
 						}
-						WriteWordFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
+						WriteWordFunc(adr + A[((ext >> 12) & 15) - 8], value);
 					}
 					break;
 				}
@@ -822,27 +822,27 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FetchOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							adr += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							adr += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteWordFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
+									WriteWordFunc(adr + (short)D[(ext >> 12) & 15], value);
 									return;
 								}
-								WriteWordFunc(adr + D[(tmp1 >> 12) & 15], value);
+								WriteWordFunc(adr + D[(ext >> 12) & 15], value);
 								return;
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteWordFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
+									WriteWordFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 									return;
 								}
-								WriteWordFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
+								WriteWordFunc(adr + A[((ext >> 12) & 15) - 8], value);
 							}
 							break;
 						}
@@ -876,7 +876,7 @@ namespace Phoenix.Machine.CPU.M68000
 		protected void writeEA_32(int mode, int register, int value)
 		{
 			int adr = 0;
-			int tmp1;
+			int ext;
 			switch (mode)
 			{
 				case 0:
@@ -919,28 +919,28 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 6:
 				{
-					tmp1 = FetchOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
-					adr += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					adr += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteLongFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
+							WriteLongFunc(adr + (short)D[(ext >> 12) & 15], value);
 							return;
 						}
-						WriteLongFunc(adr + D[(tmp1 >> 12) & 15], value);
+						WriteLongFunc(adr + D[(ext >> 12) & 15], value);
 						return;
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteLongFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
+							WriteLongFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 							return;
 						}
-						WriteLongFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
+						WriteLongFunc(adr + A[((ext >> 12) & 15) - 8], value);
 					}
 					break;
 				}
@@ -973,27 +973,27 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FetchOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							adr += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							adr += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteLongFunc(adr + (short)D[(tmp1 >> 12) & 15], value);
+									WriteLongFunc(adr + (short)D[(ext >> 12) & 15], value);
 									return;
 								}
-								WriteLongFunc(adr + D[(tmp1 >> 12) & 15], value);
+								WriteLongFunc(adr + D[(ext >> 12) & 15], value);
 								return;
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteLongFunc(adr + (short)A[((tmp1 >> 12) & 15) - 8], value);
+									WriteLongFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 									return;
 								}
-								WriteLongFunc(adr + A[((tmp1 >> 12) & 15) - 8], value);
+								WriteLongFunc(adr + A[((ext >> 12) & 15) - 8], value);
 							}
 							break;
 						}
@@ -1030,7 +1030,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			// Starts at -1, so an unsupported mode returns -1 after logging.
 			int adr = -1;
-			int tmp1;
+			int ext;
 			switch (mode)
 			{
 				case 2:
@@ -1048,25 +1048,25 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 6:
 				{
-					tmp1 = FetchOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
-					adr += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					adr += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return adr + (short)D[(tmp1 >> 12) & 15];
+							return adr + (short)D[(ext >> 12) & 15];
 						}
-						return adr + D[(tmp1 >> 12) & 15];
+						return adr + D[(ext >> 12) & 15];
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return adr + (short)A[((tmp1 >> 12) & 15) - 8];
+							return adr + (short)A[((ext >> 12) & 15) - 8];
 						}
-						return adr + A[((tmp1 >> 12) & 15) - 8];
+						return adr + A[((ext >> 12) & 15) - 8];
 					}
 				}
 				case 7:
@@ -1095,24 +1095,24 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FetchOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							adr += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							adr += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return adr + (short)D[(tmp1 >> 12) & 15];
+									return adr + (short)D[(ext >> 12) & 15];
 								}
-								return adr + D[(tmp1 >> 12) & 15];
+								return adr + D[(ext >> 12) & 15];
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return adr + (short)A[((tmp1 >> 12) & 15) - 8];
+									return adr + (short)A[((ext >> 12) & 15) - 8];
 								}
-								return adr + A[((tmp1 >> 12) & 15) - 8];
+								return adr + A[((ext >> 12) & 15) - 8];
 							}
 						}
 						default:
@@ -1138,7 +1138,7 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int getEA_OP_8()
 		{
-			int tmp1;
+			int ext;
 			int reg = ((OC >> 3) & 7);
 			int _operand = (OC & 7);
 			int ep = 0;
@@ -1184,23 +1184,23 @@ namespace Phoenix.Machine.CPU.M68000
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FetchOpWordFunc(PC);
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ext = FetchOpWordFunc(PC);
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadByteFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+							return ReadByteFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadByteFunc((ep + D[((tmp1 >> 12) & 15)]));
+						return ReadByteFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadByteFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+							return ReadByteFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadByteFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+						return ReadByteFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -1228,23 +1228,23 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FetchOpWordFunc(PC);
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ext = FetchOpWordFunc(PC);
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+									return ReadByteFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadByteFunc((ep + D[((tmp1 >> 12) & 15)]));
+								return ReadByteFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+									return ReadByteFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadByteFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+								return ReadByteFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
@@ -1269,7 +1269,7 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int getEA_OP_16()
 		{
-			int tmp1;
+			int ext;
 			int _operand = (OC & 7);
 			int reg = ((OC >> 3) & 7);
 			int ep = 0;
@@ -1308,23 +1308,23 @@ namespace Phoenix.Machine.CPU.M68000
 				case 6:
 				{
 					ep = A[_operand];
-					tmp1 = FetchOpWordFunc(PC);
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ext = FetchOpWordFunc(PC);
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+							return ReadWordFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadWordFunc((ep + D[((tmp1 >> 12) & 15)]));
+						return ReadWordFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+							return ReadWordFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadWordFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+						return ReadWordFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
@@ -1350,23 +1350,23 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FetchOpWordFunc(PC);
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ext = FetchOpWordFunc(PC);
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)D[((tmp1 >> 12) & 15)]));
+									return ReadWordFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadWordFunc((ep + D[((tmp1 >> 12) & 15)]));
+								return ReadWordFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)A[(((tmp1 >> 12) & 15) - 8)]));
+									return ReadWordFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadWordFunc((ep + A[(((tmp1 >> 12) & 15) - 8)]));
+								return ReadWordFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
