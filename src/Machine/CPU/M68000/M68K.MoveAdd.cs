@@ -443,7 +443,7 @@ namespace Phoenix.Machine.CPU.M68000
         /// </summary>
         private static void MOVEP(M68K cpu)
         {
-            int val, addr, backup, reg = cpu.OC >> 9 & 7;
+            int val, addr, lowByte, reg = cpu.OC >> 9 & 7;
             int temp = (short)cpu.FetchOpWordFunc(cpu.PC);
             cpu.PC += 2;
             addr = cpu.A[cpu.OC & 0x0007] + temp;
@@ -455,8 +455,8 @@ namespace Phoenix.Machine.CPU.M68000
                 // = 0xAABBCCDD give 0xAABB1234.
                 case 0x0100:
                     temp = cpu.ReadByteFunc(addr);
-                    backup = cpu.ReadByteFunc(addr + 2);
-                    cpu.D[reg] = (int)((cpu.D[reg] & 0xFFFF0000) | (temp & 0xFF) << 8 | (backup & 0xFF));
+                    lowByte = cpu.ReadByteFunc(addr + 2);
+                    cpu.D[reg] = (int)((cpu.D[reg] & 0xFFFF0000) | (temp & 0xFF) << 8 | (lowByte & 0xFF));
 
                     cpu.clock_cycles += 16;
                     break;
@@ -464,12 +464,12 @@ namespace Phoenix.Machine.CPU.M68000
                 // is then combined with the bytes at addr+4 and addr+6 in the lower half.
                 case 0x0140:
                     temp = cpu.ReadByteFunc(addr);
-                    backup = cpu.ReadByteFunc(addr + 2);
-                    val = (int)((temp & 0xFF) << 24 | (backup & 0xFF) << 16);
+                    lowByte = cpu.ReadByteFunc(addr + 2);
+                    val = (int)((temp & 0xFF) << 24 | (lowByte & 0xFF) << 16);
 
                     temp = cpu.ReadByteFunc(addr + 4);
-                    backup = cpu.ReadByteFunc(addr + 6);
-                    cpu.D[reg] = (int)((val & 0xFFFF0000) | (temp & 0xFF) << 8 | (backup));
+                    lowByte = cpu.ReadByteFunc(addr + 6);
+                    cpu.D[reg] = (int)((val & 0xFFFF0000) | (temp & 0xFF) << 8 | (lowByte));
                     cpu.clock_cycles += 24;
                     break;
                 case 0x0180:
@@ -783,7 +783,7 @@ namespace Phoenix.Machine.CPU.M68000
         /// </summary>
         private static void ADDX(M68K cpu)
         {
-            int src, dst, bkp = 0;
+            int src, dst, sum = 0;
             int size = cpu.OC >> 6 & 3, rx = cpu.OC >> 9 & 7, ry = cpu.OC & 7, rm = cpu.OC & 8;
 
             switch (rm)
@@ -800,40 +800,40 @@ namespace Phoenix.Machine.CPU.M68000
 
                             // Example: 0xFF + 0x00 with fX = 1 gives 0x100, so fC = fX = 1 and D's
                             // low byte becomes 0x00.
-                            bkp = src + dst + cpu.fX;
+                            sum = src + dst + cpu.fX;
 
-                            cpu.fC = cpu.fX = (bkp >>> 8) & 1;
-                            cpu.fN = bkp >>> 7 & 1;
+                            cpu.fC = cpu.fX = (sum >>> 8) & 1;
+                            cpu.fN = sum >>> 7 & 1;
 
-                            bkp &= 0xff;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 7 & 1;
-                            cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFFFF00) | bkp);
+                            sum &= 0xff;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 7 & 1;
+                            cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFFFF00) | sum);
                             cpu.clock_cycles += 4;
                             break;
                         case 0x00000001:
                             src &= 0xFFFF;
                             dst &= 0xFFFF;
-                            bkp = src + dst + cpu.fX;
+                            sum = src + dst + cpu.fX;
 
-                            cpu.fN = bkp >>> 15 & 1;
-                            cpu.fC = cpu.fX = (bkp >>> 16) & 1;
+                            cpu.fN = sum >>> 15 & 1;
+                            cpu.fC = cpu.fX = (sum >>> 16) & 1;
 
-                            bkp &= 0xFFFF;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 15 & 1;
+                            sum &= 0xFFFF;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 15 & 1;
 
-                            cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFF0000) | bkp);
+                            cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFF0000) | sum);
                             cpu.clock_cycles += 4;
                             break;
                         case 0x00000002:
                             // Long register form: the wrapped int sum is stored, and fC/fX use the
                             // halved-sum method.
-                            bkp = src + dst + cpu.fX;
-                            cpu.fN = bkp >>> 31 & 1;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 31 & 1;
+                            sum = src + dst + cpu.fX;
+                            cpu.fN = sum >>> 31 & 1;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 31 & 1;
 
                             cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
-                            cpu.D[rx] = bkp;
+                            cpu.D[rx] = sum;
                             cpu.clock_cycles += 8;
                             break;
                     }
@@ -851,13 +851,13 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.A[rx] -= inc2;
                             dst = cpu.ReadByteFunc(cpu.A[rx]);
                             //Adding
-                            bkp = src + dst + cpu.fX;
-                            cpu.fN = bkp >>> 7 & 1;
-                            cpu.fC = cpu.fX = (bkp >>> 8) & 1;
-                            bkp &= 0xFF;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 7 & 1;
+                            sum = src + dst + cpu.fX;
+                            cpu.fN = sum >>> 7 & 1;
+                            cpu.fC = cpu.fX = (sum >>> 8) & 1;
+                            sum &= 0xFF;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 7 & 1;
                             //Writing	
-                            cpu.WriteByteFunc(cpu.A[rx], bkp);
+                            cpu.WriteByteFunc(cpu.A[rx], sum);
                             cpu.clock_cycles += 18;
                             break;
                         case 0x00000001:
@@ -866,13 +866,13 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.A[rx] -= 2;
                             dst = cpu.ReadWordFunc(cpu.A[rx]);
 
-                            bkp = src + dst + cpu.fX;
-                            cpu.fN = bkp >>> 15 & 1;
-                            cpu.fC = cpu.fX = (bkp >>> 16) & 1;
-                            bkp &= 0xFFFF;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 15 & 1;
+                            sum = src + dst + cpu.fX;
+                            cpu.fN = sum >>> 15 & 1;
+                            cpu.fC = cpu.fX = (sum >>> 16) & 1;
+                            sum &= 0xFFFF;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 15 & 1;
 
-                            cpu.WriteWordFunc(cpu.A[rx], bkp);
+                            cpu.WriteWordFunc(cpu.A[rx], sum);
                             cpu.clock_cycles += 18;
                             break;
                         case 0x00000002:
@@ -883,20 +883,20 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.A[rx] -= 4;
                             dst = cpu.ReadLongFunc(cpu.A[rx]);
 
-                            bkp = src + dst + cpu.fX;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 31 & 1;
-                            cpu.fN = bkp >>> 31 & 1;
+                            sum = src + dst + cpu.fX;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 31 & 1;
+                            cpu.fN = sum >>> 31 & 1;
                             cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
-                            cpu.WriteLongFunc(cpu.A[rx], bkp);
+                            cpu.WriteLongFunc(cpu.A[rx], sum);
                             cpu.clock_cycles += 30;
                             break;
                     }
                     break;
             }
-            // Size value 3 matches no case: bkp stays 0, so fnZ and the registers are unchanged
+            // Size value 3 matches no case: sum stays 0, so fnZ and the registers are unchanged
             // and no cycles are added.
-            cpu.fnZ |= bkp;
+            cpu.fnZ |= sum;
         }
 
         #endregion

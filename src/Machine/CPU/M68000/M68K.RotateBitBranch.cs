@@ -16,7 +16,7 @@ namespace Phoenix.Machine.CPU.M68000 {
         /// operand and X form a 9-, 17- or 33-bit ring; opcode bits 6-7 give the size.
         /// </summary>
         private static void ROXL(M68K cpu) {
-            int count, temp, result;
+            int count, data, result;
             int mode = (cpu.OC >> 6) & 3;
             int dx_reg = cpu.OC & 7;
             // Bit 5 selects the count source: when set, the count is D[bits 9-11] modulo 64; when
@@ -29,23 +29,23 @@ namespace Phoenix.Machine.CPU.M68000 {
             // A size field of 3 matches no case, so nothing changes and no cycles are charged.
             switch (mode) {
                 case 0: // 8bits
-                    temp = cpu.D[dx_reg] & 0xff;
+                    data = cpu.D[dx_reg] & 0xff;
                     cpu.clock_cycles += 6;
                     if (count != 0) {
                         // Cycles are charged for the full count before it is reduced, e.g. a byte
                         // rotate by 3 costs 6 + 6 = 12.
                         cpu.clock_cycles += (count << 1);
                         // Rotating a 9-bit ring by 9 changes nothing, so the count is reduced
-                        // modulo 9; a remainder of 0 makes the formula below return temp
+                        // modulo 9; a remainder of 0 makes the formula below return data
                         // unchanged, with X and C equal to the old X.
                         count = count % 9;
                         // X becomes bit 8 so it takes part in the rotation as the ninth bit.
                         if (cpu.fX != 0)
-                            temp |= 0x100;
+                            data |= 0x100;
                         // Bits above 8 left by the left shift are ignored, and bit 8 of result is
                         // the new X. E.g. byte 0x80, X=0, count 1: result is 0x100, so X=C=1 and
                         // the byte becomes 0 with Z set.
-                        result = (temp << count) | (temp >>> (9 - count));
+                        result = (data << count) | (data >>> (9 - count));
                         cpu.fX = cpu.fC = (result >>> 8) & 1;
                         cpu.fV = 0;
                         cpu.fN = (result >>> 7) & 1;
@@ -58,20 +58,20 @@ namespace Phoenix.Machine.CPU.M68000 {
                         // and Z come from the current byte.
                         cpu.fV = 0;
                         cpu.fC = cpu.fX;
-                        cpu.fN = (temp >>> 7) & 1;
-                        cpu.fnZ = temp;
+                        cpu.fN = (data >>> 7) & 1;
+                        cpu.fnZ = data;
                     }
                     break;
                 case 1: // 16bits
-                    temp = cpu.D[dx_reg] & 0xffff;
+                    data = cpu.D[dx_reg] & 0xffff;
                     cpu.clock_cycles += 6;
                     if (count != 0) {
                         cpu.clock_cycles += (count << 1);
                         // Same reduction for the 17-bit ring of word plus X.
                         count = count % 17;
                         if (cpu.fX != 0)
-                            temp |= 0x10000;
-                        result = (temp << count) | (temp >>> (17 - count));
+                            data |= 0x10000;
+                        result = (data << count) | (data >>> (17 - count));
                         cpu.fX = cpu.fC = (result >>> 16) & 1;
                         cpu.fV = 0;
                         cpu.fN = (result >>> 15) & 1;
@@ -81,13 +81,13 @@ namespace Phoenix.Machine.CPU.M68000 {
                     } else {
                         cpu.fV = 0;
                         cpu.fC = cpu.fX;
-                        cpu.fN = (temp >>> 15) & 1;
-                        cpu.fnZ = temp;
+                        cpu.fN = (data >>> 15) & 1;
+                        cpu.fnZ = data;
                     }
                     break;
                 case 2: // 32bits
                     // The long form charges 8 base cycles instead of 6.
-                    temp = cpu.D[dx_reg];
+                    data = cpu.D[dx_reg];
                     cpu.clock_cycles += 8;
                     if (count != 0) {
                         cpu.clock_cycles += (count << 1);
@@ -99,18 +99,18 @@ namespace Phoenix.Machine.CPU.M68000 {
                             // form would shift right by 32 (with count 32, left by 32), act as a
                             // shift by 0 and OR in the whole value; the separate forms avoid that.
                             if (count == 1)
-                                result = (temp << 1) | (cpu.fX & 1);
+                                result = (data << 1) | (cpu.fX & 1);
                             else if (count == 32)
-                                result = (temp >>> 1) | ((cpu.fX & 1) << 31);
+                                result = (data >>> 1) | ((cpu.fX & 1) << 31);
                             else
-                                result = (temp << count)
-                                        | (temp >>> (33 - count))
+                                result = (data << count)
+                                        | (data >>> (33 - count))
                                         | ((cpu.fX & 1) << (count - 1));
                             // The new X is the last bit rotated out, bit 32-count of the original,
                             // e.g. count 4 takes bit 28.
-                            cpu.fX = (temp >>> (32 - count)) & 1;
+                            cpu.fX = (data >>> (32 - count)) & 1;
                         } else {
-                            result = temp;
+                            result = data;
                         }
                         cpu.fC = cpu.fX;
                         cpu.fV = 0;
@@ -120,8 +120,8 @@ namespace Phoenix.Machine.CPU.M68000 {
                     } else {
                         cpu.fV = 0;
                         cpu.fC = cpu.fX;
-                        cpu.fN = (temp >>> 31);
-                        cpu.fnZ = temp;
+                        cpu.fN = (data >>> 31);
+                        cpu.fnZ = data;
                     }
                     break;
                 default:
@@ -134,7 +134,7 @@ namespace Phoenix.Machine.CPU.M68000 {
         /// reduction and the zero-count path are the same.
         /// </summary>
         private static void ROXR(M68K cpu) {
-            int count, temp, result;
+            int count, data, result;
             int mode = (cpu.OC >> 6) & 3;
             int dx_reg = cpu.OC & 7;
             if ((cpu.OC & 32) == 32)
@@ -143,17 +143,17 @@ namespace Phoenix.Machine.CPU.M68000 {
                 count = (((((cpu.OC >>> 9) & 7) - 1) & 7) + 1);
             switch (mode) {
                 case 0: // 8bits
-                    temp = cpu.D[dx_reg] & 0xff;
+                    data = cpu.D[dx_reg] & 0xff;
                     cpu.clock_cycles += 6;
                     if (count != 0) {
                         cpu.clock_cycles += (count << 1);
                         count = count % 9;
                         if (cpu.fX != 0)
-                            temp |= 0x100;
+                            data |= 0x100;
                         // Bits leaving the bottom come back through the left shift by 9-count,
                         // e.g. byte 0x01 with X=0 rotated by 1 gives 0x100, so X=C=1 and the byte
                         // becomes 0.
-                        result = (temp >>> count) | (temp << (9 - count));
+                        result = (data >>> count) | (data << (9 - count));
                         cpu.fX = cpu.fC = (result >>> 8) & 1;
                         cpu.fV = 0;
                         cpu.fN = (result >>> 7) & 1;
@@ -162,19 +162,19 @@ namespace Phoenix.Machine.CPU.M68000 {
                     } else {
                         cpu.fV = 0;
                         cpu.fC = cpu.fX;
-                        cpu.fN = (temp >>> 7) & 1;
-                        cpu.fnZ = temp;
+                        cpu.fN = (data >>> 7) & 1;
+                        cpu.fnZ = data;
                     }
                     break;
                 case 1: // 16bits
-                    temp = cpu.D[dx_reg] & 0xffff;
+                    data = cpu.D[dx_reg] & 0xffff;
                     cpu.clock_cycles += 6;
                     if (count != 0) {
                         cpu.clock_cycles += (count << 1);
                         count = count % 17;
                         if (cpu.fX != 0)
-                            temp |= 0x10000;
-                        result = (temp >>> count) | (temp << (17 - count));
+                            data |= 0x10000;
+                        result = (data >>> count) | (data << (17 - count));
                         cpu.fX = cpu.fC = (result >>> 16) & 1;
                         cpu.fV = 0;
                         cpu.fN = (result >>> 15) & 1;
@@ -183,32 +183,32 @@ namespace Phoenix.Machine.CPU.M68000 {
                     } else {
                         cpu.fV = 0;
                         cpu.fC = cpu.fX;
-                        cpu.fN = (temp >>> 15) & 1;
-                        cpu.fnZ = temp;
+                        cpu.fN = (data >>> 15) & 1;
+                        cpu.fnZ = data;
                     }
                     break;
                 case 2: // 32bits
-                    temp = cpu.D[dx_reg];
+                    data = cpu.D[dx_reg];
                     cpu.clock_cycles += 8;
                     if (count != 0) {
                         cpu.clock_cycles += (count << 1);
                         count = count % 33;
                         if (count != 0) {
                             // Counts 1 and 32 are handled apart for the same shift-masking reason
-                            // as in ROXL: temp << 32 or temp >>> 32 would act as a shift by 0.
+                            // as in ROXL: data << 32 or data >>> 32 would act as a shift by 0.
                             if (count == 1)
-                                result = (temp >>> 1) | ((cpu.fX & 1) << 31);
+                                result = (data >>> 1) | ((cpu.fX & 1) << 31);
                             else if (count == 32)
-                                result = (temp << 1) | (cpu.fX & 1);
+                                result = (data << 1) | (cpu.fX & 1);
                             else
-                                result = (temp >>> count)
-                                        | (temp << (33 - count))
+                                result = (data >>> count)
+                                        | (data << (33 - count))
                                         | ((cpu.fX & 1) << (32 - count));
                             // X takes the last bit shifted out at the bottom, bit count-1 of the
                             // original value.
-                            cpu.fX = (temp >>> (count - 1)) & 1;
+                            cpu.fX = (data >>> (count - 1)) & 1;
                         } else {
-                            result = temp;
+                            result = data;
                         }
                         cpu.fC = cpu.fX;
                         cpu.fV = 0;
@@ -218,8 +218,8 @@ namespace Phoenix.Machine.CPU.M68000 {
                     } else {
                         cpu.fV = 0;
                         cpu.fC = cpu.fX;
-                        cpu.fN = (temp >>> 31);
-                        cpu.fnZ = temp;
+                        cpu.fN = (data >>> 31);
+                        cpu.fnZ = data;
                     }
                     break;
                 default:
