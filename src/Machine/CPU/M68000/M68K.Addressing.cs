@@ -47,7 +47,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			// Only the bits kept by the mask 15 choose the case, so callers can pass the raw
 			// opcode without shifting off higher fields first.
-			switch ((int)(condition_code & 15))
+			switch (condition_code & 15)
 			{
 				case 0:
 				{

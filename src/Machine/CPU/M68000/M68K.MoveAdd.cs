@@ -465,7 +465,7 @@ namespace Phoenix.Machine.CPU.M68000
                 case 0x0140:
                     temp = cpu.ReadByteFunc(addr);
                     lowByte = cpu.ReadByteFunc(addr + 2);
-                    val = (int)((temp & 0xFF) << 24 | (lowByte & 0xFF) << 16);
+                    val = (temp & 0xFF) << 24 | (lowByte & 0xFF) << 16;
 
                     temp = cpu.ReadByteFunc(addr + 4);
                     lowByte = cpu.ReadByteFunc(addr + 6);

@@ -16,7 +16,7 @@ namespace Phoenix.Machine.CPU.M68000
 			}
 			for (int i = 0; i < 65536; i++)
 			{
-				table[i] = (int)M68KTimings.timings[i];
+				table[i] = M68KTimings.timings[i];
 			}
 		}
 	}
