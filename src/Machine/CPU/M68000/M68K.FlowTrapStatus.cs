@@ -211,8 +211,8 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void MOVEFSR(M68K cpu)
 		{
-			int srcMode = (cpu.OC >> 3) & 7;
-			cpu.writeEA_16(srcMode, cpu.OC & 7, cpu.buildSR());
+			int dstMode = (cpu.OC >> 3) & 7;
+			cpu.writeEA_16(dstMode, cpu.OC & 7, cpu.buildSR());
 			cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
 		}
 
@@ -425,8 +425,8 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void MOVEFCCR(M68K cpu)
 		{
-			int srcMode = (cpu.OC >> 3) & 7;
-			cpu.writeEA_16(srcMode, cpu.OC & 7, cpu.buildSR() & 0xFF);
+			int dstMode = (cpu.OC >> 3) & 7;
+			cpu.writeEA_16(dstMode, cpu.OC & 7, cpu.buildSR() & 0xFF);
 
 			cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
 		}
