@@ -134,46 +134,46 @@ namespace Phoenix.Machine.CPU.M68000
 		protected int readEA_8()
 		{
 			int ext;
-			int reg = ((OC >> 3) & 7);
-			int _operand = (OC & 7);
+			int mode = ((OC >> 3) & 7);
+			int register = (OC & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
 					// Register direct returns only the low byte. The upper 24 bits of the register
 					// are masked off.
-					return D[_operand] & 255;
+					return D[register] & 255;
 				}
 				case 1:
 				{
-					return A[_operand] & 255;
+					return A[register] & 255;
 				}
 				case 2:
 				{
 					// The read map is indexed by the upper bits of the 24-bit address, and the
 					// chosen handler receives the full masked address.
-					return memory.READ_MAP_BYTE[(A[_operand] & 0xFFFFFF) >> 16](A[_operand] & 0xFFFFFF);
+					return memory.READ_MAP_BYTE[(A[register] & 0xFFFFFF) >> 16](A[register] & 0xFFFFFF);
 				}
 				case 3:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					// The register is advanced by 2 instead of 1 when it is A7, so the stack
 					// pointer stays even after byte accesses. The read uses the pre-increment
 					// value saved in ep.
-					A[_operand] += ((_operand == 7) ? 2 : 1);
+					A[register] += ((register == 7) ? 2 : 1);
 					return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> 16](ep & 0xFFFFFF);
 				}
 				case 4:
 				{
 					// Pre-decrement changes the register before the read, so the byte comes from
 					// the new address. A7 again moves by 2.
-					A[_operand] -= ((_operand == 7) ? 2 : 1);
-					return ReadByteFunc(A[_operand]);
+					A[register] -= ((register == 7) ? 2 : 1);
+					return ReadByteFunc(A[register]);
 				}
 				case 5:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					// The displacement word is sign-extended through short, so 0xFFFC adds -4
 					// rather than 65532. PC then moves past that word.
 					ep += (short)memory.READ_MAP_WORD[(PC & 0xFFFFFF) >> 16](PC & 0xFFFFFF);
@@ -182,7 +182,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 6:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					ep += (sbyte)ext;
@@ -209,7 +209,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
@@ -293,39 +293,39 @@ namespace Phoenix.Machine.CPU.M68000
 		protected int readEA_16()
 		{
 			int ext;
-			int _operand = (OC & 7);
-			int reg = ((OC >> 3) & 7);
+			int register = (OC & 7);
+			int mode = ((OC >> 3) & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
 					// Only the low 16 bits of a register are returned, with no sign extension.
 					// Callers that need a signed value must cast it themselves.
-					return D[_operand] & 65535;
+					return D[register] & 65535;
 				}
 				case 1:
 				{
-					return A[_operand] & 65535;
+					return A[register] & 65535;
 				}
 				case 2:
 				{
-					return ReadWordFunc(A[_operand]);
+					return ReadWordFunc(A[register]);
 				}
 				case 3:
 				{
-					ep = A[_operand];
-					A[_operand] += 2;
+					ep = A[register];
+					A[register] += 2;
 					return ReadWordFunc(ep);
 				}
 				case 4:
 				{
-					A[_operand] -= 2;
-					return ReadWordFunc(A[_operand]);
+					A[register] -= 2;
+					return ReadWordFunc(A[register]);
 				}
 				case 5:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					ep += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					// This path goes through the word read map with a 24-bit masked address
@@ -334,7 +334,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 6:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					ep += (sbyte)ext;
@@ -357,7 +357,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
@@ -427,37 +427,37 @@ namespace Phoenix.Machine.CPU.M68000
 		protected int readEA_32()
 		{
 			int ext;
-			int _operand = (OC & 7);
-			int reg = ((OC >> 3) & 7);
+			int register = (OC & 7);
+			int mode = ((OC >> 3) & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
-					return D[_operand];
+					return D[register];
 				}
 				case 1:
 				{
-					return A[_operand];
+					return A[register];
 				}
 				case 2:
 				{
-					return ReadLongFunc(A[_operand]);
+					return ReadLongFunc(A[register]);
 				}
 				case 3:
 				{
-					ep = A[_operand];
-					A[_operand] += 4;
+					ep = A[register];
+					A[register] += 4;
 					return ReadLongFunc(ep);
 				}
 				case 4:
 				{
-					A[_operand] -= 4;
-					return ReadLongFunc(A[_operand]);
+					A[register] -= 4;
+					return ReadLongFunc(A[register]);
 				}
 				case 5:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					ep += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					// Displacement mode still uses a 16-bit signed displacement for long accesses.
@@ -466,7 +466,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 6:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					ep += (sbyte)ext;
@@ -489,7 +489,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
@@ -1139,31 +1139,31 @@ namespace Phoenix.Machine.CPU.M68000
 		protected int getEA_OP_8()
 		{
 			int ext;
-			int reg = ((OC >> 3) & 7);
-			int _operand = (OC & 7);
+			int mode = ((OC >> 3) & 7);
+			int register = (OC & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
-					return D[_operand] & 255;
+					return D[register] & 255;
 				}
 				case 1:
 				{
 					// A byte read from an address register is logged as an exception, but the low
 					// byte is still returned.
 					logger.Log(LOG_LEVEL.EXCEPTION, "READ BYTE EA OPERAND FROM ADDRESS REGISTER!");
-					return A[_operand] & 255;
+					return A[register] & 255;
 				}
 				case 2:
 				{
-					return ReadByteFunc((A[_operand]));
+					return ReadByteFunc((A[register]));
 				}
 				case 3:
 				{
 					// Post-increment mode reads at the current address and leaves the register as
 					// it is.
-					ep = A[_operand];
+					ep = A[register];
 					return ReadByteFunc(ep);
 				}
 				case 4:
@@ -1171,19 +1171,19 @@ namespace Phoenix.Machine.CPU.M68000
 					// The address a pre-decrement would use is computed without storing it. A7
 					// still counts down by 2, so the result matches what readEA_8 would later
 					// read.
-					ep = A[_operand] - ((_operand == 7) ? 2 : 1);
+					ep = A[register] - ((register == 7) ? 2 : 1);
 					return ReadByteFunc(ep);
 				}
 				case 5:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					// The displacement word is read at PC, but PC is not advanced.
 					ep += (short)FetchOpWordFunc(PC);
 					return ReadByteFunc(ep);
 				}
 				case 6:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					ext = FetchOpWordFunc(PC);
 					ep += (sbyte)ext;
 					if ((ext & 32768) == 0)
@@ -1205,7 +1205,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
@@ -1270,44 +1270,44 @@ namespace Phoenix.Machine.CPU.M68000
 		protected int getEA_OP_16()
 		{
 			int ext;
-			int _operand = (OC & 7);
-			int reg = ((OC >> 3) & 7);
+			int register = (OC & 7);
+			int mode = ((OC >> 3) & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
-					return D[_operand] & 65535;
+					return D[register] & 65535;
 				}
 				case 1:
 				{
-					return A[_operand] & 65535;
+					return A[register] & 65535;
 				}
 				case 2:
 				{
-					return ReadWordFunc((A[_operand]));
+					return ReadWordFunc((A[register]));
 				}
 				case 3:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					return ReadWordFunc(ep);
 				}
 				case 4:
 				{
 					// The pre-decrement address is A minus 2, computed only. The register itself
 					// keeps its value.
-					ep = A[_operand] - 2;
+					ep = A[register] - 2;
 					return ReadWordFunc(ep);
 				}
 				case 5:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					ep += (short)FetchOpWordFunc(PC);
 					return ReadWordFunc(ep);
 				}
 				case 6:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					ext = FetchOpWordFunc(PC);
 					ep += (sbyte)ext;
 					if ((ext & 32768) == 0)
@@ -1329,7 +1329,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
