@@ -13,9 +13,9 @@ namespace Phoenix.Machine.CPU.M68000
         /// </summary>
         protected int getEA_OP_32()
         {
-            // j holds an extension word; addr starts at 0, which is what the method returns when
+            // ext holds an extension word; addr starts at 0, which is what the method returns when
             // no case matches.
-            int j, EA = OC >>> 3 & 7, reg = OC & 7, addr = 0;
+            int ext, EA = OC >>> 3 & 7, reg = OC & 7, addr = 0;
 
             switch (EA)
             {
@@ -42,21 +42,21 @@ namespace Phoenix.Machine.CPU.M68000
                     addr = A[reg];
                     // This extension word holds a signed 8-bit displacement in its low byte, the
                     // index register kind in bit 15 and the index size in bit 11.
-                    j = FetchOpWordFunc(PC);
-                    addr += (sbyte)j;
+                    ext = FetchOpWordFunc(PC);
+                    addr += (sbyte)ext;
                     // Bit 15 clear takes the index from D. Bit 11 clear uses only the
                     // sign-extended low word of that register; bit 11 set adds all 32 bits.
-                    if ((j & 0x8000) == 0)
+                    if ((ext & 0x8000) == 0)
                     {
-                        if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)D[j >>> 12 & 15]);
-                        else return ReadLongFunc(addr + D[j >>> 12 & 15]);
+                        if ((ext & 0x800) == 0) return ReadLongFunc(addr + (short)D[ext >>> 12 & 15]);
+                        else return ReadLongFunc(addr + D[ext >>> 12 & 15]);
                     }
                     else
                     {
                         // With bit 15 set, the extracted register field is reduced by 8 before
                         // indexing A, so the same shift and mask serve both register files.
-                        if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)A[(j >>> 12 & 15) - 8]);
-                        else return ReadLongFunc(addr + A[(j >>> 12 & 15) - 8]);
+                        if ((ext & 0x800) == 0) return ReadLongFunc(addr + (short)A[(ext >>> 12 & 15) - 8]);
+                        else return ReadLongFunc(addr + A[(ext >>> 12 & 15) - 8]);
                     }
                 case 7:
                     switch (reg)
@@ -80,17 +80,17 @@ namespace Phoenix.Machine.CPU.M68000
                             addr = PC;
                             // Same extension-word layout as mode 6, but the base is PC instead of
                             // A[reg].
-                            j = FetchOpWordFunc(PC);
-                            addr += (sbyte)j;
-                            if ((j & 0x8000) == 0)
+                            ext = FetchOpWordFunc(PC);
+                            addr += (sbyte)ext;
+                            if ((ext & 0x8000) == 0)
                             {
-                                if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)D[j >>> 12 & 15]);
-                                else return ReadLongFunc(addr + D[j >>> 12 & 15]);
+                                if ((ext & 0x800) == 0) return ReadLongFunc(addr + (short)D[ext >>> 12 & 15]);
+                                else return ReadLongFunc(addr + D[ext >>> 12 & 15]);
                             }
                             else
                             {
-                                if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)A[(j >>> 12 & 15) - 8]);
-                                else return ReadLongFunc(addr + A[(j >>> 12 & 15) - 8]);
+                                if ((ext & 0x800) == 0) return ReadLongFunc(addr + (short)A[(ext >>> 12 & 15) - 8]);
+                                else return ReadLongFunc(addr + A[(ext >>> 12 & 15) - 8]);
                             }
                         case 4:
                             // The fetched long is returned as the operand value itself, with no
