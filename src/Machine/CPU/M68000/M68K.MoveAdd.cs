@@ -226,9 +226,9 @@ namespace Phoenix.Machine.CPU.M68000
             // PC is moved past the mask word before any operand address is decoded.
             cpu.PC += 2;
             int nwords = 0;
-            int tipo = cpu.OC & 0x040;
+            int sizeBit = cpu.OC & 0x040;
 
-            if (tipo == 0)
+            if (sizeBit == 0)
             {
                 if ((cpu.OC & 0x0400) == 0)
                 {

@@ -672,7 +672,7 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		private static void CMPM( M68K cpu )
 		{
-			int am = cpu.OC & 7;
+			int ay = cpu.OC & 7;
 			int ax = ( cpu.OC >> 9 ) & 7;
 			int size = ( cpu.OC >> 6 ) & 7;
 			int src, dst, result = 0;
@@ -681,12 +681,12 @@ namespace Phoenix.Machine.CPU.M68000
 				case 4://Byte
 					// Byte steps on register 7 move by 2, the same as in SUBX, to keep the stack
 					// pointer even.
-					int factor1 = ( am == 7 ) ? 2 : 1;
+					int factor1 = ( ay == 7 ) ? 2 : 1;
 					int factor2 = ( ax == 7 ) ? 2 : 1;
 					// Each address is read first and incremented afterwards. The source register
 					// (bits 0–2) goes before the destination.
-					src = cpu.ReadByteFunc( cpu.A[ am ] );
-					cpu.A[ am ] += factor1;
+					src = cpu.ReadByteFunc( cpu.A[ ay ] );
+					cpu.A[ ay ] += factor1;
 					dst = cpu.ReadByteFunc( cpu.A[ ax ] );
 					cpu.A[ ax ] += factor2;
 					result = dst - src;
@@ -697,8 +697,8 @@ namespace Phoenix.Machine.CPU.M68000
 					cpu.clock_cycles += 12;
 					break;
 				case 5:// Word
-					src = cpu.ReadWordFunc( cpu.A[ am ] );
-					cpu.A[ am ] += 2;
+					src = cpu.ReadWordFunc( cpu.A[ ay ] );
+					cpu.A[ ay ] += 2;
 					dst = cpu.ReadWordFunc( cpu.A[ ax ] );
 					cpu.A[ ax ] += 2;
 					result = dst - src;
@@ -709,8 +709,8 @@ namespace Phoenix.Machine.CPU.M68000
 					cpu.clock_cycles += 12;
 					break;
 				case 6:// Long word
-					src = cpu.ReadLongFunc( cpu.A[ am ] );
-					cpu.A[ am ] += 4;
+					src = cpu.ReadLongFunc( cpu.A[ ay ] );
+					cpu.A[ ay ] += 4;
 					dst = cpu.ReadLongFunc( cpu.A[ ax ] );
 					cpu.A[ ax ] += 4;
 					result = dst - src;
@@ -931,7 +931,7 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		private static void ANDI( M68K cpu )
 		{
-			int num;
+			int imm;
 			int dst = 0;
 			int op_mode = ( cpu.OC >> 6 ) & 3;
 			int mod = ( cpu.OC >> 3 ) & 7;
@@ -941,23 +941,23 @@ namespace Phoenix.Machine.CPU.M68000
 				case 0: // 8 Bit
 					// The byte immediate is the low byte of its extension word, fetched at PC+1
 					// just as in SUBI.
-					num = cpu.FetchOpByteFunc( cpu.PC + 1 );
+					imm = cpu.FetchOpByteFunc( cpu.PC + 1 );
 					cpu.PC += 2;
-					dst = ( cpu.getEA_OP_8() & num ) & 0xFF;
+					dst = ( cpu.getEA_OP_8() & imm ) & 0xFF;
 					cpu.fN = ( dst >>> 7 ) & 1;
 					cpu.writeEA_8( mod, reg, dst );
 					break;
 				case 1:// 16 Bit
-					num = cpu.FetchOpWordFunc( cpu.PC );
+					imm = cpu.FetchOpWordFunc( cpu.PC );
 					cpu.PC += 2;
-					dst = ( cpu.getEA_OP_16() & num ) & 0xFFFF;
+					dst = ( cpu.getEA_OP_16() & imm ) & 0xFFFF;
 					cpu.fN = ( dst >>> 15 ) & 1;
 					cpu.writeEA_16( mod, reg, dst );
 					break;
 				case 2:// 32 Bit
-					num = cpu.FetchOpLongFunc( cpu.PC );
+					imm = cpu.FetchOpLongFunc( cpu.PC );
 					cpu.PC += 4;
-					dst = cpu.getEA_OP_32() & num;
+					dst = cpu.getEA_OP_32() & imm;
 					cpu.fN = ( dst >>> 31 ) & 1;
 					cpu.writeEA_32( mod, reg, dst );
 					break;
