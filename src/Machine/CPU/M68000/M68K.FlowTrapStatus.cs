@@ -77,7 +77,7 @@ namespace Phoenix.Machine.CPU.M68000
 				return;
 			}
 
-			int offset = (short)cpu.FectOpWordFunc(cpu.PC);
+			int offset = (short)cpu.FetchOpWordFunc(cpu.PC);
 			cpu.PC += offset;
 			cpu.clock_cycles += 10;
 		}
@@ -124,11 +124,11 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
-			int val = cpu.FectOpWordFunc(cpu.PC);
+			int val = cpu.FetchOpWordFunc(cpu.PC);
 			cpu.PC += 2;
 
 			// When fSS has just become zero, the XOR swap exchanges A7 and SSP without needing a
@@ -148,11 +148,11 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
-			int val = cpu.FectOpWordFunc(cpu.PC);
+			int val = cpu.FetchOpWordFunc(cpu.PC);
 			cpu.PC += 2;
 
 			cpu.setStatusReg(cpu.buildSR() ^ val);
@@ -170,11 +170,11 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
-			int val = cpu.FectOpWordFunc(cpu.PC);
+			int val = cpu.FetchOpWordFunc(cpu.PC);
 			cpu.PC += 2;
 
 			cpu.setStatusReg(cpu.buildSR() | val);
@@ -194,7 +194,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
@@ -211,8 +211,8 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void MOVEFSR(M68K cpu)
 		{
-			int srcMode = (cpu.OC >> 3) & 7;
-			cpu.writeEA_16(srcMode, cpu.OC & 7, cpu.buildSR());
+			int dstMode = (cpu.OC >> 3) & 7;
+			cpu.writeEA_16(dstMode, cpu.OC & 7, cpu.buildSR());
 			cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
 		}
 
@@ -220,7 +220,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
@@ -249,7 +249,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			if (cpu.fSS == 0)
 			{
-				cpu.generateException(8);
+				cpu.generateException(V_PRIVILEGE_VIOLATION);
 				return;
 			}
 
@@ -283,13 +283,13 @@ namespace Phoenix.Machine.CPU.M68000
 			// That's the specified behavior for freescale M68000
 			if (wasUserMode)
 			{
-				cpu.generateException(8); // PRIVILEGE VIOLATION
+				cpu.generateException(V_PRIVILEGE_VIOLATION); // PRIVILEGE VIOLATION
 				return;
 			}
 
 			// The new status word is loaded before the trace check, so a trace trap raised here
 			// sees the new SR.
-			cpu.setStatusReg(cpu.FectOpWordFunc(cpu.PC));
+			cpu.setStatusReg(cpu.FetchOpWordFunc(cpu.PC));
 			cpu.PC += 2;
 			if (cpu.fSS == 0)
 			{
@@ -300,7 +300,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 			if (cpu.fTM != 0)
 			{
-				cpu.generateException(9); // TRACE VIOLATION
+				cpu.generateException(V_TRACE_EXCEPTION); // TRACE VIOLATION
 				return;
 			}
 
@@ -345,7 +345,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 			if (shouldTrap)
 			{
-				cpu.generateException(6);
+				cpu.generateException(V_CHK_EXCEPTION);
 				cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
 			}
 		}
@@ -353,14 +353,14 @@ namespace Phoenix.Machine.CPU.M68000
 		private static void TRAP(M68K cpu)
 		{
 			// The vector is V_TRAP_00_EXCEPTION offset by the low opcode bits masked with
-			// V_RESERVED_03.
-			cpu.generateException(V_TRAP_00_EXCEPTION + (cpu.OC & V_RESERVED_03));
+			// 15.
+			cpu.generateException(V_TRAP_00_EXCEPTION + (cpu.OC & 15));
 		}
 
 		private static void TRAPV(M68K cpu)
 		{
 			if (cpu.fV != 0)
-				cpu.generateException(7);
+				cpu.generateException(V_TRAPV_EXCEPTION);
 			else
 				cpu.clock_cycles+=4;
 		}
@@ -373,17 +373,17 @@ namespace Phoenix.Machine.CPU.M68000
 			if (cpu.OC == 0x4AFC)
 			{
 				cpu.PC -= 2;
-				cpu.generateException(4);
+				cpu.generateException(V_ILLEGAL_INSTRUCTION);
 			}
 			else if ((cpu.OC & 0xF000) == 0xF000)
 			{
 				cpu.PC -= 2;
-				cpu.generateException(11);
+				cpu.generateException(V_LINE_F_EMULATOR);
 			}
 			else if ((cpu.OC & 0xF000) == 0xA000)
 			{
 				cpu.PC -= 2;
-				cpu.generateException(10);
+				cpu.generateException(V_LINE_A_EMULATOR);
 			}
 			else
 			{
@@ -393,7 +393,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void ANDICCR(M68K cpu)
 		{
-			int val = cpu.FectOpByteFunc(cpu.PC + 1); // PC + 1 = 16-bit value, MSB is ignored.
+			int val = cpu.FetchOpByteFunc(cpu.PC + 1); // PC + 1 = 16-bit value, MSB is ignored.
 			cpu.PC += 2;
 
 			int sr = cpu.buildSR();
@@ -405,7 +405,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void EORICCR(M68K cpu)
 		{
-			int val = cpu.FectOpByteFunc(cpu.PC + 1);
+			int val = cpu.FetchOpByteFunc(cpu.PC + 1);
 			cpu.PC += 2;
 
 			int sr = cpu.buildSR();
@@ -415,7 +415,7 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void ORICCR(M68K cpu)
 		{
-			int val = cpu.FectOpByteFunc(cpu.PC + 1);
+			int val = cpu.FetchOpByteFunc(cpu.PC + 1);
 			cpu.PC += 2;
 
 			int sr = cpu.buildSR();
@@ -425,8 +425,8 @@ namespace Phoenix.Machine.CPU.M68000
 
 		private static void MOVEFCCR(M68K cpu)
 		{
-			int srcMode = (cpu.OC >> 3) & 7;
-			cpu.writeEA_16(srcMode, cpu.OC & 7, cpu.buildSR() & 0xFF);
+			int dstMode = (cpu.OC >> 3) & 7;
+			cpu.writeEA_16(dstMode, cpu.OC & 7, cpu.buildSR() & 0xFF);
 
 			cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
 		}

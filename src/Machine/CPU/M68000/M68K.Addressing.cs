@@ -19,15 +19,15 @@ namespace Phoenix.Machine.CPU.M68000
 		/// <summary>
 		/// Splits a 16-bit status word into the separate flag fields, so the rest of the core tests
 		/// flags as ints. For example, 0x2704 gives intMask 7, Z set (so fnZ 0), and X, N, V and C
-		/// all 0. fTM and fSS come from the bit positions named by V_RESERVED_03 and V_RESERVED_01.
+		/// all 0. fTM and fSS come from bit positions 15 and 13.
 		/// </summary>
 		protected void setStatusReg(int val)
 		{
 			// Bits above 15 are dropped first, so callers may pass a value whose upper half holds
 			// other data.
 			val &= 65535;
-			fTM = ((val >> V_RESERVED_03) & 1);
-			fSS = ((val >> V_RESERVED_01) & 1);
+			fTM = ((val >> 15) & 1);
+			fSS = ((val >> 13) & 1);
 			intMask = ((val >> 8) & 7);
 			fX = ((val >> 4) & 1);
 			fN = ((val >> 3) & 1);
@@ -45,9 +45,9 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected bool check_condition(int condition_code)
 		{
-			// Only the bits kept by V_RESERVED_03 choose the case, so callers can pass the raw
+			// Only the bits kept by the mask 15 choose the case, so callers can pass the raw
 			// opcode without shifting off higher fields first.
-			switch ((int)(condition_code & V_RESERVED_03))
+			switch (condition_code & 15)
 			{
 				case 0:
 				{
@@ -133,83 +133,83 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int readEA_8()
 		{
-			int tmp1;
-			int reg = ((OC >> 3) & 7);
-			int _operand = (OC & 7);
+			int ext;
+			int mode = ((OC >> 3) & 7);
+			int register = (OC & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
 					// Register direct returns only the low byte. The upper 24 bits of the register
 					// are masked off.
-					return D[_operand] & 255;
+					return D[register] & 255;
 				}
 				case 1:
 				{
-					return A[_operand] & 255;
+					return A[register] & 255;
 				}
 				case 2:
 				{
 					// The read map is indexed by the upper bits of the 24-bit address, and the
 					// chosen handler receives the full masked address.
-					return memory.READ_MAP_BYTE[(A[_operand] & 0xFFFFFF) >> V_RESERVED_04](A[_operand] & 0xFFFFFF);
+					return memory.READ_MAP_BYTE[(A[register] & 0xFFFFFF) >> 16](A[register] & 0xFFFFFF);
 				}
 				case 3:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					// The register is advanced by 2 instead of 1 when it is A7, so the stack
 					// pointer stays even after byte accesses. The read uses the pre-increment
 					// value saved in ep.
-					A[_operand] += ((_operand == 7) ? 2 : 1);
-					return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> V_RESERVED_04](ep & 0xFFFFFF);
+					A[register] += ((register == 7) ? 2 : 1);
+					return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> 16](ep & 0xFFFFFF);
 				}
 				case 4:
 				{
 					// Pre-decrement changes the register before the read, so the byte comes from
 					// the new address. A7 again moves by 2.
-					A[_operand] -= ((_operand == 7) ? 2 : 1);
-					return ReadByteFunc(A[_operand]);
+					A[register] -= ((register == 7) ? 2 : 1);
+					return ReadByteFunc(A[register]);
 				}
 				case 5:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					// The displacement word is sign-extended through short, so 0xFFFC adds -4
 					// rather than 65532. PC then moves past that word.
-					ep += (short)memory.READ_MAP_WORD[(PC & 0xFFFFFF) >> V_RESERVED_04](PC & 0xFFFFFF);
+					ep += (short)memory.READ_MAP_WORD[(PC & 0xFFFFFF) >> 16](PC & 0xFFFFFF);
 					PC += 2;
-					return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> V_RESERVED_04](ep & 0xFFFFFF);
+					return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> 16](ep & 0xFFFFFF);
 				}
 				case 6:
 				{
-					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
+					ep = A[register];
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
 							// Bit 11 clear means word-sized index: the register's low half is
 							// sign-extended, so a data register holding 0x0001FFFF contributes -1.
-							return ReadByteFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadByteFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadByteFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadByteFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							// With bit 15 set, the field extracted via V_RESERVED_00 and
-							// V_RESERVED_03 lands in 8 to 15. Subtracting 8 maps it onto A0 to A7.
-							return ReadByteFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							// With bit 15 set, the field extracted by the shift 12 and
+							// the mask 15 lands in 8 to 15. Subtracting 8 maps it onto A0 to A7.
+							return ReadByteFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadByteFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadByteFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
@@ -224,14 +224,14 @@ namespace Phoenix.Machine.CPU.M68000
 							}
 							else
 							{
-								ep = (short)memory.READ_MAP_WORD[(tmpPC >> V_RESERVED_04) & 255](tmpPC);
+								ep = (short)memory.READ_MAP_WORD[(tmpPC >> 16) & 255](tmpPC);
 							}
 							PC += 2;
-							return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> V_RESERVED_04](ep & 0xFFFFFF);
+							return memory.READ_MAP_BYTE[(ep & 0xFFFFFF) >> 16](ep & 0xFFFFFF);
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							PC += 4;
 							return ReadByteFunc(ep);
 						}
@@ -240,31 +240,31 @@ namespace Phoenix.Machine.CPU.M68000
 							// PC-relative addressing takes PC before it is advanced, so the
 							// displacement is measured from the extension word's own address.
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadByteFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadByteFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadByteFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadByteFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadByteFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadByteFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadByteFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
@@ -272,7 +272,7 @@ namespace Phoenix.Machine.CPU.M68000
 							// An immediate byte still occupies a whole extension word. The value
 							// is its low byte, at PC+1 in big-endian order, and PC skips both
 							// bytes.
-							ep = FectOpByteFunc(PC + 1);
+							ep = FetchOpByteFunc(PC + 1);
 							PC += 2;
 							return ep;
 						}
@@ -292,122 +292,122 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int readEA_16()
 		{
-			int tmp1;
-			int _operand = (OC & 7);
-			int reg = ((OC >> 3) & 7);
+			int ext;
+			int register = (OC & 7);
+			int mode = ((OC >> 3) & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
 					// Only the low 16 bits of a register are returned, with no sign extension.
 					// Callers that need a signed value must cast it themselves.
-					return D[_operand] & 65535;
+					return D[register] & 65535;
 				}
 				case 1:
 				{
-					return A[_operand] & 65535;
+					return A[register] & 65535;
 				}
 				case 2:
 				{
-					return ReadWordFunc(A[_operand]);
+					return ReadWordFunc(A[register]);
 				}
 				case 3:
 				{
-					ep = A[_operand];
-					A[_operand] += 2;
+					ep = A[register];
+					A[register] += 2;
 					return ReadWordFunc(ep);
 				}
 				case 4:
 				{
-					A[_operand] -= 2;
-					return ReadWordFunc(A[_operand]);
+					A[register] -= 2;
+					return ReadWordFunc(A[register]);
 				}
 				case 5:
 				{
-					ep = A[_operand];
-					ep += (short)FectOpWordFunc(PC);
+					ep = A[register];
+					ep += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					// This path goes through the word read map with a 24-bit masked address
 					// instead of ReadWordFunc.
-					return memory.READ_MAP_WORD[(ep & 0xFFFFFF) >> V_RESERVED_04](ep & 0xFFFFFF);
+					return memory.READ_MAP_WORD[(ep & 0xFFFFFF) >> 16](ep & 0xFFFFFF);
 				}
 				case 6:
 				{
-					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
+					ep = A[register];
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadWordFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadWordFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadWordFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							return ReadWordFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadWordFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadWordFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
 							// Absolute short addresses are sign-extended, so 0x8000 becomes -32768
 							// and then reaches high memory through the accessor.
-							ep = (short)FectOpWordFunc(PC);
+							ep = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadWordFunc(ep);
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							PC += 4;
 							return ReadWordFunc(ep);
 						}
 						case 2:
 						{
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadWordFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadWordFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadWordFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadWordFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadWordFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadWordFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadWordFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
 						{
 							// The immediate word is the value itself, not an address, and PC skips
 							// it.
-							ep = FectOpWordFunc(PC);
+							ep = FetchOpWordFunc(PC);
 							PC += 2;
 							return ep;
 						}
@@ -426,39 +426,39 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int readEA_32()
 		{
-			int tmp1;
-			int _operand = (OC & 7);
-			int reg = ((OC >> 3) & 7);
+			int ext;
+			int register = (OC & 7);
+			int mode = ((OC >> 3) & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
-					return D[_operand];
+					return D[register];
 				}
 				case 1:
 				{
-					return A[_operand];
+					return A[register];
 				}
 				case 2:
 				{
-					return ReadLongFunc(A[_operand]);
+					return ReadLongFunc(A[register]);
 				}
 				case 3:
 				{
-					ep = A[_operand];
-					A[_operand] += 4;
+					ep = A[register];
+					A[register] += 4;
 					return ReadLongFunc(ep);
 				}
 				case 4:
 				{
-					A[_operand] -= 4;
-					return ReadLongFunc(A[_operand]);
+					A[register] -= 4;
+					return ReadLongFunc(A[register]);
 				}
 				case 5:
 				{
-					ep = A[_operand];
-					ep += (short)FectOpWordFunc(PC);
+					ep = A[register];
+					ep += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					// Displacement mode still uses a 16-bit signed displacement for long accesses.
 					// Only the access width changes.
@@ -466,78 +466,78 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 6:
 				{
-					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
+					ep = A[register];
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadLongFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadLongFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadLongFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadLongFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadLongFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							return ReadLongFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadLongFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadLongFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
-							ep = (short)FectOpWordFunc(PC);
+							ep = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadLongFunc(ep);
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							PC += 4;
 							return ReadLongFunc(ep);
 						}
 						case 2:
 						{
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return ReadLongFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadLongFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadLongFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadLongFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadLongFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadLongFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadLongFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadLongFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadLongFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
 						{
 							// A long immediate consumes four bytes, so PC advances by 4 and the
 							// fetched long is returned as the operand.
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							PC += 4;
 							return ep;
 						}
@@ -558,7 +558,7 @@ namespace Phoenix.Machine.CPU.M68000
 		protected void writeEA_8(int mode, int register, int value)
 		{
 			int adr = 0;
-			int tmp1;
+			int ext;
 			switch (mode)
 			{
 				case 0:
@@ -580,7 +580,7 @@ namespace Phoenix.Machine.CPU.M68000
 				{
 					// The write map is indexed with the shifted address masked to 8 bits, and the
 					// handler receives the 24-bit masked address.
-					memory.WRITE_MAP_BYTE[(A[register] >> V_RESERVED_04) & 0xff](A[register] & 0xFFFFFF, value);
+					memory.WRITE_MAP_BYTE[(A[register] >> 16) & 0xff](A[register] & 0xFFFFFF, value);
 					return;
 				}
 				case 3:
@@ -601,7 +601,7 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					adr = A[register];
-					adr += (short)FectOpWordFunc(PC);
+					adr += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					WriteByteFunc(adr, value);
 					return;
@@ -610,28 +610,28 @@ namespace Phoenix.Machine.CPU.M68000
 				{
 					// The brief extension word is fetched and PC advanced before the address is
 					// built, so later extension words follow it correctly.
-					tmp1 = FectOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
-					adr += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					adr += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteByteFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+							WriteByteFunc(adr + (short)D[(ext >> 12) & 15], value);
 							return;
 						}
-						WriteByteFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+						WriteByteFunc(adr + D[(ext >> 12) & 15], value);
 						return;
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteByteFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+							WriteByteFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 							return;
 						}
-						WriteByteFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+						WriteByteFunc(adr + A[((ext >> 12) & 15) - 8], value);
 					}
 					// The address-index path has already written by this point. The break only
 					// leaves the switch, and nothing else runs.
@@ -643,14 +643,14 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							adr = (short)FectOpWordFunc(PC);
+							adr = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteByteFunc(adr, value);
 							return;
 						}
 						case 1:
 						{
-							adr = FectOpLongFunc(PC);
+							adr = FetchOpLongFunc(PC);
 							PC += 4;
 							WriteByteFunc(adr, value);
 							return;
@@ -658,7 +658,7 @@ namespace Phoenix.Machine.CPU.M68000
 						case 2:
 						{
 							adr = PC;
-							adr += (short)FectOpWordFunc(PC);
+							adr += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteByteFunc(adr, value);
 							return;
@@ -666,27 +666,27 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FectOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							adr += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							adr += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteByteFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+									WriteByteFunc(adr + (short)D[(ext >> 12) & 15], value);
 									return;
 								}
-								WriteByteFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+								WriteByteFunc(adr + D[(ext >> 12) & 15], value);
 								return;
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteByteFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+									WriteByteFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 									return;
 								}
-								WriteByteFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+								WriteByteFunc(adr + A[((ext >> 12) & 15) - 8], value);
 							}
 							break;
 						}
@@ -721,7 +721,7 @@ namespace Phoenix.Machine.CPU.M68000
 		protected void writeEA_16(int mode, int register, int value)
 		{
 			int adr = 0;
-			int tmp1;
+			int ext;
 			switch (mode)
 			{
 				case 0:
@@ -740,7 +740,7 @@ namespace Phoenix.Machine.CPU.M68000
 				}
 				case 2:
 				{
-					memory.WRITE_MAP_WORD[(A[register] >> V_RESERVED_04) & 0xff](A[register] & 0xFFFFFF, value);
+					memory.WRITE_MAP_WORD[(A[register] >> 16) & 0xff](A[register] & 0xFFFFFF, value);
 					return;
 				}
 				case 3:
@@ -749,7 +749,7 @@ namespace Phoenix.Machine.CPU.M68000
 					A[register] += 2;
 					// The write uses the address saved before the increment, routed through the
 					// word write map.
-					memory.WRITE_MAP_WORD[(adr >> V_RESERVED_04) & 0xff](adr & 0xFFFFFF, value);
+					memory.WRITE_MAP_WORD[(adr >> 16) & 0xff](adr & 0xFFFFFF, value);
 					return;
 				}
 				case 4:
@@ -761,35 +761,35 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					adr = A[register];
-					adr += (short)FectOpWordFunc(PC);
+					adr += (short)FetchOpWordFunc(PC);
 					PC += 2;
-					memory.WRITE_MAP_WORD[(adr >> V_RESERVED_04) & 0xff](adr & 0xFFFFFF, value);
+					memory.WRITE_MAP_WORD[(adr >> 16) & 0xff](adr & 0xFFFFFF, value);
 					return;
 				}
 				case 6:
 				{
-					tmp1 = FectOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
-					adr += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					adr += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteWordFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+							WriteWordFunc(adr + (short)D[(ext >> 12) & 15], value);
 							return;
 						}
-						WriteWordFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+						WriteWordFunc(adr + D[(ext >> 12) & 15], value);
 						return;
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteWordFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+							WriteWordFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 							return;
 						}
-						WriteWordFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+						WriteWordFunc(adr + A[((ext >> 12) & 15) - 8], value);
 					}
 					break;
 				}
@@ -799,14 +799,14 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							adr = (short)FectOpWordFunc(PC);
+							adr = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteWordFunc(adr, value);
 							return;
 						}
 						case 1:
 						{
-							adr = FectOpLongFunc(PC);
+							adr = FetchOpLongFunc(PC);
 							PC += 4;
 							WriteWordFunc(adr, value);
 							return;
@@ -814,7 +814,7 @@ namespace Phoenix.Machine.CPU.M68000
 						case 2:
 						{
 							adr = PC;
-							adr += (short)FectOpWordFunc(PC);
+							adr += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteWordFunc(adr, value);
 							return;
@@ -822,27 +822,27 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FectOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							adr += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							adr += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteWordFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+									WriteWordFunc(adr + (short)D[(ext >> 12) & 15], value);
 									return;
 								}
-								WriteWordFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+								WriteWordFunc(adr + D[(ext >> 12) & 15], value);
 								return;
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteWordFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+									WriteWordFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 									return;
 								}
-								WriteWordFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+								WriteWordFunc(adr + A[((ext >> 12) & 15) - 8], value);
 							}
 							break;
 						}
@@ -876,7 +876,7 @@ namespace Phoenix.Machine.CPU.M68000
 		protected void writeEA_32(int mode, int register, int value)
 		{
 			int adr = 0;
-			int tmp1;
+			int ext;
 			switch (mode)
 			{
 				case 0:
@@ -912,35 +912,35 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					adr = A[register];
-					adr += (short)FectOpWordFunc(PC);
+					adr += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					WriteLongFunc(adr, value);
 					return;
 				}
 				case 6:
 				{
-					tmp1 = FectOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
-					adr += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					adr += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteLongFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+							WriteLongFunc(adr + (short)D[(ext >> 12) & 15], value);
 							return;
 						}
-						WriteLongFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+						WriteLongFunc(adr + D[(ext >> 12) & 15], value);
 						return;
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							WriteLongFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+							WriteLongFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 							return;
 						}
-						WriteLongFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+						WriteLongFunc(adr + A[((ext >> 12) & 15) - 8], value);
 					}
 					break;
 				}
@@ -950,14 +950,14 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							adr = (short)FectOpWordFunc(PC);
+							adr = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteLongFunc(adr, value);
 							return;
 						}
 						case 1:
 						{
-							adr = FectOpLongFunc(PC);
+							adr = FetchOpLongFunc(PC);
 							PC += 4;
 							WriteLongFunc(adr, value);
 							return;
@@ -965,7 +965,7 @@ namespace Phoenix.Machine.CPU.M68000
 						case 2:
 						{
 							adr = PC;
-							adr += (short)FectOpWordFunc(PC);
+							adr += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							WriteLongFunc(adr, value);
 							return;
@@ -973,27 +973,27 @@ namespace Phoenix.Machine.CPU.M68000
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FectOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							adr += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							adr += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteLongFunc(adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+									WriteLongFunc(adr + (short)D[(ext >> 12) & 15], value);
 									return;
 								}
-								WriteLongFunc(adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03], value);
+								WriteLongFunc(adr + D[(ext >> 12) & 15], value);
 								return;
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									WriteLongFunc(adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+									WriteLongFunc(adr + (short)A[((ext >> 12) & 15) - 8], value);
 									return;
 								}
-								WriteLongFunc(adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8], value);
+								WriteLongFunc(adr + A[((ext >> 12) & 15) - 8], value);
 							}
 							break;
 						}
@@ -1030,7 +1030,7 @@ namespace Phoenix.Machine.CPU.M68000
 		{
 			// Starts at -1, so an unsupported mode returns -1 after logging.
 			int adr = -1;
-			int tmp1;
+			int ext;
 			switch (mode)
 			{
 				case 2:
@@ -1042,31 +1042,31 @@ namespace Phoenix.Machine.CPU.M68000
 				case 5:
 				{
 					adr = A[register];
-					adr += (short)FectOpWordFunc(PC);
+					adr += (short)FetchOpWordFunc(PC);
 					PC += 2;
 					return adr;
 				}
 				case 6:
 				{
-					tmp1 = FectOpWordFunc(PC);
+					ext = FetchOpWordFunc(PC);
 					PC += 2;
 					adr = A[register];
-					adr += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					adr += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03];
+							return adr + (short)D[(ext >> 12) & 15];
 						}
-						return adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03];
+						return adr + D[(ext >> 12) & 15];
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8];
+							return adr + (short)A[((ext >> 12) & 15) - 8];
 						}
-						return adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8];
+						return adr + A[((ext >> 12) & 15) - 8];
 					}
 				}
 				case 7:
@@ -1075,44 +1075,44 @@ namespace Phoenix.Machine.CPU.M68000
 					{
 						case 0:
 						{
-							adr = (short)FectOpWordFunc(PC);
+							adr = (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return adr;
 						}
 						case 1:
 						{
-							adr = FectOpLongFunc(PC);
+							adr = FetchOpLongFunc(PC);
 							PC += 4;
 							return adr;
 						}
 						case 2:
 						{
 							adr = PC;
-							adr += (short)FectOpWordFunc(PC);
+							adr += (short)FetchOpWordFunc(PC);
 							PC += 2;
 							return adr;
 						}
 						case 3:
 						{
 							adr = PC;
-							tmp1 = FectOpWordFunc(PC);
+							ext = FetchOpWordFunc(PC);
 							PC += 2;
-							adr += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							adr += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return adr + (short)D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03];
+									return adr + (short)D[(ext >> 12) & 15];
 								}
-								return adr + D[(tmp1 >> V_RESERVED_00) & V_RESERVED_03];
+								return adr + D[(ext >> 12) & 15];
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return adr + (short)A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8];
+									return adr + (short)A[((ext >> 12) & 15) - 8];
 								}
-								return adr + A[((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8];
+								return adr + A[((ext >> 12) & 15) - 8];
 							}
 						}
 						default:
@@ -1138,32 +1138,32 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int getEA_OP_8()
 		{
-			int tmp1;
-			int reg = ((OC >> 3) & 7);
-			int _operand = (OC & 7);
+			int ext;
+			int mode = ((OC >> 3) & 7);
+			int register = (OC & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
-					return D[_operand] & 255;
+					return D[register] & 255;
 				}
 				case 1:
 				{
 					// A byte read from an address register is logged as an exception, but the low
 					// byte is still returned.
 					logger.Log(LOG_LEVEL.EXCEPTION, "READ BYTE EA OPERAND FROM ADDRESS REGISTER!");
-					return A[_operand] & 255;
+					return A[register] & 255;
 				}
 				case 2:
 				{
-					return ReadByteFunc((A[_operand]));
+					return ReadByteFunc((A[register]));
 				}
 				case 3:
 				{
 					// Post-increment mode reads at the current address and leaves the register as
 					// it is.
-					ep = A[_operand];
+					ep = A[register];
 					return ReadByteFunc(ep);
 				}
 				case 4:
@@ -1171,87 +1171,87 @@ namespace Phoenix.Machine.CPU.M68000
 					// The address a pre-decrement would use is computed without storing it. A7
 					// still counts down by 2, so the result matches what readEA_8 would later
 					// read.
-					ep = A[_operand] - ((_operand == 7) ? 2 : 1);
+					ep = A[register] - ((register == 7) ? 2 : 1);
 					return ReadByteFunc(ep);
 				}
 				case 5:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					// The displacement word is read at PC, but PC is not advanced.
-					ep += (short)FectOpWordFunc(PC);
+					ep += (short)FetchOpWordFunc(PC);
 					return ReadByteFunc(ep);
 				}
 				case 6:
 				{
-					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ep = A[register];
+					ext = FetchOpWordFunc(PC);
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadByteFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadByteFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadByteFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadByteFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadByteFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							return ReadByteFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadByteFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadByteFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
-							ep = (short)FectOpWordFunc(PC);
+							ep = (short)FetchOpWordFunc(PC);
 							// Absolute short is sign-extended as in readEA_8, but read through
 							// ReadByteFunc instead of the direct memory.rom path.
 							return ReadByteFunc(ep);
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							return ReadByteFunc(ep);
 						}
 						case 2:
 						{
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							return ReadByteFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ext = FetchOpWordFunc(PC);
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadByteFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadByteFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadByteFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadByteFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadByteFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadByteFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadByteFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
 						{
 							// The immediate byte is the low byte of the extension word at PC+1,
 							// and PC stays where it is.
-							ep = FectOpByteFunc(PC + 1);
+							ep = FetchOpByteFunc(PC + 1);
 							return ep;
 						}
 					}
@@ -1269,111 +1269,111 @@ namespace Phoenix.Machine.CPU.M68000
 		/// </summary>
 		protected int getEA_OP_16()
 		{
-			int tmp1;
-			int _operand = (OC & 7);
-			int reg = ((OC >> 3) & 7);
+			int ext;
+			int register = (OC & 7);
+			int mode = ((OC >> 3) & 7);
 			int ep = 0;
-			switch (reg)
+			switch (mode)
 			{
 				case 0:
 				{
-					return D[_operand] & 65535;
+					return D[register] & 65535;
 				}
 				case 1:
 				{
-					return A[_operand] & 65535;
+					return A[register] & 65535;
 				}
 				case 2:
 				{
-					return ReadWordFunc((A[_operand]));
+					return ReadWordFunc((A[register]));
 				}
 				case 3:
 				{
-					ep = A[_operand];
+					ep = A[register];
 					return ReadWordFunc(ep);
 				}
 				case 4:
 				{
 					// The pre-decrement address is A minus 2, computed only. The register itself
 					// keeps its value.
-					ep = A[_operand] - 2;
+					ep = A[register] - 2;
 					return ReadWordFunc(ep);
 				}
 				case 5:
 				{
-					ep = A[_operand];
-					ep += (short)FectOpWordFunc(PC);
+					ep = A[register];
+					ep += (short)FetchOpWordFunc(PC);
 					return ReadWordFunc(ep);
 				}
 				case 6:
 				{
-					ep = A[_operand];
-					tmp1 = FectOpWordFunc(PC);
-					ep += (sbyte)tmp1;
-					if ((tmp1 & 32768) == 0)
+					ep = A[register];
+					ext = FetchOpWordFunc(PC);
+					ep += (sbyte)ext;
+					if ((ext & 32768) == 0)
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+							return ReadWordFunc((ep + (short)D[((ext >> 12) & 15)]));
 						}
-						return ReadWordFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+						return ReadWordFunc((ep + D[((ext >> 12) & 15)]));
 					}
 					else
 					{
-						if ((tmp1 & 2048) == 0)
+						if ((ext & 2048) == 0)
 						{
-							return ReadWordFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+							return ReadWordFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 						}
-						return ReadWordFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+						return ReadWordFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 					}
 				}
 				case 7:
 				{
-					switch (_operand)
+					switch (register)
 					{
 						case 0:
 						{
-							ep = (short)FectOpWordFunc(PC);
+							ep = (short)FetchOpWordFunc(PC);
 							return ReadWordFunc(ep);
 						}
 						case 1:
 						{
-							ep = FectOpLongFunc(PC);
+							ep = FetchOpLongFunc(PC);
 							return ReadWordFunc(ep);
 						}
 						case 2:
 						{
 							ep = PC;
-							ep += (short)FectOpWordFunc(PC);
+							ep += (short)FetchOpWordFunc(PC);
 							return ReadWordFunc(ep);
 						}
 						case 3:
 						{
 							ep = PC;
-							tmp1 = FectOpWordFunc(PC);
-							ep += (sbyte)tmp1;
-							if ((tmp1 & 32768) == 0)
+							ext = FetchOpWordFunc(PC);
+							ep += (sbyte)ext;
+							if ((ext & 32768) == 0)
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+									return ReadWordFunc((ep + (short)D[((ext >> 12) & 15)]));
 								}
-								return ReadWordFunc((ep + D[((tmp1 >> V_RESERVED_00) & V_RESERVED_03)]));
+								return ReadWordFunc((ep + D[((ext >> 12) & 15)]));
 							}
 							else
 							{
-								if ((tmp1 & 2048) == 0)
+								if ((ext & 2048) == 0)
 								{
-									return ReadWordFunc((ep + (short)A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+									return ReadWordFunc((ep + (short)A[(((ext >> 12) & 15) - 8)]));
 								}
-								return ReadWordFunc((ep + A[(((tmp1 >> V_RESERVED_00) & V_RESERVED_03) - 8)]));
+								return ReadWordFunc((ep + A[(((ext >> 12) & 15) - 8)]));
 							}
 						}
 						case 4:
 						{
 							// The immediate word is read at PC, with PC left unchanged for a later
 							// consuming read.
-							ep = FectOpWordFunc(PC);
+							ep = FetchOpWordFunc(PC);
 							return ep;
 						}
 					}

@@ -13,9 +13,9 @@ namespace Phoenix.Machine.CPU.M68000
         /// </summary>
         protected int getEA_OP_32()
         {
-            // j holds an extension word; addr starts at 0, which is what the method returns when
+            // ext holds an extension word; addr starts at 0, which is what the method returns when
             // no case matches.
-            int j, EA = OC >>> 3 & 7, reg = OC & 7, addr = 0;
+            int ext, EA = OC >>> 3 & 7, reg = OC & 7, addr = 0;
 
             switch (EA)
             {
@@ -36,27 +36,27 @@ namespace Phoenix.Machine.CPU.M68000
                     addr = A[reg];
                     // The extension word is cast to short, so words 0x8000-0xFFFF become negative:
                     // A[reg] = 0x1000 with word 0xFFFE reads at 0x0FFE.
-                    addr += (short)FectOpWordFunc(PC);
+                    addr += (short)FetchOpWordFunc(PC);
                     return ReadLongFunc(addr);
                 case 6:
                     addr = A[reg];
                     // This extension word holds a signed 8-bit displacement in its low byte, the
                     // index register kind in bit 15 and the index size in bit 11.
-                    j = FectOpWordFunc(PC);
-                    addr += (sbyte)j;
+                    ext = FetchOpWordFunc(PC);
+                    addr += (sbyte)ext;
                     // Bit 15 clear takes the index from D. Bit 11 clear uses only the
                     // sign-extended low word of that register; bit 11 set adds all 32 bits.
-                    if ((j & 0x8000) == 0)
+                    if ((ext & 0x8000) == 0)
                     {
-                        if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)D[j >>> V_RESERVED_00 & V_RESERVED_03]);
-                        else return ReadLongFunc(addr + D[j >>> V_RESERVED_00 & V_RESERVED_03]);
+                        if ((ext & 0x800) == 0) return ReadLongFunc(addr + (short)D[ext >>> 12 & 15]);
+                        else return ReadLongFunc(addr + D[ext >>> 12 & 15]);
                     }
                     else
                     {
                         // With bit 15 set, the extracted register field is reduced by 8 before
                         // indexing A, so the same shift and mask serve both register files.
-                        if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)A[(j >>> V_RESERVED_00 & V_RESERVED_03) - 8]);
-                        else return ReadLongFunc(addr + A[(j >>> V_RESERVED_00 & V_RESERVED_03) - 8]);
+                        if ((ext & 0x800) == 0) return ReadLongFunc(addr + (short)A[(ext >>> 12 & 15) - 8]);
+                        else return ReadLongFunc(addr + A[(ext >>> 12 & 15) - 8]);
                     }
                 case 7:
                     switch (reg)
@@ -64,38 +64,38 @@ namespace Phoenix.Machine.CPU.M68000
                         case 0:
                             // Absolute short form: the word is sign-extended, so 0xFF00 addresses
                             // 0xFFFFFF00.
-                            addr = (short)FectOpWordFunc(PC);
+                            addr = (short)FetchOpWordFunc(PC);
                             return ReadLongFunc(addr);
                         case 1:
                             // Absolute long form: the whole fetched long is the address.
-                            addr = FectOpLongFunc(PC);
+                            addr = FetchOpLongFunc(PC);
                             return ReadLongFunc(addr);
                         case 2:
                             // The PC-relative forms add to PC as it stands when this method is
                             // called.
                             addr = PC;
-                            addr += (short)FectOpWordFunc(PC);
+                            addr += (short)FetchOpWordFunc(PC);
                             return ReadLongFunc(addr);
                         case 3:
                             addr = PC;
                             // Same extension-word layout as mode 6, but the base is PC instead of
                             // A[reg].
-                            j = FectOpWordFunc(PC);
-                            addr += (sbyte)j;
-                            if ((j & 0x8000) == 0)
+                            ext = FetchOpWordFunc(PC);
+                            addr += (sbyte)ext;
+                            if ((ext & 0x8000) == 0)
                             {
-                                if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)D[j >>> V_RESERVED_00 & V_RESERVED_03]);
-                                else return ReadLongFunc(addr + D[j >>> V_RESERVED_00 & V_RESERVED_03]);
+                                if ((ext & 0x800) == 0) return ReadLongFunc(addr + (short)D[ext >>> 12 & 15]);
+                                else return ReadLongFunc(addr + D[ext >>> 12 & 15]);
                             }
                             else
                             {
-                                if ((j & 0x800) == 0) return ReadLongFunc(addr + (short)A[(j >>> V_RESERVED_00 & V_RESERVED_03) - 8]);
-                                else return ReadLongFunc(addr + A[(j >>> V_RESERVED_00 & V_RESERVED_03) - 8]);
+                                if ((ext & 0x800) == 0) return ReadLongFunc(addr + (short)A[(ext >>> 12 & 15) - 8]);
+                                else return ReadLongFunc(addr + A[(ext >>> 12 & 15) - 8]);
                             }
                         case 4:
                             // The fetched long is returned as the operand value itself, with no
                             // memory read.
-                            addr = FectOpLongFunc(PC);
+                            addr = FetchOpLongFunc(PC);
                             return addr;
                     }
                     break;
@@ -118,7 +118,7 @@ namespace Phoenix.Machine.CPU.M68000
         private static void MOVEQ(M68K cpu)
         {
             cpu.fnZ = cpu.D[cpu.OC >> 9 & 7] = (sbyte)cpu.OC;
-            cpu.fN = cpu.fnZ >>> V_INT_REQUEST_LEVEL_7;
+            cpu.fN = cpu.fnZ >>> 31;
             cpu.fC = cpu.fV = 0;
             cpu.clock_cycles += 4;
         }
@@ -141,7 +141,7 @@ namespace Phoenix.Machine.CPU.M68000
         }
 
         /// <summary>
-        /// Word version of MOVE_B; fN is the bit of the moved word selected by the V_RESERVED_03
+        /// Word version of MOVE_B; fN is the bit of the moved word selected by the 15
         /// shift.
         /// </summary>
         private static void MOVE_W(M68K cpu)
@@ -149,7 +149,7 @@ namespace Phoenix.Machine.CPU.M68000
             cpu.fnZ = cpu.readEA_16();
             cpu.writeEA_16(cpu.OC >> 6 & 7, cpu.OC >> 9 & 7, cpu.fnZ);
             cpu.fC = cpu.fV = 0;
-            cpu.fN = (cpu.fnZ >>> V_RESERVED_03 & 1);
+            cpu.fN = (cpu.fnZ >>> 15 & 1);
 
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
         }
@@ -164,23 +164,23 @@ namespace Phoenix.Machine.CPU.M68000
             cpu.fnZ = cpu.readEA_32();
 
             // The long is stored as two word writes. The low word goes first at A-2, then the bits
-            // above the V_RESERVED_04 shift at A-4, so A[reg] drops by 4 in total. Example: A =
+            // above the 16 shift at A-4, so A[reg] drops by 4 in total. Example: A =
             // 0x2000 writes at 0x1FFE, then at 0x1FFC, and A ends at 0x1FFC.
             if (EA_DST == 4)
             {
                 int reg = cpu.OC >> 9 & 7;
                 cpu.A[reg] -= 2;
                 // WRITE_MAP_WORD is a 256-entry handler table indexed by the address bits above
-                // the V_RESERVED_04 shift; the handler receives the address cut to its low 24
+                // the 16 shift; the handler receives the address cut to its low 24
                 // bits.
-                cpu.memory.WRITE_MAP_WORD[cpu.A[reg] >> V_RESERVED_04 & 0xFF](cpu.A[reg] & 0xFFFFFF, cpu.fnZ & 0xFFFF);
+                cpu.memory.WRITE_MAP_WORD[cpu.A[reg] >> 16 & 0xFF](cpu.A[reg] & 0xFFFFFF, cpu.fnZ & 0xFFFF);
                 cpu.A[reg] -= 2;
-                cpu.memory.WRITE_MAP_WORD[cpu.A[reg] >> V_RESERVED_04 & 0xFF](cpu.A[reg] & 0xFFFFFF, cpu.fnZ >>> V_RESERVED_04 & 0xFFFF);
+                cpu.memory.WRITE_MAP_WORD[cpu.A[reg] >> 16 & 0xFF](cpu.A[reg] & 0xFFFFFF, cpu.fnZ >>> 16 & 0xFFFF);
             }
             else cpu.writeEA_32(EA_DST, cpu.OC >> 9 & 7, cpu.fnZ);
 
             cpu.fC = cpu.fV = 0;
-            cpu.fN = (cpu.fnZ >>> V_INT_REQUEST_LEVEL_7 & 1);
+            cpu.fN = (cpu.fnZ >>> 31 & 1);
 
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
         }
@@ -222,13 +222,13 @@ namespace Phoenix.Machine.CPU.M68000
         private static void MOVEM(M68K cpu)
         {
             int EA = cpu.OC >> 3 & 7, reg = cpu.OC & 7, i, addr;
-            int nextword = cpu.FectOpWordFunc(cpu.PC);
+            int nextword = cpu.FetchOpWordFunc(cpu.PC);
             // PC is moved past the mask word before any operand address is decoded.
             cpu.PC += 2;
             int nwords = 0;
-            int tipo = cpu.OC & 0x040;
+            int sizeBit = cpu.OC & 0x040;
 
-            if (tipo == 0)
+            if (sizeBit == 0)
             {
                 if ((cpu.OC & 0x0400) == 0)
                 {
@@ -333,7 +333,7 @@ namespace Phoenix.Machine.CPU.M68000
                 if ((cpu.OC & 0x0400) == 0)
                 {
                     // Long predecrement store: for each register, the low word is written at the
-                    // higher address and the bits above the V_RESERVED_04 shift go just below it,
+                    // higher address and the bits above the 16 shift go just below it,
                     // so each register takes 4 bytes.
                     if (EA == 4)
                     {
@@ -346,7 +346,7 @@ namespace Phoenix.Machine.CPU.M68000
                                 addr -= 2;
                                 cpu.WriteWordFunc(addr, val & 0xFFFF);
                                 addr -= 2;
-                                cpu.WriteWordFunc(addr, val >>> V_RESERVED_04);
+                                cpu.WriteWordFunc(addr, val >>> 16);
                                 nwords++;
                             }
                         }
@@ -356,9 +356,9 @@ namespace Phoenix.Machine.CPU.M68000
                             {
                                 var val = cpu.D[15 - i];
                                 addr -= 2;
-                                cpu.memory.WRITE_MAP_WORD[addr >> V_RESERVED_04 & 0xFF](addr & 0xFFFFFF, val & 0xFFFF);
+                                cpu.memory.WRITE_MAP_WORD[addr >> 16 & 0xFF](addr & 0xFFFFFF, val & 0xFFFF);
                                 addr -= 2;
-                                cpu.memory.WRITE_MAP_WORD[addr >> V_RESERVED_04 & 0xFF](addr & 0xFFFFFF, val >>> V_RESERVED_04);
+                                cpu.memory.WRITE_MAP_WORD[addr >> 16 & 0xFF](addr & 0xFFFFFF, val >>> 16);
                                 nwords++;
                             }
                         }
@@ -443,8 +443,8 @@ namespace Phoenix.Machine.CPU.M68000
         /// </summary>
         private static void MOVEP(M68K cpu)
         {
-            int val, addr, backup, reg = cpu.OC >> 9 & 7;
-            int temp = (short)cpu.FectOpWordFunc(cpu.PC);
+            int val, addr, lowByte, reg = cpu.OC >> 9 & 7;
+            int temp = (short)cpu.FetchOpWordFunc(cpu.PC);
             cpu.PC += 2;
             addr = cpu.A[cpu.OC & 0x0007] + temp;
 
@@ -455,8 +455,8 @@ namespace Phoenix.Machine.CPU.M68000
                 // = 0xAABBCCDD give 0xAABB1234.
                 case 0x0100:
                     temp = cpu.ReadByteFunc(addr);
-                    backup = cpu.ReadByteFunc(addr + 2);
-                    cpu.D[reg] = (int)((cpu.D[reg] & 0xFFFF0000) | (temp & 0xFF) << 8 | (backup & 0xFF));
+                    lowByte = cpu.ReadByteFunc(addr + 2);
+                    cpu.D[reg] = (int)((cpu.D[reg] & 0xFFFF0000) | (temp & 0xFF) << 8 | (lowByte & 0xFF));
 
                     cpu.clock_cycles += 16;
                     break;
@@ -464,12 +464,12 @@ namespace Phoenix.Machine.CPU.M68000
                 // is then combined with the bytes at addr+4 and addr+6 in the lower half.
                 case 0x0140:
                     temp = cpu.ReadByteFunc(addr);
-                    backup = cpu.ReadByteFunc(addr + 2);
-                    val = (int)((temp & 0xFF) << V_SPURIOUS_EXCEPTION | (backup & 0xFF) << V_RESERVED_04);
+                    lowByte = cpu.ReadByteFunc(addr + 2);
+                    val = (temp & 0xFF) << 24 | (lowByte & 0xFF) << 16;
 
                     temp = cpu.ReadByteFunc(addr + 4);
-                    backup = cpu.ReadByteFunc(addr + 6);
-                    cpu.D[reg] = (int)((val & 0xFFFF0000) | (temp & 0xFF) << 8 | (backup));
+                    lowByte = cpu.ReadByteFunc(addr + 6);
+                    cpu.D[reg] = (int)((val & 0xFFFF0000) | (temp & 0xFF) << 8 | (lowByte));
                     cpu.clock_cycles += 24;
                     break;
                 case 0x0180:
@@ -483,8 +483,8 @@ namespace Phoenix.Machine.CPU.M68000
                 case 0x01C0:
                     // Long write goes from the most significant part down, one byte per alternate
                     // address.
-                    cpu.WriteByteFunc(addr, cpu.D[reg] >> V_SPURIOUS_EXCEPTION & 0xFF);
-                    cpu.WriteByteFunc(addr + 2, cpu.D[reg] >> V_RESERVED_04 & 0xFF);
+                    cpu.WriteByteFunc(addr, cpu.D[reg] >> 24 & 0xFF);
+                    cpu.WriteByteFunc(addr + 2, cpu.D[reg] >> 16 & 0xFF);
                     cpu.WriteByteFunc(addr + 4, cpu.D[reg] >> 8 & 0xFF);
                     cpu.WriteByteFunc(addr + 6, cpu.D[reg] & 0xFF);
                     cpu.clock_cycles += 24;
@@ -554,7 +554,7 @@ namespace Phoenix.Machine.CPU.M68000
         /// </summary>
         private static void LINK(M68K cpu)
         {
-            int disp = (short)cpu.FectOpWordFunc(cpu.PC);
+            int disp = (short)cpu.FetchOpWordFunc(cpu.PC);
             cpu.PC += 2;
             int reg = cpu.OC & 7;
 
@@ -631,8 +631,8 @@ namespace Phoenix.Machine.CPU.M68000
         }
 
         /// <summary>
-        /// Word form of ADD_MR_B. fN and fC/fX come from the bits selected by the V_RESERVED_03 and
-        /// V_RESERVED_04 shifts of the unmasked sum, and D keeps its upper 16 bits.
+        /// Word form of ADD_MR_B. fN and fC/fX come from the bits selected by the 15 and
+        /// 16 shifts of the unmasked sum, and D keeps its upper 16 bits.
         /// </summary>
         private static void ADD_MR_W(M68K cpu)
         {
@@ -642,11 +642,11 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = src + dst;
 
-            cpu.fN = ((cpu.fnZ >>> V_RESERVED_03) & 1);
-            cpu.fC = cpu.fX = ((cpu.fnZ >>> V_RESERVED_04) & 1);
+            cpu.fN = ((cpu.fnZ >>> 15) & 1);
+            cpu.fC = cpu.fX = ((cpu.fnZ >>> 16) & 1);
 
             cpu.fnZ &= 0xFFFF;
-            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> V_RESERVED_03 & 1;
+            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> 15 & 1;
 
             cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFF0000) | cpu.fnZ);
 
@@ -665,15 +665,15 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.D[rx] = cpu.fnZ = src + dst;
 
-            cpu.fN = (cpu.fnZ >>> V_INT_REQUEST_LEVEL_7 & 1);
+            cpu.fN = (cpu.fnZ >>> 31 & 1);
             // Halving both operands and adding back the carry of their lowest bits gives the
             // 33-bit sum shifted right by one, which fits in an int. Its highest bit is the carry
             // out of the 32-bit add. Example: 0x80000000 + 0x80000000 gives 0x40000000 +
             // 0x40000000 + 0 = 0x80000000, top bit set, so fC = fX = 1, while the stored sum wraps
             // to 0.
-            cpu.fC = cpu.fX = (((src & dst) & 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+            cpu.fC = cpu.fX = (((src & dst) & 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
-            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> 31 & 1;
 
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
         }
@@ -713,11 +713,11 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fN = cpu.fnZ >>> V_RESERVED_03 & 1;
-            cpu.fC = cpu.fX = cpu.fnZ >>> V_RESERVED_04 & 1;
+            cpu.fN = cpu.fnZ >>> 15 & 1;
+            cpu.fC = cpu.fX = cpu.fnZ >>> 16 & 1;
 
             cpu.fnZ &= 0xFFFF;
-            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> V_RESERVED_03 & 1;
+            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> 15 & 1;
 
             cpu.writeEA_16(EA_MODE, EA, cpu.fnZ);
 
@@ -735,9 +735,9 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fN = cpu.fnZ >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fC = cpu.fX = ((src & dst & 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+            cpu.fV = ((dst ^ cpu.fnZ) & (src ^ cpu.fnZ)) >>> 31 & 1;
+            cpu.fN = cpu.fnZ >>> 31 & 1;
+            cpu.fC = cpu.fX = ((src & dst & 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
             cpu.writeEA_32(EA_MODE, EA, cpu.fnZ);
 
@@ -783,7 +783,7 @@ namespace Phoenix.Machine.CPU.M68000
         /// </summary>
         private static void ADDX(M68K cpu)
         {
-            int src, dst, bkp = 0;
+            int src, dst, sum = 0;
             int size = cpu.OC >> 6 & 3, rx = cpu.OC >> 9 & 7, ry = cpu.OC & 7, rm = cpu.OC & 8;
 
             switch (rm)
@@ -800,40 +800,40 @@ namespace Phoenix.Machine.CPU.M68000
 
                             // Example: 0xFF + 0x00 with fX = 1 gives 0x100, so fC = fX = 1 and D's
                             // low byte becomes 0x00.
-                            bkp = src + dst + cpu.fX;
+                            sum = src + dst + cpu.fX;
 
-                            cpu.fC = cpu.fX = (bkp >>> 8) & 1;
-                            cpu.fN = bkp >>> 7 & 1;
+                            cpu.fC = cpu.fX = (sum >>> 8) & 1;
+                            cpu.fN = sum >>> 7 & 1;
 
-                            bkp &= 0xff;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 7 & 1;
-                            cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFFFF00) | bkp);
+                            sum &= 0xff;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 7 & 1;
+                            cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFFFF00) | sum);
                             cpu.clock_cycles += 4;
                             break;
                         case 0x00000001:
                             src &= 0xFFFF;
                             dst &= 0xFFFF;
-                            bkp = src + dst + cpu.fX;
+                            sum = src + dst + cpu.fX;
 
-                            cpu.fN = bkp >>> V_RESERVED_03 & 1;
-                            cpu.fC = cpu.fX = (bkp >>> V_RESERVED_04) & 1;
+                            cpu.fN = sum >>> 15 & 1;
+                            cpu.fC = cpu.fX = (sum >>> 16) & 1;
 
-                            bkp &= 0xFFFF;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_RESERVED_03 & 1;
+                            sum &= 0xFFFF;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 15 & 1;
 
-                            cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFF0000) | bkp);
+                            cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFF0000) | sum);
                             cpu.clock_cycles += 4;
                             break;
                         case 0x00000002:
                             // Long register form: the wrapped int sum is stored, and fC/fX use the
                             // halved-sum method.
-                            bkp = src + dst + cpu.fX;
-                            cpu.fN = bkp >>> V_INT_REQUEST_LEVEL_7 & 1;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            sum = src + dst + cpu.fX;
+                            cpu.fN = sum >>> 31 & 1;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 31 & 1;
 
-                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
-                            cpu.D[rx] = bkp;
+                            cpu.D[rx] = sum;
                             cpu.clock_cycles += 8;
                             break;
                     }
@@ -851,13 +851,13 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.A[rx] -= inc2;
                             dst = cpu.ReadByteFunc(cpu.A[rx]);
                             //Adding
-                            bkp = src + dst + cpu.fX;
-                            cpu.fN = bkp >>> 7 & 1;
-                            cpu.fC = cpu.fX = (bkp >>> 8) & 1;
-                            bkp &= 0xFF;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> 7 & 1;
+                            sum = src + dst + cpu.fX;
+                            cpu.fN = sum >>> 7 & 1;
+                            cpu.fC = cpu.fX = (sum >>> 8) & 1;
+                            sum &= 0xFF;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 7 & 1;
                             //Writing	
-                            cpu.WriteByteFunc(cpu.A[rx], bkp);
+                            cpu.WriteByteFunc(cpu.A[rx], sum);
                             cpu.clock_cycles += 18;
                             break;
                         case 0x00000001:
@@ -866,13 +866,13 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.A[rx] -= 2;
                             dst = cpu.ReadWordFunc(cpu.A[rx]);
 
-                            bkp = src + dst + cpu.fX;
-                            cpu.fN = bkp >>> V_RESERVED_03 & 1;
-                            cpu.fC = cpu.fX = (bkp >>> V_RESERVED_04) & 1;
-                            bkp &= 0xFFFF;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_RESERVED_03 & 1;
+                            sum = src + dst + cpu.fX;
+                            cpu.fN = sum >>> 15 & 1;
+                            cpu.fC = cpu.fX = (sum >>> 16) & 1;
+                            sum &= 0xFFFF;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 15 & 1;
 
-                            cpu.WriteWordFunc(cpu.A[rx], bkp);
+                            cpu.WriteWordFunc(cpu.A[rx], sum);
                             cpu.clock_cycles += 18;
                             break;
                         case 0x00000002:
@@ -883,20 +883,20 @@ namespace Phoenix.Machine.CPU.M68000
                             cpu.A[rx] -= 4;
                             dst = cpu.ReadLongFunc(cpu.A[rx]);
 
-                            bkp = src + dst + cpu.fX;
-                            cpu.fV = ((src ^ bkp) & (dst ^ bkp)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-                            cpu.fN = bkp >>> V_INT_REQUEST_LEVEL_7 & 1;
-                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                            sum = src + dst + cpu.fX;
+                            cpu.fV = ((src ^ sum) & (dst ^ sum)) >>> 31 & 1;
+                            cpu.fN = sum >>> 31 & 1;
+                            cpu.fC = cpu.fX = ((((src & 1) + (dst & 1) + cpu.fX) >>> 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
 
-                            cpu.WriteLongFunc(cpu.A[rx], bkp);
+                            cpu.WriteLongFunc(cpu.A[rx], sum);
                             cpu.clock_cycles += 30;
                             break;
                     }
                     break;
             }
-            // Size value 3 matches no case: bkp stays 0, so fnZ and the registers are unchanged
+            // Size value 3 matches no case: sum stays 0, so fnZ and the registers are unchanged
             // and no cycles are added.
-            cpu.fnZ |= bkp;
+            cpu.fnZ |= sum;
         }
 
         #endregion
@@ -922,8 +922,8 @@ namespace Phoenix.Machine.CPU.M68000
         }
 
         /// <summary>
-        /// Word form; only D's low 16 bits change, and the flag bits come from the V_RESERVED_03
-        /// and V_RESERVED_04 shifts of the unmasked sum.
+        /// Word form; only D's low 16 bits change, and the flag bits come from the 15
+        /// and 16 shifts of the unmasked sum.
         /// </summary>
         private static void ADDQ_D_W(M68K cpu)
         {
@@ -933,11 +933,11 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fC = cpu.fX = (cpu.fnZ >>> V_RESERVED_04) & 1;
-            cpu.fN = cpu.fnZ >>> V_RESERVED_03 & 1;
+            cpu.fC = cpu.fX = (cpu.fnZ >>> 16) & 1;
+            cpu.fN = cpu.fnZ >>> 15 & 1;
 
             cpu.fnZ &= 0xFFFF;
-            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> V_RESERVED_03 & 1;
+            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> 15 & 1;
 
             cpu.D[rx] = (int)((cpu.D[rx] & 0xFFFF0000) | cpu.fnZ);
             cpu.clock_cycles += 4;
@@ -954,9 +954,9 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.D[rx] = cpu.fnZ = dst + src;
 
-            cpu.fC = cpu.fX = (((src & dst) & 1) + (src >>> 1) + (dst >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fN = cpu.fnZ >>> V_INT_REQUEST_LEVEL_7 & 1;
+            cpu.fC = cpu.fX = (((src & dst) & 1) + (src >>> 1) + (dst >>> 1)) >>> 31 & 1;
+            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> 31 & 1;
+            cpu.fN = cpu.fnZ >>> 31 & 1;
 
             cpu.clock_cycles += 8;
         }
@@ -1003,11 +1003,11 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fC = cpu.fX = (cpu.fnZ >>> V_RESERVED_04) & 1;
-            cpu.fN = cpu.fnZ >>> V_RESERVED_03 & 1;
+            cpu.fC = cpu.fX = (cpu.fnZ >>> 16) & 1;
+            cpu.fN = cpu.fnZ >>> 15 & 1;
 
             cpu.fnZ &= 0xFFFF;
-            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> V_RESERVED_03 & 1;
+            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> 15 & 1;
 
             cpu.writeEA_16(EA_MODE, EA, cpu.fnZ);
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
@@ -1025,9 +1025,9 @@ namespace Phoenix.Machine.CPU.M68000
 
             cpu.fnZ = dst + src;
 
-            cpu.fC = cpu.fX = (((src & dst) & 1) + (src >>> 1) + (dst >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-            cpu.fN = cpu.fnZ >>> V_INT_REQUEST_LEVEL_7;
+            cpu.fC = cpu.fX = (((src & dst) & 1) + (src >>> 1) + (dst >>> 1)) >>> 31 & 1;
+            cpu.fV = ((src ^ cpu.fnZ) & (dst ^ cpu.fnZ)) >>> 31 & 1;
+            cpu.fN = cpu.fnZ >>> 31;
 
             cpu.writeEA_32(EA_MODE, EA, cpu.fnZ);
             cpu.clock_cycles += OPCODE_CYCLES[cpu.OC];
@@ -1052,7 +1052,7 @@ namespace Phoenix.Machine.CPU.M68000
                 case 0x00000000:
                     // A byte immediate still takes a full word; the byte at PC+1 is its low half,
                     // and PC moves by 2.
-                    dst = cpu.FectOpByteFunc(cpu.PC + 1);
+                    dst = cpu.FetchOpByteFunc(cpu.PC + 1);
                     cpu.PC += 2;
                     src = cpu.getEA_OP_8();
                     res = src + dst;
@@ -1066,32 +1066,32 @@ namespace Phoenix.Machine.CPU.M68000
                     cpu.writeEA_8(EA_MODE, EA, res);
                     break;
                 case 0x00000001:
-                    dst = cpu.FectOpWordFunc(cpu.PC);
+                    dst = cpu.FetchOpWordFunc(cpu.PC);
                     cpu.PC += 2;
 
                     src = cpu.getEA_OP_16();
                     res = src + dst;
 
-                    cpu.fC = cpu.fX = (res >>> V_RESERVED_04) & 1;
-                    cpu.fN = res >>> V_RESERVED_03 & 1;
+                    cpu.fC = cpu.fX = (res >>> 16) & 1;
+                    cpu.fN = res >>> 15 & 1;
 
                     res &= 0xFFFF;
-                    cpu.fV = ((dst ^ res) & (src ^ res)) >>> V_RESERVED_03 & 1;
+                    cpu.fV = ((dst ^ res) & (src ^ res)) >>> 15 & 1;
 
                     cpu.writeEA_16(EA_MODE, EA, res);
                     break;
                 case 0x00000002:
                     // A long immediate takes 4 bytes, so PC moves by 4 before the operand is
                     // decoded.
-                    dst = cpu.FectOpLongFunc(cpu.PC);
+                    dst = cpu.FetchOpLongFunc(cpu.PC);
                     cpu.PC += 4;
                     src = cpu.getEA_OP_32();
                     res = src + dst;
 
-                    cpu.fC = cpu.fX = (((dst & src) & 1) + (dst >>> 1) + (src >>> 1)) >>> V_INT_REQUEST_LEVEL_7 & 1;
-                    cpu.fN = res >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fC = cpu.fX = (((dst & src) & 1) + (dst >>> 1) + (src >>> 1)) >>> 31 & 1;
+                    cpu.fN = res >>> 31 & 1;
 
-                    cpu.fV = ((dst ^ res) & (src ^ res)) >>> V_INT_REQUEST_LEVEL_7 & 1;
+                    cpu.fV = ((dst ^ res) & (src ^ res)) >>> 31 & 1;
 
                     cpu.writeEA_32(EA_MODE, EA, res);
                     break;
