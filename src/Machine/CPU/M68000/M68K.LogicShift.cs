@@ -22,7 +22,7 @@ namespace Phoenix.Machine.CPU.M68000
         /// </summary>
         private static void EOR(M68K cpu)
         {
-            int src;
+            int dst;
             int d = 0;
             // r_dst (bits 0-2) and ea (bits 3-5) are passed unchanged to writeEA_*, so the result
             // lands where the operand was read from.
@@ -34,30 +34,30 @@ namespace Phoenix.Machine.CPU.M68000
             int reg = cpu.OC >> 9 & 7;
             // The full 32-bit Dn is read once; the byte and word cases mask it down before
             // combining.
-            int dst = cpu.D[reg];
+            int src = cpu.D[reg];
 
             switch (size)
             {
                 case 4: // Byte
-                    src = cpu.getEA_OP_8();
+                    dst = cpu.getEA_OP_8();
                     // Masking keeps Dn's upper bits out of the result: Dn = 0x123456F0 with an
                     // operand of 0x0F gives d = 0xF0 ^ 0x0F = 0xFF and fN = 1.
-                    dst &= 0xff;
-                    d = (dst ^ src) & 0xff;
+                    src &= 0xff;
+                    d = (src ^ dst) & 0xff;
                     cpu.fN = d >>> 7 & 1;
                     cpu.writeEA_8(ea, r_dst, d);
                     break;
                 case 5: // Word
-                    src = cpu.getEA_OP_16();
-                    dst &= 0xffff;
-                    d = (dst ^ src) & 0xffff;
+                    dst = cpu.getEA_OP_16();
+                    src &= 0xffff;
+                    d = (src ^ dst) & 0xffff;
                     // fN takes the bit at position 15 of the 16-bit result, masked to 0
                     // or 1.
                     cpu.fN = d >>> 15 & 1;
                     cpu.writeEA_16(ea, r_dst, d);
                     break;
                 case 6: // Long
-                    src = cpu.getEA_OP_32();
+                    dst = cpu.getEA_OP_32();
                     // No mask is needed for long: all 32 bits take part, and fN is read with an
                     // unsigned shift.
                     d = dst ^ src;
